@@ -69,6 +69,12 @@ namespace VTuber.Mmd
             aoffR = ArmOffset(HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, 1f);
             foreL = ArmOffset(HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand, -1f);
             foreR = ArmOffset(HumanBodyBones.RightLowerArm, HumanBodyBones.RightHand, 1f);
+            // The mesh pivot is the root's child that holds the skeleton (its rest localPosition
+            // is zero; the root's own x/z come from AvatarFactory.Recentre). Sink is how far the
+            // rest toes stand above the floor, where an MMD model's toe IK rests.
+            for (meshPivot = B(HumanBodyBones.Hips); meshPivot.parent != null && meshPivot.parent != root; meshPivot = meshPivot.parent) { }
+            restPivot = meshPivot.localPosition;
+            sink = Mathf.Max(0f, Mathf.Min(restToeL.y, restToeR.y));
             fkL = !vmd.Has(Mmd.B.LLegIK) && vmd.Has(Mmd.B.LLeg);
             fkR = !vmd.Has(Mmd.B.RLegIK) && vmd.Has(Mmd.B.RLeg);
             return true;
@@ -80,6 +86,14 @@ namespace VTuber.Mmd
         public float Scale { get { return s; } }
         public Vector3 Shift { get { return shift; } }
         public float HeadHeight { get { return restHeadY; } }
+        public Transform MeshPivot { get { return meshPivot; } }
+        public float Sink { get { return sink; } }
+        Transform meshPivot;
+        Vector3 restPivot;
+        float sink;
+
+        // The pivot goes back to rest when the dance ends.
+        void OnDestroy() { if (meshPivot) meshPivot.localPosition = restPivot; }
 
         Quaternion ArmOffset(HumanBodyBones upper, HumanBodyBones lower, float side)
         {

@@ -13,6 +13,11 @@ namespace VTuber.Runtime
         /// </summary>
         public enum CondMode { If = 1, IfNot = 2, Greater = 3, Less = 4, Equals = 6, NotEqual = 7 }
         public enum MotionType { None, Clip, Blend1D, Blend2D, Direct }
+        /// <summary>
+        /// How AudioOp.order picks a clip; numbered as in the avatar's play-audio behaviours, so
+        /// RoundRobin (2) is the one AvatarAudio handles in its default branch.
+        /// </summary>
+        public enum PlayOrder { Random, RandomNoRepeat, RoundRobin, Parameter }
 
         [Serializable]
         public class Param

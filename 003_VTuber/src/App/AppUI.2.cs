@@ -2,14 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using VTuber.Avatar;
-using VTuber.Cues;
 using VTuber.Graph;
 using VTuber.Integrations;
 using VTuber.Native;
-using VTuber.Scene;
-using VTuber.Storage;
-using VTuber.UI;
-using VTuber.Weather;
 
 namespace VTuber.App
 {

@@ -13,6 +13,10 @@ namespace VTuber.App
 {
     public partial class AppUI : MonoBehaviour
     {
+        /// <summary>A camera's output bits (CameraDef.outputs, PipeWireOutput.kinds).</summary>
+        enum CameraOutputs { ObsCamera = CameraDef.OutWebcamStyle, Obs = CameraDef.OutMain, Virtual = CameraDef.OutVirtualWebcam }
+        static int I(CameraOutputs o) => (int)o;
+
         void PropField(GraphData g, NodeData n, PropDef p)
         {
             // Properties are stored as strings; b starts equal to v, and the node is written and
@@ -860,7 +864,7 @@ namespace VTuber.App
             {
                 if (Button(vcamCreating ? "Creating…" : "Create a virtual webcam"))
                 {
-                    CreateVirtualWebcam();
+                    CreateVirtualWebcam(false);
                 }
 
                 GUI.enabled = true;

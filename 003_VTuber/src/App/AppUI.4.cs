@@ -184,9 +184,9 @@ public partial class AppUI
     /// need root. Once a camera exists, its outputs are restarted the next frame.</summary>
     void CreateVirtualWebcam(bool install)
     {
-        string helper = PathExt.FirstOrDefaultExisting(
+        string helper = PathExt.FirstOrDefaultExisting(new[] {
             Path.Combine(Application.dataPath, "..", "vtpw-vcam-add"),
-            Path.Combine(Application.dataPath, "..", "..", "..", "tools", "vtpw-vcam-add"));
+            Path.Combine(Application.dataPath, "..", "..", "..", "tools", "vtpw-vcam-add") });
         if (helper == null) { vcamCreateStatus = "The helper program (vtpw-vcam-add) is missing from the app folder."; return; }
         vcamCreating = true; vcamCreateStatus = "Waiting for your password…";
         try

@@ -356,6 +356,23 @@ namespace VTuber.App
             ToolbarButton(settingsWin.label, settingsWin.icon, settingsWin.open, settingsWin.tip, () => { if (settingsWin.open) CloseWindow(settingsWin); else OpenWindow(settingsWin); });
             Rule();
             StatusDots(x, y, 48);
+
+            // Every window's button has the same width: wide with labels, narrow without, plus the gap.
+            float Toolbar_(string key, float wide, float narrow, float gap) => (labels ? wide : narrow) + gap;
+            // A labelled icon button at the running x; hovering sets the tooltip, a click runs click.
+            void ToolbarButton(string label, string icon, bool on, string hint, Action click)
+            {
+                var r = new Rect(x, y, labels ? 88 : 40, 48);
+                if (r.Contains(Event.current.mousePosition)) { tip = hint; tipFor = r; }
+                if (this.ToolbarButton(r, Icon(icon), labels ? label : null, on)) click();
+                x += r.width + 6;
+            }
+            // A hairline between groups.
+            void Rule()
+            {
+                if (Repaint) UiTheme.DrawRounded(new Rect(x + 2, y + 10, 1, 28), tbBorder, 0);
+                x += 5;
+            }
         }
         // Lowest to highest. Equal levels are settled by what's in the list, so order it meaningfully.
         static int Severity(Tone t) => t == Tone.Error ? 4 : t == Tone.Warn ? 3 : t == Tone.Busy ? 2 : t == Tone.Ok ? 1 : 0;

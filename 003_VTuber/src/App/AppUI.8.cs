@@ -61,26 +61,26 @@ namespace VTuber.App
         float contentW = 340f;
         readonly Dictionary<(string, GUIStyle, int), string> fitCache = new Dictionary<(string, GUIStyle, int), string>();
 
-        readonly List<(string, Tone, string)> statusItems = new List<(string, Tone, string)>();
-        readonly List<(string, Tone, string)> watched = new List<(string, Tone, string)>();
-        readonly Dictionary<string, (Tone, float)> soundState = new Dictionary<string, (Tone, float)>();
+        readonly List<(string name, Tone t, string msg)> statusItems = new List<(string name, Tone t, string msg)>();
+        readonly List<(string name, Tone t, string msg)> watched = new List<(string name, Tone t, string msg)>();
+        readonly Dictionary<string, (Tone t, float at)> soundState = new Dictionary<string, (Tone t, float at)>();
         readonly Dictionary<string, Tone> announced = new Dictionary<string, Tone>();
 
         static readonly string[] FaceGroups = { "Face", "Eyes", "Eyebrows", "Eyelids", "Mouth", "Tongue" };
 
-        static readonly (string, string)[] PropPlaces =
+        static readonly (string key, string label)[] PropPlaces =
         {
             ("Head", "Head"), ("Neck", "Neck"), ("Chest", "Chest"), ("Hips", "Hips"),
             ("LeftHand", "Left hand"), ("RightHand", "Right hand"),
             ("LeftFoot", "Left foot"), ("RightFoot", "Right foot"), ("Scene", "Scene"),
         };
 
-        static readonly (int, int, string)[] Resolutions =
+        static readonly (int w, int h, string label)[] Resolutions =
         {
             (1280, 720, "720p"), (1920, 1080, "1080p"), (2560, 1440, "1440p"), (1080, 1920, "Portrait"),
         };
 
-        static readonly (string, string)[] VcamBackgrounds =
+        static readonly (string device, string label)[] VcamBackgrounds =
         {
             ("#00b140", "Green"), ("#000000", "Black"), ("#ffffff", "White"), ("#0047bb", "Blue"),
         };

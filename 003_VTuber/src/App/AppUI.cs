@@ -124,7 +124,7 @@ namespace VTuber.App
                     if (Mathf.Abs(asked - 1f) < 0.03f) asked = 1f;
                     // While dragging, the scale is applied but not saved; the flag below saves it
                     // once.
-                    app.SetAvatarScale(asked, persist: false);
+                    app.SetAvatarScale(asked, save: false);
                     avatarSizeDirty = true;
                 }
                 // hotControl is 0 only when no control holds the mouse, i.e. after the slider is
@@ -132,9 +132,9 @@ namespace VTuber.App
                 if (avatarSizeDirty && GUIUtility.hotControl == 0)
                 {
                     avatarSizeDirty = false;
-                    app.SetAvatarScale(app.AvatarScale, persist: true);
+                    app.SetAvatarScale(app.AvatarScale, save: true);
                 }
-                if (Mathf.Abs(current - 1f) > 0.001f && Button("Normal size")) app.SetAvatarScale(1f, persist: true);
+                if (Mathf.Abs(current - 1f) > 0.001f && Button("Normal size")) app.SetAvatarScale(1f, save: true);
                 Hint("Saved for this avatar. Collab partners see it too. Move the camera (right-drag, scroll) to reframe.");
             }
 
@@ -512,7 +512,7 @@ namespace VTuber.App
                 if (bundled) LoginButton();
                 if (Foldout("twitch.setup",
                             bundled ? "Use my own Twitch app" : "One-time setup",
-                            show: !bundled || cfg.clientId.Length > 0))
+                            defaultOpen: !bundled || cfg.clientId.Length > 0))
                 {
                     Hint((bundled ? "Optional — leave the Client ID empty to use VoidTuber's.\n" : "") +
                          "1. Open the Twitch developer console and register an application: any name, " +
@@ -556,7 +556,7 @@ namespace VTuber.App
                 }
             }
 
-            if (t.Log.Count > 0 && Foldout("twitch.log", "Recent events", show: false))
+            if (t.Log.Count > 0 && Foldout("twitch.log", "Recent events", defaultOpen: false))
                 foreach (var line in t.Log.Skip(Math.Max(0, t.Log.Count - 6)).Reverse()) Hint(line);
 
             EndService();

@@ -190,6 +190,21 @@ namespace VTuber.App
         }
         #endregion
 
+        /// <summary>kdialog or zenity, the one Available found; cancel gives an empty list.</summary>
+        static System.Collections.Generic.List<string> UnixOpenDialog(string title, string filterName, string[] extensions)
+        {
+            var patterns = string.Join(" ", extensions.Select(e => "*" + e));
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string kdialog = Find("kdialog");
+            var args = kdialog != null
+                ? $"--getopenfilename \"{home}\" \"{patterns}|{filterName}\" --multiple --separate-output --title \"{title}\""
+                : $"--file-selection --multiple \"--title={title}\" \"--filename={home}/\" \"--file-filter={filterName} ({patterns}) | {patterns}\"";
+            var (code, stdout, _) = VTuber.Native.ChildProcess.Run(kdialog ?? Find("zenity"), args, int.MaxValue);
+            // kdialog prints one path a line, zenity separates them with '|'.
+            return code != 0 ? new System.Collections.Generic.List<string>()
+                : stdout.Split(new[] { '\n', '|' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Trim()).Where(File.Exists).ToList();
+        }
+
         public static bool Open { get; private set; }
 
         static string Find(string exe) =>
@@ -203,20 +218,24 @@ namespace VTuber.App
         {
             // A second call while a dialog is showing returns true without opening another.
             if (Open) return true;
+            // No dialog here: false lets the caller fall back.
+            if (!Available) return false;
             Open = true;
             var thread = new System.Threading.Thread(() =>
             {
                 var files = new System.Collections.Generic.List<string>();
-                // The worker thread only ever uses the Win32 dialog, even though Available also
-                // accepts kdialog or zenity.
-                try { files = WinOpenDialog(title, filterName, extensions); }
+                try
+                {
+                    files = VTuber.Native.Platform.IsWindows ? WinOpenDialog(title, filterName, extensions)
+                                                             : UnixOpenDialog(title, filterName, extensions);
+                }
                 catch (Exception e) { UnityEngine.Debug.LogWarning("[FilePicker] " + e.Message); }
                 // Open is cleared on the main thread even when the dialog failed or was cancelled,
                 // so a later Pick can open again.
                 done.Enqueue(() => { Open = false; if (files.Count > 0) onPicked(files); });
             }) { IsBackground = true, Name = "file dialog" };
             // COM/shell dialogs want an STA thread.
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            if (VTuber.Native.Platform.IsWindows) thread.SetApartmentState(System.Threading.ApartmentState.STA);
             thread.Start();
             return true;
         }
@@ -224,7 +243,7 @@ namespace VTuber.App
         public static void Poll()
         {
             // Poll must run on the main thread so callbacks and Open updates happen there.
-            CaptureOwner();
+            if (VTuber.Native.Platform.IsWindows) CaptureOwner();
             while (done.TryDequeue(out var action)) action();
         }
 

@@ -137,9 +137,9 @@ namespace VTuber.App
             {
                 case ControlType.Toggle: return iToggle;
                 case ControlType.SubMenu: return iOption;
-                case ControlType.RadialPuppet_Param: return iRadial;
-                case ControlType.TwoAxisPuppet_Param: return i2Axis;
-                case ControlType.FourAxisPuppet_Param: return i4Axis;
+                case ControlType.RadialPuppet: return iRadial;
+                case ControlType.TwoAxisPuppet: return i2Axis;
+                case ControlType.FourAxisPuppet: return i4Axis;
             }
             return null;
         }
@@ -243,7 +243,7 @@ namespace VTuber.App
                     Color prev = GUI.color; GUI.color = Progress;
                     GUI.DrawTexture(rs, iRunning, ScaleMode.ScaleToFit); GUI.color = prev; GUI.matrix = mprev;
                 }
-                if (ctl.type == ControlType.RadialPuppet_Param && ctl.subParams.Length > 0 && e.type == EventType.Repaint)
+                if (ctl.type == ControlType.RadialPuppet && ctl.subParams.Length > 0 && e.type == EventType.Repaint)
                 {
                     float v01 = Mathf.Clamp01(fx.Get(ctl.subParams[0]));
                     Begin(GL.TRIANGLES);
@@ -255,7 +255,7 @@ namespace VTuber.App
                 var sub = SubIcon(ctl.type);
                 if (sub) GUI.DrawTexture(new Rect(rIcon.xMax - icon * 0.18f, rIcon.yMax - icon * 0.30f, icon * 0.36f, icon * 0.36f), sub, ScaleMode.ScaleToFit);
                 string title = Display(ctl.name);
-                if (ctl.type == ControlType.RadialPuppet_Param && ctl.subParams.Length > 0)
+                if (ctl.type == ControlType.RadialPuppet && ctl.subParams.Length > 0)
                     title += string.Format("  {0}%", Mathf.RoundToInt(fx.Get(ctl.subParams[0]) * 100));
                 GUI.Label(new Rect(ic.x - R * .32f, rIcon.yMax + 2, R * .64f, 34f), title, label);
             }
@@ -302,9 +302,9 @@ namespace VTuber.App
                     if (ctl.subMenu < 0 || ctl.subMenu >= fx.data.menus.Length) break;
                     if (!string.IsNullOrEmpty(ctl.param)) { fx.Set(ctl.param, ctl.value); openedVia.Add(ctl); }
                     stack.Add(ctl.subMenu); break;
-                case ControlType.RadialPuppet_Param:
-                case ControlType.TwoAxisPuppet_Param:
-                case ControlType.FourAxisPuppet_Param:
+                case ControlType.RadialPuppet:
+                case ControlType.TwoAxisPuppet:
+                case ControlType.FourAxisPuppet:
                     // Setting puppet makes the next Draw hand all input to DrawPuppet until
                     // ExitPuppet clears it.
                     puppet = ctl;
@@ -324,7 +324,7 @@ namespace VTuber.App
             // MouseDrag is accepted too so the value follows the cursor while the button is held.
             bool click = (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && e.button == 0 && !inner && dist <= R + 40;
 
-            if (ctl.type == ControlType.RadialPuppet_Param)
+            if (ctl.type == ControlType.RadialPuppet)
             {
                 string p1 = ctl.subParams.Length > 0 ? ctl.subParams[0] : "";
                 if (click && p1.Length > 0)
@@ -359,7 +359,7 @@ namespace VTuber.App
                     Vector2 raw = (m - c) / R; if (raw.magnitude > 1f) raw.Normalize();
                     // GUI y points down, so it is flipped to make up positive.
                     float x = raw.x, y = -raw.y;
-                    if (ctl.type == ControlType.TwoAxisPuppet_Param)
+                    if (ctl.type == ControlType.TwoAxisPuppet)
                     {
                         if (ctl.subParams.Length > 0) fx.Set(ctl.subParams[0], x);
                         if (ctl.subParams.Length > 1) fx.Set(ctl.subParams[1], y);
@@ -373,7 +373,7 @@ namespace VTuber.App
                     }
                     e.Use();
                 }
-                if (ctl.type == ControlType.TwoAxisPuppet_Param)
+                if (ctl.type == ControlType.TwoAxisPuppet)
                     stick = new Vector2(ctl.subParams.Length > 0 ? fx.Get(ctl.subParams[0]) : 0f, ctl.subParams.Length > 1 ? fx.Get(ctl.subParams[1]) : 0f);
                 else
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -206,12 +207,12 @@ namespace VTuber.App
             // Latest is set even when the record is not newer, so the UI can show what the server
             // offers.
             Latest = m;
-            if (Compare(m.version, VTuber.Version.String) > 0)
+            if (Compare(m.version, Product.Version) > 0)
             {
                 state = State.Available; Status = "Version " + m.version + " is available";
-                Debug.Log("[Update] " + m.version + " available (running " + VTuber.Version.String + ")");
+                Debug.Log("[Update] " + m.version + " available (running " + Product.Version + ")");
             }
-            else { state = State.UpToDate; Status = "Up to date (" + VTuber.Version.String + ")"; }
+            else { state = State.UpToDate; Status = "Up to date (" + Product.Version + ")"; }
         }
 
         public void DownloadAndInstall()

@@ -199,12 +199,12 @@ namespace VTuber.Audio
             float total = ac + low + high + hiss;
             float fAC = ac / total, fLow = low / total, fHigh = high / total, fHiss = hiss / total;
 
-            // Each vowel's weight from the bands' shares of the total.
+            // Each vowel's weight from the bands' shares of the total, in VisLabel's order.
             var t = new[]
             {
                 /*aa*/ Mathf.Clamp01(fLow * 2.2f),
-                /*ih*/ Mathf.Clamp01(fHigh * 1.6f + fLow * 0.4f),
                 /*E */ Mathf.Clamp01(fHigh * 1.2f + fHiss * 1.5f - fLow * 0.5f),
+                /*ih*/ Mathf.Clamp01(fHigh * 1.6f + fLow * 0.4f),
                 /*oh*/ Mathf.Clamp01(fAC * 1.3f - fHigh),
                 /*ou*/ Mathf.Clamp01(fAC * 1.6f - fLow - fHigh),
             };

@@ -250,7 +250,7 @@ namespace VTuber.Avatar
         {
             int n = op.clips.Length;
             int i;
-            switch (op.order)
+            switch ((VTuber.Runtime.VTAnimatorData.PlayOrder)op.order)
             {
                 case VTuber.Runtime.VTAnimatorData.PlayOrder.Random:
                     i = Random.Range(0, n); break;

@@ -133,7 +133,7 @@ namespace VTuber.Avatar
             {
                 // Materials whose shaders can't run on this platform would render
                 // nothing: swap in VTuber/Toon so the avatar shows instead.
-                int swapped = VsfAvatarConverter.ReplaceUnsupportedShaders(go, transparentPass: false);
+                int swapped = VsfAvatarConverter.ReplaceUnsupportedShaders(go, everything: false);
                 if (swapped > 0) Debug.Log($"[Avatar] {swapped} material(s) had shaders that can't run here: using VTuber/Toon");
             }
 

@@ -42,7 +42,7 @@ namespace VTuber.Avatar
                 ulong total = 0;
                 // Locate fills offset with where the bundle starts and total with its length. For
                 // a plain bundle, offset stays 0.
-                string err = VTuber.Runtime.VTPack.Locate(path, ref offset, ref total);
+                string err = VTuber.Runtime.VTPack.Locate(path, out offset, out total);
                 if (err != null) return err;
                 // The 64-byte header must fit inside the bundle itself, not just inside the
                 // container.
@@ -205,7 +205,7 @@ namespace VTuber.Avatar
                 if (!s || s.collisionTags == null || s.collisionTags.Count == 0) continue;
                 Vector3 a = default, b = default;
                 float r = default;
-                s.World(ref a, ref b, ref r);
+                s.World(out a, out b, out r);
                 senders.Add(new Sender { id = s, a = a, b = b, r = r, owner = Owner(s), tags = s.collisionTags });
             }
             // thrown props of sandbox mode count as hand senders that belong to no avatar.
@@ -237,7 +237,7 @@ namespace VTuber.Avatar
                     if (!rc || string.IsNullOrEmpty(rc.parameter) || Owner(rc) != own) continue;
                     Vector3 a = default, b = default;
                     float r = default;
-                    rc.World(ref a, ref b, ref r);
+                    rc.World(out a, out b, out r);
                     float v = 0f;
                     if (!touching.TryGetValue(rc, out var now)) touching[rc] = now = new HashSet<object>();
                     var before = new HashSet<object>(now);
@@ -259,7 +259,7 @@ namespace VTuber.Avatar
                     }
                     switch (rc.receiverType)
                     {
-                        case VTuber.Runtime.VTContactReceiver.Kind.Entered:
+                        case VTuber.Runtime.VTContactReceiver.Kind.OnEnter:
                             // A sender that was absent last frame starts a 0.1 s pulse. Pulses
                             // read 1 until they expire, even after the touch ends.
                             foreach (var id in now) if (!before.Contains(id)) { pulseUntil[rc] = Time.unscaledTime + 0.1f; break; }

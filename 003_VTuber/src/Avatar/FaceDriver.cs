@@ -104,7 +104,7 @@ namespace VTuber.Avatar
                 foreach (var b in r.clip.bindings)
                 {
                     // Bones moved by blink clips are owned too, except pure activation bindings.
-                    if (b.transform && b.kind != VTExpressionClips.Kind.GameObjectActive) faceBones.Add(b.transform);
+                    if (b.transform && b.kind != VTExpressionClips.Kind.Active) faceBones.Add(b.transform);
                     if (b.kind == VTExpressionClips.Kind.BlendShape && b.renderer && b.renderer.sharedMesh)
                     {
                         int idx = b.renderer.sharedMesh.GetBlendShapeIndex(b.blendShape);
@@ -240,9 +240,9 @@ namespace VTuber.Avatar
                 {
                     // Rest is captured from the first clip that touches a transform, at bind time,
                     // before any clip has been applied.
-                    if (b.transform && !clipRest.ContainsKey(b.transform) && b.kind != VTExpressionClips.Kind.GameObjectActive)
+                    if (b.transform && !clipRest.ContainsKey(b.transform) && b.kind != VTExpressionClips.Kind.Active)
                         clipRest[b.transform] = (b.transform.localRotation, b.transform.localPosition, b.transform.localScale);
-                    if (b.kind == VTExpressionClips.Kind.GameObjectActive && b.transform && !activeRest.ContainsKey(b.transform))
+                    if (b.kind == VTExpressionClips.Kind.Active && b.transform && !activeRest.ContainsKey(b.transform))
                         activeRest[b.transform] = b.transform.gameObject.activeSelf;
                 }
             }
@@ -521,7 +521,7 @@ namespace VTuber.Avatar
                     // at least half weight, may set the flag.
                     if (w < runnerW) continue; // only the TOP clip of a run decides the layer
                     foreach (var b in f.bindings)
-                        if (b.kind == VTExpressionClips.Kind.GameObjectActive && b.transform == kv.Key)
+                        if (b.kind == VTExpressionClips.Kind.Active && b.transform == kv.Key)
                         { runnerOn = b.value > 0.5f; runnerW = w; runnerRun = true; }
                 }
                 if (runnerRun) on = runnerOn;
@@ -533,7 +533,7 @@ namespace VTuber.Avatar
                     // clip above half weight that binds this object decides.
                     if (a.Value <= best) continue;
                     foreach (var b in a.Key.bindings)
-                        if (b.kind == VTExpressionClips.Kind.GameObjectActive && b.transform == kv.Key)
+                        if (b.kind == VTExpressionClips.Kind.Active && b.transform == kv.Key)
                         { on = b.value > 0.5f; best = a.Value; }
                 }
                 if (kv.Key.gameObject.activeSelf != on) kv.Key.gameObject.SetActive(on);

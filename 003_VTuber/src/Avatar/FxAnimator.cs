@@ -206,7 +206,7 @@ namespace VTuber.Avatar
                 var t = d.type;
                 // Ints are rounded and then clamped, so 3.6 is stored as 4 and -2 as 0.
                 if (t == VTAnimatorData.ParamType.Int) value = Mathf.Clamp(Mathf.Round(value), 0, 255);
-                else if (t == VTAnimatorData.ParamType.Bool || t == VTAnimatorData.ParamType.TrackingType)
+                else if (t == VTAnimatorData.ParamType.Bool || t == VTAnimatorData.ParamType.Trigger)
                     value = value > 0.5f ? 1 : 0;
                 else value = Mathf.Clamp(value, -1, 1); // floats
             }
@@ -283,8 +283,8 @@ namespace VTuber.Avatar
                 var v = Get(c.param); bool ok;
                 switch (c.mode)
                 {
-                    case VTAnimatorData.CondMode.IfTrue: ok = v > 0.5f; break;
-                    case VTAnimatorData.CondMode.IfFalse: ok = v <= 0.5f; break;
+                    case VTAnimatorData.CondMode.If: ok = v > 0.5f; break;
+                    case VTAnimatorData.CondMode.IfNot: ok = v <= 0.5f; break;
                     case VTAnimatorData.CondMode.Greater: ok = v > c.threshold; break;
                     case VTAnimatorData.CondMode.Less: ok = v < c.threshold; break;
                     case VTAnimatorData.CondMode.Equals: ok = Mathf.Abs(v - c.threshold) < 0.001f; break;

@@ -173,7 +173,7 @@ namespace VTuber.Collab
             if (json == lastPropsSent && Time.unscaledTime < nextPropsResend) return;
             lastPropsSent = json;
             nextPropsResend = Time.unscaledTime + 4f; // keeps a late joiner in step
-            net.Send(null, new byte[] { PoseCodec.MsgProps }
+            net.Send(null, new byte[] { PoseCodec.Props }
                 .Concat(Encoding.UTF8.GetBytes(json)).ToArray());
         }
 
@@ -463,7 +463,7 @@ namespace VTuber.Collab
             if (sent == 0) return; // events are all about a file to react with
             var json = Encoding.UTF8.GetBytes(sb.Append("]}").ToString());
             var msg = new byte[1 + json.Length];
-            msg[0] = PoseCodec.MsgEvent;
+            msg[0] = PoseCodec.Event;
             Buffer.BlockCopy(json, 0, msg, 1, json.Length);
             net.Send(null, msg);
             // And once more shortly after, so one lost datagram isn't the whole
@@ -793,24 +793,24 @@ namespace VTuber.Collab
             {
                 switch (d[0])
                 {
-                    case PoseCodec.MsgMetadata:
+                    case PoseCodec.Meta:
                         OnMeta(m, Encoding.UTF8.GetString(d, 1, d.Length - 1));
                         break;
 
-                    case PoseCodec.MsgPose:
+                    case PoseCodec.Pose:
                         var snap = PoseCodec.DecodePose(d);
                         if (snap != null && m.avatar) m.avatar.Push(snap);
                         break;
 
-                    case PoseCodec.MsgPoseToggles:
+                    case PoseCodec.Toggles:
                         if (m.avatar) m.avatar.ApplyToggles(d);
                         break;
 
-                    case PoseCodec.MsgProps:
+                    case PoseCodec.Props:
                         if (d.Length < 65536) OnProps(m, Encoding.UTF8.GetString(d, 1, d.Length - 1));
                         break;
 
-                    case PoseCodec.MsgEvent:
+                    case PoseCodec.Event:
                         if (d.Length < 16384) OnEvent(m, Encoding.UTF8.GetString(d, 1, d.Length - 1));
                         break;
                 }
@@ -1031,7 +1031,7 @@ namespace VTuber.Collab
             sb.Append('}');
             var json = Encoding.UTF8.GetBytes(sb.ToString());
             var msg = new byte[1 + json.Length];
-            msg[0] = PoseCodec.MsgMetadata;
+            msg[0] = PoseCodec.Meta;
             Buffer.BlockCopy(json, 0, msg, 1, json.Length);
             net.Send(to, msg);
         }

@@ -18,7 +18,7 @@ namespace VTuber.Graph
     // Every block the graph editor offers. Adding a node = adding an entry here.
     public static class NodeLibrary
     {
-        public static readonly string[] Categories = { "Twitch", "Triggers", "Logic", "Avatar", "Media", "OBS", "Data" };
+        public static readonly string[] Categories = { "Twitch", "Triggers", "Logic", "Avatar", "Media", "OBS", "Data", "Props" };
         public static readonly Dictionary<string, Color> CategoryColors = new Dictionary<string, Color>
         {
             { "Twitch", new Color(0.57f, 0.42f, 0.86f) }, { "Triggers", new Color(0.85f, 0.62f, 0.32f) },

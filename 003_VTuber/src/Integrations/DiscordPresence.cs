@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using VTuber.App;
@@ -42,6 +43,7 @@ namespace VTuber.Integrations
         bool ready;                         // READY received
         AppController app;
         NamedPipeClientStream pipe;
+        Socket sock;                        // off Windows: the Unix socket
 
         [DllImport("kernel32.dll", EntryPoint = "PeekNamedPipe", SetLastError = true)]
         static extern bool PeekNamedPipe(Microsoft.Win32.SafeHandles.SafePipeHandle pipe, System.IntPtr buffer, uint size,
@@ -53,6 +55,18 @@ namespace VTuber.Integrations
         /// </summary>
         bool OpenTransport()
         {
+            if (!Platform.IsWindows)        // elsewhere: the first Unix socket SocketPaths names
+            {
+                foreach (var path in SocketPaths())
+                {
+                    var s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+                    try { s.Connect(new UnixDomainSocketEndPoint(path)); }
+                    catch { s.Dispose(); continue; }
+                    sock = s; fd = 1;
+                    return true;
+                }
+                return false;
+            }
             for (int i = 0; i < 10; i++)    // Windows: named pipe \\.\pipe\discord-ipc-N
             {
                 var p = new NamedPipeClientStream(".", "discord-ipc-" + i,
@@ -71,6 +85,12 @@ namespace VTuber.Integrations
         /// </summary>
         int Recv(byte[] buf)            // -1 error, -2 empty, 0 closed
         {
+            // A socket polls instead; readable with nothing to read means closed (0).
+            if (sock != null)
+            {
+                try { return sock.Poll(0, SelectMode.SelectRead) ? sock.Receive(buf) : -2; }
+                catch { return -1; }
+            }
             if (pipe == null) return -1;
             try
             {
@@ -84,10 +104,10 @@ namespace VTuber.Integrations
         }
         bool Send(byte[] buf)
         {
-            try { pipe.Write(buf, 0, buf.Length); pipe.Flush(); return true; }
+            try { if (sock != null) sock.Send(buf); else { pipe.Write(buf, 0, buf.Length); pipe.Flush(); } return true; }
             catch { return false; }
         }
-        void CloseTransport() { try { pipe?.Dispose(); } catch { } pipe = null; }
+        void CloseTransport() { try { pipe?.Dispose(); sock?.Dispose(); } catch { } pipe = null; sock = null; }
 
         static int Pid => System.Diagnostics.Process.GetCurrentProcess().Id;
 

@@ -240,7 +240,8 @@ namespace VTuber.Native
 
         public static bool Chmod(string path, int mode)
         {
-            return true; // no-op on Windows (exec bits don't exist); kept for call-site compatibility
+            // No-op on Windows (exec bits don't exist); elsewhere chmod takes the mode in octal.
+            return Platform.IsWindows || Run("chmod", new[] { Convert.ToString(mode, 8), path }).code == 0;
         }
 
         public static bool Rename(string from, string to)

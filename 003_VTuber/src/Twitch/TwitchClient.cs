@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
-using VTuber.EventPerform;
 using VTuber.Util;
 
 namespace VTuber.Twitch
