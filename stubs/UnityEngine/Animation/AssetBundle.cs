@@ -1,9 +1,10 @@
 // Stand-in of the Unity engine (not Unity's code): AssetBundle. A stand-in bundle is Unity's `UnityFS` header
 // (signature, format 8, "5.x.x", the engine version, sizes and flags, big-endian as Unity writes them) followed
 // by the stand-in's own binary serialisation of GameObject trees and the assets they reference, by Unity's field
-// rules (scripts: SerializedFields.Of; engine types: all their instance fields), references by index, types by
+// rules (scripts: the rule of SerializedFields.Of; engine types: all their instance fields), references by index, types by
 // "Full.Name, Assembly" resolved across the loaded assemblies (a component whose type is missing is dropped).
 // The writer (Unity's editor does that part) is AssetBundle.Build.
+#pragma warning disable SYSLIB0050 // the [NonSerialized]/[Serializable] flags are Unity's rule here, not formatter serialisation
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -274,7 +275,6 @@ namespace UnityEngine
             var ids = assets.Select(a => Ref(a.asset)).ToList();
             // Bodies first (writing them finds every referenced object), then the table.
             var bodies = new List<byte[]>();
-            var saved = w;
             for (int i = 0; i < objs.Count; i++)
             {
                 var ms = new MemoryStream();

@@ -128,7 +128,7 @@ namespace UnityEngine
         public int passCount => 1;
         public int subshaderCount => 1;
         // No shader source is kept here, so no sub-shader carries tags.
-        public UnityEngine.Rendering.ShaderTagId FindSubshaderTagValue(int subshaderIndex, UnityEngine.Rendering.ShaderTagId tagName) => UnityEngine.Rendering.ShaderTagId.none;
+        public UnityEngine.Rendering.ShaderTagId FindSubshaderTagValue(int subshaderIndex, UnityEngine.Rendering.ShaderTagId tagName) => default;
 
         // Every name gives a shader (the same object each time).
         public static Shader Find(string name)

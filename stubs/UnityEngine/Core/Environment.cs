@@ -1,6 +1,7 @@
 // Stand-in of the Unity engine (not Unity's code): Time, Application, Screen, SystemInfo and Debug (to stderr).
 using System;
 using System.IO;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -88,7 +89,12 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
         public static void LogError(object message) => Write(LogType.Error, S(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null", exception?.StackTrace ?? "");
+        public static void LogException(Exception exception)
+        {
+            // The frames of the engine's reflective call into the script are left out, as Unity's log does.
+            var text = string.Join("\n", (exception?.ToString() ?? "Null").Split('\n').Where(l => !l.Contains(" System.Reflection.") && !l.Contains(" InvokeStub_")));
+            Write(LogType.Exception, text, exception?.StackTrace ?? "");
+        }
         public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 

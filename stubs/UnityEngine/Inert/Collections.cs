@@ -20,22 +20,18 @@ namespace Unity.Collections
             m_Buffer = GC.AllocateArray<byte>(Math.Max(1, length * Size), pinned: true);
             m_Length = length;
         }
-        public NativeArray(T[] array, Allocator allocator) : this(array?.Length ?? throw new ArgumentNullException(nameof(array)), allocator) { CopyFrom(array); }
         // A view over a pinned byte block (used for readbacks).
         internal static NativeArray<T> View(byte[] pinned) => new NativeArray<T> { m_Buffer = pinned, m_Length = pinned.Length / Size };
 
         public int Length => m_Length;
         public bool IsCreated => m_Buffer != null;
         internal Span<T> AsSpan() => m_Buffer == null ? Span<T>.Empty : MemoryMarshal.Cast<byte, T>(m_Buffer.AsSpan()).Slice(0, m_Length);
-        public ReadOnlySpan<T> AsReadOnlySpan() => AsSpan();
+        internal ReadOnlySpan<T> AsReadOnlySpan() => AsSpan();
         public T this[int index]
         {
             get { if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException(); return AsSpan()[index]; }
             set { if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException(); AsSpan()[index] = value; }
         }
-        public T[] ToArray() => AsSpan().ToArray();
-        public void CopyFrom(T[] array) { if (array.Length != m_Length) throw new ArgumentException("length mismatch"); array.AsSpan().CopyTo(AsSpan()); }
-        public void CopyTo(T[] array) { if (array.Length != m_Length) throw new ArgumentException("length mismatch"); AsSpan().CopyTo(array); }
         public void Dispose() { m_Buffer = null; m_Length = 0; }
     }
 }
@@ -46,7 +42,6 @@ namespace Unity.Collections.LowLevel.Unsafe
     {
         static void* Ptr<T>(NativeArray<T> a) where T : struct
             => a.m_Buffer == null ? null : (void*)Marshal.UnsafeAddrOfPinnedArrayElement(a.m_Buffer, 0);
-        public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct => Ptr(nativeArray);
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct => Ptr(nativeArray);
     }
 }

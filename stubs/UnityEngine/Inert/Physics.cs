@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
     public static partial class Physics
     {
@@ -19,8 +18,9 @@ namespace UnityEngine
         [SerializeField] float m_Mass = 1f, m_Drag, m_AngularDrag = 0.05f;
         [SerializeField] bool m_UseGravity = true, m_IsKinematic;
         [SerializeField] CollisionDetectionMode m_CollisionDetection;
-        [SerializeField] RigidbodyInterpolation m_Interpolate;
-        Vector3 accel, angAccel;
+        Vector3 accel;
+        // The first body joins the physics step to the player loop (PlayerLoop.FixedStepHook).
+        static Rigidbody() => PlayerLoop.FixedStepHook += Tick;
         public Rigidbody() { lock (bodies) bodies.Add(this); }
 
         public Vector3 velocity { get; set; }
@@ -31,7 +31,6 @@ namespace UnityEngine
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         public CollisionDetectionMode collisionDetectionMode { get => m_CollisionDetection; set => m_CollisionDetection = value; }
-        public RigidbodyInterpolation interpolation { get => m_Interpolate; set => m_Interpolate = value; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -43,18 +42,8 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: velocity += force; break;
             }
         }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: angAccel += torque / mass; break;
-                case ForceMode.Acceleration: angAccel += torque; break;
-                case ForceMode.Impulse: angularVelocity += torque / mass; break;
-                case ForceMode.VelocityChange: angularVelocity += torque; break;
-            }
-        }
 
-        /// <summary>Player loop hook: one physics step of dt seconds (after FixedUpdate) for every live, active body.</summary>
+        /// <summary>One physics step of dt seconds (after FixedUpdate) for every live body on an active object.</summary>
         internal static void Tick(float dt)
         {
             Rigidbody[] all;
@@ -64,11 +53,11 @@ namespace UnityEngine
 
         void Step(float dt)
         {
-            if (m_IsKinematic) { accel = angAccel = Vector3.zero; return; }
+            if (m_IsKinematic) { accel = Vector3.zero; return; }
             var v = velocity + (accel + (m_UseGravity ? Physics.gravity : Vector3.zero)) * dt;
             v *= 1f / (1f + m_Drag * dt);
-            var w = (angularVelocity + angAccel * dt) * (1f / (1f + m_AngularDrag * dt));
-            velocity = v; angularVelocity = w; accel = angAccel = Vector3.zero;
+            var w = angularVelocity * (1f / (1f + m_AngularDrag * dt));
+            velocity = v; angularVelocity = w; accel = Vector3.zero;
             var t = transform;
             t.position += v * dt;
             float ang = w.magnitude * dt * Mathf.Rad2Deg;
@@ -76,12 +65,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Collider : Component
-    {
-        [SerializeField] bool m_Enabled = true, m_IsTrigger;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-    }
+    public partial class Collider : Component { }
 
     public partial class BoxCollider : Collider
     {
@@ -103,7 +87,5 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 relativeVelocity { get; internal set; }
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
     }
 }

@@ -13,12 +13,10 @@ namespace UnityEngine.Playables
         static readonly HashSet<int> live = new();
         static int next;
         int handle;
-        public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name) { lock (live) { live.Add(++next); return new PlayableGraph { handle = next }; } }
         public bool IsValid() { lock (live) return handle != 0 && live.Contains(handle); }
         public void Destroy() { lock (live) live.Remove(handle); }
         public void Play() { }
-        public void Stop() { }
         public void Evaluate(float deltaTime = 0f) { }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { }
     }
@@ -30,21 +28,14 @@ namespace UnityEngine.Animations
 
     public partial struct AnimationClipPlayable : IPlayable
     {
-        PlayableGraph graph;
-        double t;
-        public AnimationClip clip { get; private set; }
-        public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { graph = graph, clip = clip };
-        public bool IsValid() => graph.IsValid();
-        public void SetTime(double value) { t = value; }
-        public double GetTime() => t;
+        public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => default;
+        public void SetTime(double value) { }
         public void SetApplyFootIK(bool value) { }
     }
 
     public partial struct AnimationPlayableOutput
     {
-        PlayableGraph graph;
-        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { graph = graph };
-        public bool IsOutputValid() => graph.IsValid();
+        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => default;
         public void SetSourcePlayable<U>(U value) where U : struct, IPlayable { }
     }
 

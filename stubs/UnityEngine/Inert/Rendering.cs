@@ -149,7 +149,6 @@ namespace UnityEngine
         [SerializeField] RenderTextureFormat m_Format;
         [SerializeField] int m_Depth, m_AntiAliasing = 1;
         [SerializeField] bool m_SRGB;
-        bool created;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -158,7 +157,7 @@ namespace UnityEngine
         }
         public int antiAliasing { get => m_AntiAliasing; set => m_AntiAliasing = Mathf.Max(1, value); }
         public bool sRGB => m_SRGB;
-        public GraphicsFormat graphicsFormat => m_Format switch
+        public override GraphicsFormat graphicsFormat => m_Format switch
         {
             RenderTextureFormat.ARGB32 => m_SRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm,
             RenderTextureFormat.ARGBHalf => GraphicsFormat.R16G16B16A16_SFloat,
@@ -166,8 +165,8 @@ namespace UnityEngine
             _ => GraphicsFormat.R8G8B8A8_UNorm,
         };
         internal int BytesPerPixel => m_Format switch { RenderTextureFormat.ARGBFloat => 16, RenderTextureFormat.ARGBHalf => 8, _ => 4 };
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public partial class CustomRenderTexture : RenderTexture

@@ -9,15 +9,14 @@ namespace UnityEngine
 
     public partial class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax, pivot = new Vector2(0.5f, 0.5f), sizeDelta, anchoredPosition;
+        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax;
     }
 
     public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode;
         public Camera worldCamera;
-        public float planeDistance = 100f, scaleFactor = 1f;
-        public int sortingOrder;
+        public float planeDistance = 100f;
     }
 }
 
@@ -33,7 +32,7 @@ namespace UnityEngine.UI
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800, 600);
-        public float matchWidthOrHeight, scaleFactor = 1f;
+        public float matchWidthOrHeight;
     }
 
     public abstract partial class Graphic : UIBehaviour

@@ -12,7 +12,7 @@ namespace UnityEngine.Video
     {
         public delegate void EventHandler(VideoPlayer source);
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
-        public event EventHandler prepareCompleted, loopPointReached, started;
+        public event EventHandler prepareCompleted, loopPointReached;
         public event ErrorEventHandler errorReceived;
 
         public bool playOnAwake = true, isLooping, skipOnDrop = true, waitForFirstFrame = true;
@@ -25,9 +25,6 @@ namespace UnityEngine.Video
         public VideoAspectRatio aspectRatio;
         public double time;
         public long frame = -1;
-        public bool isPrepared => false;
-        public bool isPlaying => false;
-        public bool isPaused => true;
 
         void Fail() => errorReceived?.Invoke(this, $"VideoPlayer cannot play url: {url} (the engine stand-in has no video decoder)");
         public void Prepare() => Fail();
