@@ -14,7 +14,11 @@ namespace VoidTuber.Tests
         /// The program's data folder ($XDG_DATA_HOME/vtube-linux).
         public string DataDir => Path.Combine(Data, "vtube-linux");
 
-        /// settingsJson (optional) becomes settings.json before the program boots.
+        /// Free ports given to the program's listeners unless settingsJson names them itself.
+        public readonly int VrchatOscPort = FreePort(), VmcPort = FreePort(), WebApiPort = FreePort(), VrcReceivePort = FreePort();
+
+        /// settingsJson (optional) becomes settings.json before the program boots, with free ports
+        /// for the listeners it does not name.
         public TestApp(string settingsJson = null, bool boot = true)
         {
             PlayerLoop.Reset();
@@ -24,7 +28,11 @@ namespace VoidTuber.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Cache);
             Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Runtime);
-            if (settingsJson != null) File.WriteAllText(Path.Combine(Config, "settings.json"), settingsJson);
+            settingsJson = (settingsJson ?? "{}").Trim();
+            foreach (var (key, port) in new[] { ("vrchatOscPort", VrchatOscPort), ("vmcPort", VmcPort), ("webApiPort", WebApiPort), ("vrcReceivePort", VrcReceivePort) })
+                if (!settingsJson.Contains("\"" + key + "\""))
+                    settingsJson = "{\"" + key + "\":" + port + (settingsJson == "{}" ? "}" : "," + settingsJson.Substring(1));
+            File.WriteAllText(Path.Combine(Config, "settings.json"), settingsJson);
             if (boot) Boot();
         }
 
