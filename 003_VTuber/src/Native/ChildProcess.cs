@@ -37,11 +37,13 @@ namespace VTuber.Native
         readonly object writeLock = new object();
         Process proc;
         StreamWriter stdin;
+        readonly List<Thread> readers = new List<Thread>();
 
         ChildProcess() { }
 
         public static ChildProcess Start(string exe, IEnumerable<string> args = null,
-            Pipes pipes = Pipes.None, IDictionary<string, string> env = null, string cwd = null)
+            Pipes pipes = Pipes.None, IDictionary<string, string> env = null, string cwd = null,
+            Action<ChildProcess> subscribe = null)
         {
             var psi = new ProcessStartInfo
             {
@@ -70,13 +72,15 @@ namespace VTuber.Native
                 c.stdin.AutoFlush = true;
                 c.stdin.NewLine = "\n";
             }
-            if (psi.RedirectStandardOutput) StartReader(proc.StandardOutput, l => c.OutputLine?.Invoke(l));
+            // Handlers go on before the pipes are read, or a fast tool's lines would reach no one.
+            subscribe?.Invoke(c);
+            if (psi.RedirectStandardOutput) c.readers.Add(StartReader(proc.StandardOutput, l => c.OutputLine?.Invoke(l)));
             if (psi.RedirectStandardError)
             {
                 bool merge = (pipes & Pipes.StderrToStdout) != 0;
                 // Merged stderr reaches OutputLine from its own thread, so ordering against stdout
                 // lines is not guaranteed.
-                StartReader(proc.StandardError, l => { if (merge) c.OutputLine?.Invoke(l); else c.ErrorLine?.Invoke(l); });
+                c.readers.Add(StartReader(proc.StandardError, l => { if (merge) c.OutputLine?.Invoke(l); else c.ErrorLine?.Invoke(l); }));
             }
             if ((pipes & Pipes.Detach) == 0)
             {
@@ -90,15 +94,17 @@ namespace VTuber.Native
             return c;
         }
 
-        static void StartReader(StreamReader r, Action<string> onLine)
+        static Thread StartReader(StreamReader r, Action<string> onLine)
         {
-            new Thread(() =>
+            var t = new Thread(() =>
             {
                 // Subscriber exceptions are swallowed per line so one bad handler doesn't stop
                 // reading the pipe.
                 try { string line; while ((line = r.ReadLine()) != null) { try { onLine(line); } catch { } } }
                 catch { }
-            }) { IsBackground = true, Name = "child output" }.Start();
+            }) { IsBackground = true, Name = "child output" };
+            t.Start();
+            return t;
         }
 
         // CreateProcess command-line quoting: quote whole args, backslash-double before quotes/ends
@@ -188,13 +194,12 @@ namespace VTuber.Native
         {
             var sb = new System.Text.StringBuilder();
             ChildProcess c;
-            try { c = Start(exe, args, Pipes.Stdout | Pipes.StderrToStdout); }
+            try { c = Start(exe, args, Pipes.Stdout | Pipes.StderrToStdout, null, null, p => p.OutputLine += l => { lock (sb) sb.AppendLine(l); }); }
             catch (Exception e) { return (-1, e.Message); }
-            c.OutputLine += l => { lock (sb) sb.AppendLine(l); };
             // A timed-out child is hard-killed and its partial output discarded.
             if (!c.WaitForExit(timeoutMs)) { c.Kill(true); return (-1, "timed out"); }
-            // the reader thread may still be draining the pipe — give the tail a moment
-            Thread.Sleep(20);
+            // the reader threads may still be draining the pipe — the tail is in once they reach its end
+            foreach (var r in c.readers) r.Join(timeoutMs);
             lock (sb) return (c.ExitCode, sb.ToString());
         }
 
@@ -204,12 +209,17 @@ namespace VTuber.Native
             var so = new System.Text.StringBuilder();
             var se = new System.Text.StringBuilder();
             ChildProcess c;
-            try { c = Start(exe, SplitArgs(args), Pipes.Stdout | Pipes.Stderr); }
+            try
+            {
+                c = Start(exe, SplitArgs(args), Pipes.Stdout | Pipes.Stderr, null, null, p =>
+                {
+                    p.OutputLine += l => { lock (so) so.AppendLine(l); };
+                    p.ErrorLine += l => { lock (se) se.AppendLine(l); };
+                });
+            }
             catch (Exception e) { return (-1, "", e.Message); }
-            c.OutputLine += l => { lock (so) so.AppendLine(l); };
-            c.ErrorLine += l => { lock (se) se.AppendLine(l); };
             if (!c.WaitForExit(timeoutMs)) { c.Kill(true); return (-1, "", "timed out"); }
-            Thread.Sleep(20);
+            foreach (var r in c.readers) r.Join(timeoutMs);
             // Both locks are held so neither reader can append while the strings are taken.
             lock (so) lock (se) return (c.ExitCode, so.ToString(), se.ToString());
         }
