@@ -82,6 +82,8 @@ namespace UnityEngine
                 o = t;
             }
             else if (native == typeof(AudioClip)) { o = AudioClip.Create(name, 1, 1, 44100, false); }
+            // A custom render texture asset comes with the material that updates it.
+            else if (native == typeof(CustomRenderTexture)) o = new CustomRenderTexture(1, 1) { material = new Material(Shader.Find(name)) };
             else if (native == typeof(Shader)) o = Shader.Find(name);
             else o = Blank(native, name, file);
             if (!o) return null;
