@@ -8,6 +8,7 @@ using VTuber.App;
 using VTuber.Graph;
 using VTuber.Runtime;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -15,27 +16,11 @@ namespace VoidTuber.Tests
     /// VTPACK01, .vsfavatar), the look and the bone probe.
     public class AppTests
     {
-        /// Every message the program logs while it lives.
-        sealed class LogCapture : IDisposable
-        {
-            public readonly List<(string msg, LogType type)> Lines = new List<(string, LogType)>();
-            public LogCapture() => Application.logMessageReceived += On;
-            void On(string msg, string stack, LogType type) { lock (Lines) Lines.Add((msg, type)); }
-            public string[] Of(params LogType[] types) { lock (Lines) return Lines.Where(l => types.Contains(l.type)).Select(l => l.msg).ToArray(); }
-            public void Dispose() => Application.logMessageReceived -= On;
-        }
-
         /// A script a bundle carries that the sandbox must strip before it ever wakes.
         public class Intruder : MonoBehaviour
         {
             public static bool Woke;
             void Awake() => Woke = true;
-        }
-
-        static GameObject Loaded(TestApp t)
-        {
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading), t.App.loader.Status);
-            return t.App.loader.Current;
         }
 
         // ---- job 1: start ----
@@ -68,9 +53,7 @@ namespace VoidTuber.Tests
         {
             using var t = new TestApp("{\"camYaw\":20,\"camPitch\":-5,\"camDistance\":2.5,\"outputName\":\"Legacy\",\"outputKinds\":4," +
                 "\"avatarSizes\":[{\"avatar\":\"Mika\",\"scale\":9}]}", boot: false);
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
-            t.Boot();
-            var avatar = Loaded(t);
+            var avatar = LoadAvatar(t).gameObject;
             var cam = t.App.settings.Main;
             Assert.Equal(("Legacy", 4, 20f, -5f, 2.5f), (cam.name, cam.outputs, cam.yaw, cam.pitch, cam.distance));
             Assert.Equal(5f, avatar.transform.localScale.y);
@@ -104,11 +87,7 @@ namespace VoidTuber.Tests
             TestAvatar.Write(Path.Combine(dir, "Aiko.vtav"), first);
             string packed = WritePack(Path.Combine(dir, "Bea.vtav"), "Bea");
             var g = new GraphData { name = "Switch" };
-            var call = g.Add("trigger.call", 0, 0);
-            call.Set("name", "switch");
-            var sw = g.Add("avatar.switch", 0, 0);
-            sw.Set("avatar", "Bea");
-            g.Link(call.id, 0, sw.id);
+            g.Chain(g.AddNode("trigger.call", "name", "switch"), g.AddNode("avatar.switch", "avatar", "Bea"));
             g.Save();
             Intruder.Woke = false;
             t.Boot();
@@ -188,9 +167,7 @@ namespace VoidTuber.Tests
         {
             using var t = new TestApp("{\"cameras\":[{\"name\":\"Main\",\"yaw\":30,\"pitch\":10,\"distance\":2,\"fov\":25}]," +
                 "\"lightYaw\":90,\"lightPitch\":20,\"lightIntensity\":1.5,\"background\":\"Procedural\",\"mirror\":false}", boot: false);
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
-            t.Boot();
-            Loaded(t);
+            LoadAvatar(t);
             var a = t.App;
             // Framing: 8 cm under the head bone, on the vertical axis.
             var pivot = new Vector3(0, a.loader.Animator.GetBoneTransform(HumanBodyBones.Head).position.y - 0.08f, 0);
@@ -216,15 +193,11 @@ namespace VoidTuber.Tests
         {
             using var log = new LogCapture();
             using var t = new TestApp(boot: false);
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
-            Environment.SetEnvironmentVariable("VTL_PROBE", "Head");
-            try
+            using (new Env(("VTL_PROBE", "Head")))
             {
-                t.Boot();
-                Loaded(t);
+                LoadAvatar(t);
                 TestApp.Frames(3);
             }
-            finally { Environment.SetEnvironmentVariable("VTL_PROBE", null); }
             var probe = log.Of(LogType.Log).Where(l => l.StartsWith("[Probe] ")).ToArray();
             Assert.Contains("[Probe] Head path=Mika/Armature/Hips/Spine/Chest/Neck/Head springOwners=[] skinnedBy=[Body]", probe);
             Assert.Contains(probe, l => l.Contains(" Head local="));

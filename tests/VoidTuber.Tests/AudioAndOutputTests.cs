@@ -6,39 +6,21 @@ using UnityEngine;
 using VTuber.App;
 using VTuber.Audio;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
     /// Jobs 14-19: soundboard, UI sounds, lip sync, AudioLink, camera outputs, overlay.
     public class AudioAndOutputTests
     {
-        /// A mono 16-bit PCM WAV of summed sine tones (Hz, amplitude).
-        static string Wav(string path, float seconds, params (float hz, float amp)[] tones)
-        {
-            const int rate = 48000;
-            int n = (int)(seconds * rate);
-            using var w = new BinaryWriter(File.Create(path));
-            w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVEfmt "u8);
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8); w.Write(n * 2);
-            for (int i = 0; i < n; i++)
-                w.Write((short)(tones.Sum(t => t.amp * Math.Sin(2 * Math.PI * t.hz * i / rate)) * 32767));
-            return path;
-        }
-
-        // libvtpw reads the C environment, which Environment.SetEnvironmentVariable leaves alone.
-        [System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-        [System.Runtime.InteropServices.DllImport("libc")] static extern int unsetenv(string name);
-
         /// Boots with the libvtpw stand-in's capture reading a WAV of these tones ("Hz@amplitude ...");
         /// the variable is cleared once the first frames have opened the captures.
         static TestApp WithMic(string tones, Action<TestApp> before = null)
         {
             var t = new TestApp(boot: false);
             before?.Invoke(t);
-            setenv("VTPW_CAPTURE_WAV", Wav(Path.Combine(t.Root, "mic.wav"), 1f, ParseTones(tones)), 1);
-            try { t.Boot(); TestApp.Frames(2); }
-            finally { unsetenv("VTPW_CAPTURE_WAV"); }
+            using (new Env(("VTPW_CAPTURE_WAV", Wav(Path.Combine(t.Root, "mic.wav"), 1f, ParseTones(tones)))))
+            { t.Boot(); TestApp.Frames(2); }
             return t;
         }
 
@@ -98,8 +80,7 @@ namespace VoidTuber.Tests
         public void LipSyncShapesTheVowelItHears(string tones, string vowel, string shape)
         {
             using var t = WithMic(tones, a => TestAvatar.Write(Path.Combine(a.DataFolder("avatars"), "Mika.vtav")));
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
-            var body = t.App.loader.Current.transform.Find("Body").GetComponent<SkinnedMeshRenderer>();
+            var body = Loaded(t).transform.Find("Body").GetComponent<SkinnedMeshRenderer>();
             Func<string, float> w = s => body.GetBlendShapeWeight(body.sharedMesh.GetBlendShapeIndex(s));
             var visemes = new[] { "vrc.v_aa", "vrc.v_e", "vrc.v_ih", "vrc.v_oh", "vrc.v_ou" };
             Assert.True(TestApp.Until(() => t.App.lipSync.Vowel == vowel && w(shape) > 30f, 5), $"heard {t.App.lipSync.Vowel}, {shape}={w(shape)}");

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Text;
 using UnityEngine;
 using VTuber.Graph;
 using VTuber.Runtime;
 using Xunit;
 using Kind = VTuber.Runtime.VTExpressionClips.Kind;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -17,27 +16,6 @@ namespace VoidTuber.Tests
     public class AvatarJobsTests
     {
         // ---- helpers ----
-
-        /// One OSC message: strings, ints and floats, big-endian and 4-byte aligned.
-        static byte[] Osc(string address, params object[] args)
-        {
-            var b = new List<byte>();
-            void Str(string s) { b.AddRange(Encoding.UTF8.GetBytes(s)); do b.Add(0); while (b.Count % 4 != 0); }
-            void Be(byte[] x) { if (BitConverter.IsLittleEndian) Array.Reverse(x); b.AddRange(x); }
-            Str(address);
-            Str("," + string.Concat(args.Select(a => a is string ? "s" : a is int ? "i" : "f")));
-            foreach (var a in args)
-                if (a is string s) Str(s);
-                else if (a is int i) Be(BitConverter.GetBytes(i));
-                else Be(BitConverter.GetBytes(Convert.ToSingle(a)));
-            return b.ToArray();
-        }
-
-        static void Send(int port, params byte[][] packets)
-        {
-            using var u = new UdpClient();
-            foreach (var p in packets) u.Send(p, p.Length, "127.0.0.1", port);
-        }
 
         static GameObject Child(Transform parent, string name)
         {
@@ -50,24 +28,9 @@ namespace VoidTuber.Tests
         static void AvatarGraph(params (string type, string[] props)[] nodes)
         {
             var g = new GraphData { name = "Test" };
-            var prev = g.Add("trigger.avatar", 0, 0);
-            foreach (var (type, props) in nodes)
-            {
-                var n = g.Add(type, 0, 0);
-                for (int i = 0; i < props.Length; i += 2) n.Set(props[i], props[i + 1]);
-                g.Link(prev.id, 0, n.id);
-                prev = n;
-            }
+            var trigger = g.AddNode("trigger.avatar");
+            g.Chain(nodes.Select(n => g.AddNode(n.type, n.props)).Prepend(trigger).ToArray());
             g.Save();
-        }
-
-        /// Writes the avatar into the data folder, boots and waits for it to load.
-        static Transform Load(TestApp t, GameObject root)
-        {
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), root.name + ".vtav"), root);
-            t.Boot();
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
-            return t.App.loader.Current.transform;
         }
 
         static VTExpressionClips.Clip Clip(string name, int id, params VTExpressionClips.Binding[] b) =>
@@ -87,7 +50,7 @@ namespace VoidTuber.Tests
             glasses.SetActive(false);
             root.AddComponent<VTExpressionClips>().clips = new[] { Clip("Glasses", 1, Active(glasses)) };
             AvatarGraph(("avatar.expression", new[] { "name", "Joy", "mode", "on" }));
-            var av = Load(t, root);
+            var av = LoadAvatar(t, root);
 
             var body = av.Find("Body").GetComponent<SkinnedMeshRenderer>();
             float W(string shape) => body.GetBlendShapeWeight(body.sharedMesh.GetBlendShapeIndex(shape));
@@ -95,8 +58,8 @@ namespace VoidTuber.Tests
             // left); the override from the graph is not.
             Assert.True(TestApp.Until(() =>
             {
-                Send(t.VmcPort, Osc("/VMC/Ext/Blend/Val", "JawOpen", 1f), Osc("/VMC/Ext/Blend/Val", "MouthSmileRight", 1f),
-                     Osc("/VMC/Ext/Blend/Val", "Glasses", 1f), Osc("/VMC/Ext/Blend/Apply"));
+                SendUdp(t.VmcPort, Osc("/VMC/Ext/Blend/Val", "JawOpen", 1f), Osc("/VMC/Ext/Blend/Val", "MouthSmileRight", 1f),
+                        Osc("/VMC/Ext/Blend/Val", "Glasses", 1f), Osc("/VMC/Ext/Blend/Apply"));
                 return W("JawOpen") > 90 && W("MouthSmileLeft") > 90 && av.Find("Glasses").gameObject.activeSelf && W("Joy") > 90;
             }));
             // With no blink tracked, the eyes blink by themselves every few seconds.
@@ -111,7 +74,7 @@ namespace VoidTuber.Tests
         public void BodyBreathesAtRestAndTakesVmcBones()
         {
             using var t = new TestApp(boot: false);
-            Load(t, TestAvatar.Build("Body"));
+            LoadAvatar(t, TestAvatar.Build("Body"));
             var anim = t.App.loader.Animator;
             var chest = anim.GetBoneTransform(HumanBodyBones.Chest);
             var before = chest.localRotation;
@@ -122,7 +85,7 @@ namespace VoidTuber.Tests
             var arm = anim.GetBoneTransform(HumanBodyBones.LeftUpperArm);
             Assert.True(TestApp.Until(() =>
             {
-                Send(t.VmcPort, Osc("/VMC/Ext/Bone/Pos", "LeftUpperArm", 0f, 0f, 0f, q.x, q.y, q.z, q.w));
+                SendUdp(t.VmcPort, Osc("/VMC/Ext/Bone/Pos", "LeftUpperArm", 0f, 0f, 0f, q.x, q.y, q.z, q.w));
                 return Quaternion.Angle(arm.localRotation, q) < 0.5f;
             }));
         }
@@ -179,7 +142,7 @@ namespace VoidTuber.Tests
                 { new VTAnimatorData.Control { name = "Size", type = VTAnimatorData.ControlType.RadialPuppet, subParams = new[] { "Size" } } } } };
             AvatarGraph(("avatar.param", new[] { "name", "Hat", "value", "1" }),
                         ("avatar.toggle", new[] { "item", "Size", "mode", "set amount", "amount", "0.5" }));
-            var av = Load(t, root);
+            var av = LoadAvatar(t, root);
 
             var joy = av.Find("Body").GetComponent<SkinnedMeshRenderer>();
             string saved = Path.Combine(t.Config, "avatar-params", "Toggles.json");
@@ -189,7 +152,7 @@ namespace VoidTuber.Tests
             Assert.Equal(new[] { "Hat" }, s.names);
             Assert.Equal(new[] { 1f }, s.values);
 
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/Hat", 0));
+            SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/Hat", 0));
             Assert.True(TestApp.Until(() => !av.Find("Hat").gameObject.activeSelf));
         }
 
@@ -205,19 +168,19 @@ namespace VoidTuber.Tests
             d.bodyClips = new[] { new AnimationClip { name = "proxy_stand_wave", length = 2 } };
             d.motions = new[] { new VTAnimatorData.Motion { type = VTAnimatorData.MotionType.Clip, bodyClip = 0 } };
             d.actionLayers = new[] { Switch("Wave", "VRCEmote", 0, VTAnimatorData.CondMode.Equals, 1) };
-            Load(t, root);
+            LoadAvatar(t, root);
 
             var app = t.App;
             Assert.True(TestApp.Until(() =>
             {
-                Send(t.VrchatOscPort, Osc("/avatar/parameters/VRCEmote", 1));
+                SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/VRCEmote", 1));
                 return app.action.Current != null;
             }));
             Assert.Equal("[EMOTE 1] Wave", app.action.Current.name);
             Assert.True(app.pose.externalMotion);
             Assert.Equal(0f, app.face.headWeight);
 
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/VRCEmote", 0));
+            SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/VRCEmote", 0));
             Assert.True(TestApp.Until(() => app.action.Current == null));
             Assert.False(app.pose.externalMotion);
             Assert.Equal(1f, app.face.headWeight);
@@ -241,7 +204,7 @@ namespace VoidTuber.Tests
                 order = (int)order, path = "Speaker", playOnEnter = true, stopOnExit = true,
                 clips = new[] { "a", "b", "c" }.Select(n => AudioClip.Create(n, 8000, 1, 8000, false)).ToArray(),
             } };
-            var av = Load(t, root);
+            var av = LoadAvatar(t, root);
 
             var played = new List<string>();
             for (int i = 0; i < 6; i++)
@@ -270,7 +233,7 @@ namespace VoidTuber.Tests
             var head = root.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Head);
             var rc = Child(head, "PatZone").AddComponent<VTContactReceiver>();
             rc.receiverType = kind; rc.parameter = "Pat"; rc.radius = 0.1f; rc.collisionTags.Add("Hand");
-            var av = Load(t, root);
+            var av = LoadAvatar(t, root);
 
             var zone = av.GetComponentInChildren<VTContactReceiver>().transform;
             // The avatar's own hand (allowSelf), placed under the head so breathing moves both alike.
@@ -308,7 +271,7 @@ namespace VoidTuber.Tests
             var c = Child(root.transform, "Follower").AddComponent<VTConstraint>();
             c.kind = VTConstraint.Kind.Rotation;
             c.sources.Add(new VTConstraint.Source { transform = root.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftUpperArm) });
-            var av = Load(t, root);
+            var av = LoadAvatar(t, root);
 
             Transform F(string n) => av.GetComponentsInChildren<Transform>().First(x => x.name == n);
             var (hair, tail, follower, h, arm) = (F("Hair1"), F("Tail1"), F("Follower"), F("Head"), F("LeftUpperArm"));
@@ -317,8 +280,8 @@ namespace VoidTuber.Tests
             var q = Quaternion.Euler(0, 0, 40);
             Assert.True(TestApp.Until(() =>
             {
-                Send(t.VmcPort, Osc("/VMC/Ext/Bone/Pos", "Head", 0f, 0f, 0f, q.x, q.y, q.z, q.w),
-                                Osc("/VMC/Ext/Bone/Pos", "LeftUpperArm", 0f, 0f, 0f, q.x, q.y, q.z, q.w));
+                SendUdp(t.VmcPort, Osc("/VMC/Ext/Bone/Pos", "Head", 0f, 0f, 0f, q.x, q.y, q.z, q.w),
+                                   Osc("/VMC/Ext/Bone/Pos", "LeftUpperArm", 0f, 0f, 0f, q.x, q.y, q.z, q.w));
                 hairMax = Mathf.Max(hairMax, Quaternion.Angle(hair.localRotation, hairRest));
                 tailMax = Mathf.Max(tailMax, Quaternion.Angle(tail.localRotation, tailRest));
                 return hairMax > 0.2f && tailMax > 0.2f && Quaternion.Angle(h.localRotation, Quaternion.identity) > 20

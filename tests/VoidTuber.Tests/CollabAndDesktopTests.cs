@@ -6,53 +6,30 @@ using System.Net.Sockets;
 using UnityEngine;
 using VTuber.App;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
     /// Jobs 29-31, 33 and 34: collab, updates, desktop integration, the start intro and the UI.
     public class CollabAndDesktopTests
     {
-        /// Every message the program logs while it lives.
-        sealed class LogCapture : IDisposable
-        {
-            public readonly List<(string msg, LogType type)> Lines = new List<(string, LogType)>();
-            public LogCapture() => Application.logMessageReceived += On;
-            void On(string msg, string stack, LogType type) { lock (Lines) Lines.Add((msg, type)); }
-            public bool Has(string part) { lock (Lines) return Lines.Any(l => l.msg.Contains(part)); }
-            public string[] Of(LogType? type = null) { lock (Lines) return Lines.Where(l => type == null || l.type == type).Select(l => l.msg).ToArray(); }
-            public void Dispose() => Application.logMessageReceived -= On;
-        }
-
         // ---- job 29: collab ----
-
-        /// The collab relay and file store stand-in (stubs/Servers collab) on a free port.
-        static System.Diagnostics.Process StartRelay(string store, out string url)
-        {
-            int port = TestApp.FreePort();
-            url = "ws://127.0.0.1:" + port + "/collab";
-            var relay = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
-                $"\"{Path.Combine(AppContext.BaseDirectory, "Servers.dll")}\" collab --port {port} --store \"{store}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true });
-            while (relay.StandardOutput.ReadLine() is string line && !line.Contains("listening")) { }
-            _ = relay.StandardOutput.ReadToEndAsync();   // its log, read so the pipe never fills
-            return relay;
-        }
 
         [Fact]
         public void CollabHostAndGuestMeetThroughTheRelay()
         {
             // Two members on one machine: poses go through the relay, not UDP.
-            Environment.SetEnvironmentVariable("VTL_COLLAB_FORCE_RELAY", "1");
+            using var env = new Env(("VTL_COLLAB_FORCE_RELAY", "1"));
             using var logs = new LogCapture();
             string store = Directory.CreateTempSubdirectory("vtl-collab-").FullName;
-            using var relay = StartRelay(store, out string url);
+            // The collab relay and file store stand-in.
+            var relay = new Server("collab", "--port", "0", "--store", store);
+            string url = "ws://127.0.0.1:" + relay.Port + "/collab";
             using var t = new TestApp("{\"collabServer\":\"" + url + "\",\"collabName\":\"Host\"}", boot: false);
             try
             {
-                TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
                 File.WriteAllBytes(Path.Combine(t.DataFolder("props"), "pet.gif"), Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"));
-                t.Boot();
-                Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
+                LoadAvatar(t);
 
                 // The guest: the program's own session, loader and props beside the host's.
                 var go = new GameObject("Guest");
@@ -88,7 +65,7 @@ namespace VoidTuber.Tests
                 Assert.True(TestApp.Until(() => host.Members.Count == 0));
                 Assert.False(Directory.Exists(Path.Combine(t.Cache, "vtube-linux", "collab")));
             }
-            finally { relay.Kill(); Directory.Delete(store, true); Environment.SetEnvironmentVariable("VTL_COLLAB_FORCE_RELAY", null); }
+            finally { relay.Dispose(); Directory.Delete(store, true); }
         }
 
         [Fact]
@@ -123,7 +100,7 @@ namespace VoidTuber.Tests
             if (latest != null) File.WriteAllText(Path.Combine(updates, "latest.json"), latest);
             if (sig != null) File.WriteAllText(Path.Combine(updates, "latest.json.sig"), sig);
             File.WriteAllText(ReleaseJson, "{\"version\":\"0.2.0-alpha.10\",\"channel\":\"alpha\",\"updateUrl\":\"file://" + updates + "\"}");
-            Environment.SetEnvironmentVariable("APPIMAGE", image);
+            using var env = new Env(("APPIMAGE", image));
             try
             {
                 t.Boot();
@@ -137,7 +114,7 @@ namespace VoidTuber.Tests
                 Assert.Equal("old", File.ReadAllText(image));
                 return (u.state, u.Status, u.Latest);
             }
-            finally { File.Delete(ReleaseJson); Environment.SetEnvironmentVariable("APPIMAGE", null); }
+            finally { File.Delete(ReleaseJson); }
         }
 
         const string Record = "{\"version\":\"9.9.9\",\"channel\":\"alpha\",\"file\":\"VoidTuber-9.9.9.AppImage\",\"size\":3," +
@@ -179,9 +156,7 @@ namespace VoidTuber.Tests
             File.WriteAllBytes(Path.Combine(appdir, "voidtuber.png"), new byte[] { 137, 80, 78, 71 });
             string entry = Path.Combine(t.Data, "applications", "app.voidtuber.VoidTuber.desktop");
             string icon = Path.Combine(t.Data, "icons/hicolor/256x256/apps", "app.voidtuber.VoidTuber.png");
-            Environment.SetEnvironmentVariable("APPIMAGE", image);
-            Environment.SetEnvironmentVariable("APPDIR", appdir);
-            try
+            using (new Env(("APPIMAGE", image), ("APPDIR", appdir)))
             {
                 Assert.True(DesktopIntegration.Available);
                 Assert.True(DesktopIntegration.Install());
@@ -190,7 +165,6 @@ namespace VoidTuber.Tests
                 DesktopIntegration.Remove();
                 Assert.False(File.Exists(entry) || File.Exists(icon));
             }
-            finally { Environment.SetEnvironmentVariable("APPIMAGE", null); Environment.SetEnvironmentVariable("APPDIR", null); }
 
             // PipeWire runs when its socket is in XDG_RUNTIME_DIR.
             Assert.False(DesktopIntegration.PipeWireRunning());
@@ -203,18 +177,14 @@ namespace VoidTuber.Tests
             // The file picker runs zenity and hands back the two files it prints, on the main thread.
             string a = Path.Combine(t.Root, "a b.vtav"), b = Path.Combine(t.Root, "c.vtav"), bin = Directory.CreateDirectory(Path.Combine(t.Root, "bin")).FullName;
             File.WriteAllText(a, ""); File.WriteAllText(b, "");
-            File.WriteAllText(Path.Combine(bin, "zenity"), $"#!/bin/sh\ncase \"$*\" in *--file-selection*--multiple*Add\\ an\\ avatar*) printf '%s|%s\\n' '{a}' '{b}';; *) exit 1;; esac\n");
-            File.SetUnixFileMode(Path.Combine(bin, "zenity"), (UnixFileMode)0x1ED);
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + ":/usr/bin:/bin");
-            try
+            FakeTool(bin, "zenity", $"case \"$*\" in *--file-selection*--multiple*Add\\ an\\ avatar*) printf '%s|%s\\n' '{a}' '{b}';; *) exit 1;; esac\n");
+            using (new Env(("PATH", bin + ":/usr/bin:/bin")))
             {
                 List<string> picked = null;
                 Assert.True(FilePicker.Pick("Add an avatar file", "Avatars", new[] { ".vtav", ".vsfavatar" }, p => picked = p));
                 Assert.True(TestApp.Until(() => picked != null && !FilePicker.Open));
                 Assert.Equal(new[] { a, b }, picked);
             }
-            finally { Environment.SetEnvironmentVariable("PATH", path); }
 
             // Start with the PC is Windows only: elsewhere it stays off and setting it changes nothing.
             var autostart = typeof(AppController).Assembly.GetType("VTuber.App.Autostart");
@@ -236,7 +206,7 @@ namespace VoidTuber.Tests
             Assert.True(logs.Has("[Intro] video error: VideoPlayer cannot play url"));
             Assert.True(logs.Has("[Intro] finished"));
             Assert.False(StartIntro.Active);
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
+            Loaded(t);
         }
 
         // ---- job 34: UI windows and themes ----

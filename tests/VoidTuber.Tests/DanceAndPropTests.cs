@@ -9,6 +9,7 @@ using VTuber.Graph;
 using VTuber.Mmd;
 using VTuber.Props;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -17,34 +18,8 @@ namespace VoidTuber.Tests
     {
         // ---- files made here ----
 
-        /// A VMD: header, bone keys (name hex from Mmd/Names.cs), morph keys, camera keys.
-        static byte[] Vmd((string hex, int frame, Quaternion rot)[] bones, (string hex, int frame, float w)[] morphs, (int frame, float dist, uint fov)[] cams)
-        {
-            var m = new MemoryStream(); var w = new BinaryWriter(m);
-            void Name(string hex, int len) { var b = Convert.FromHexString(hex); w.Write(b); w.Write(new byte[len - b.Length]); }
-            w.Write(Encoding.ASCII.GetBytes("Vocaloid Motion Data 0002")); w.Write(new byte[5]); w.Write(new byte[20]);
-            w.Write(bones.Length);
-            foreach (var (hex, f, q) in bones)
-            { Name(hex, 15); w.Write(f); w.Write(0f); w.Write(0f); w.Write(0f); w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); w.Write(new byte[64]); }
-            w.Write(morphs.Length);
-            foreach (var (hex, f, wt) in morphs) { Name(hex, 15); w.Write(f); w.Write(wt); }
-            w.Write(cams.Length);
-            foreach (var (f, d, fov) in cams)
-            { w.Write(f); w.Write(d); w.Write(new byte[12 + 12 + 24]); w.Write(fov); w.Write((byte)0); }
-            return m.ToArray();
-        }
-
         /// Two seconds of 16-bit mono PCM (a clip that ends within 1.5 s counts as music that failed to start).
-        static byte[] Wav(int rate = 22050)
-        {
-            int n = rate * 2;
-            var m = new MemoryStream(); var w = new BinaryWriter(m);
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + n * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(n * 2);
-            for (int i = 0; i < n; i++) w.Write((short)(Math.Sin(i * 0.05) * 8000));
-            return m.ToArray();
-        }
+        static byte[] Song() => Wav(2, 22050, i => Math.Sin(i * 0.05) * 8000);
 
         /// A 1×1 GIF89a with a two-colour palette.
         static readonly byte[] Gif = Convert.FromHexString("474946383961010001008000" + "00" + "ffffff000000" + "21f90400000000" + "00" + "2c0000000001000100" + "00" + "0202440100" + "3b");
@@ -80,19 +55,17 @@ namespace VoidTuber.Tests
         /// returns the head bone.
         static Transform BootWithProps(TestApp t, params (string name, byte[] data)[] props)
         {
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
             var dir = t.DataFolder("props");
             foreach (var (name, data) in props)
                 if (data != null) File.WriteAllBytes(Path.Combine(dir, name), data); else VtProp(Path.Combine(dir, name));
-            t.Boot();
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
+            LoadAvatar(t);
             return t.App.loader.Animator.GetBoneTransform(HumanBodyBones.Head);
         }
 
         static NodeData Chain(GraphData g, params (string type, string key, string value)[] nodes)
         {
-            var trig = g.Add("trigger.command", 0, 0);
-            foreach (var (type, key, value) in nodes) { var n = g.Add(type, 200, 0); n.Set(key, value); g.Link(trig.id, 0, n.id); }
+            var trig = g.AddNode("trigger.command");
+            foreach (var (type, key, value) in nodes) g.Chain(trig, g.AddNode(type, key, value));
             return trig;
         }
 
@@ -106,9 +79,9 @@ namespace VoidTuber.Tests
             var turn = Quaternion.Euler(0, 40, 0);
             File.WriteAllBytes(Path.Combine(dir, "motion.vmd"), Vmd(
                 new[] { ("93aa", 0, Quaternion.identity), ("93aa", 15, turn), ("8fe394bc9067", 0, turn) },
-                new[] { ("82a0", 0, 1f) }, new (int, float, uint)[0]));
-            File.WriteAllBytes(Path.Combine(dir, "camera.vmd"), Vmd(new (string, int, Quaternion)[0], new (string, int, float)[0], new[] { (0, -30f, 27u) }));
-            File.WriteAllBytes(Path.Combine(dir, "song.wav"), Wav());
+                new[] { ("82a0", 0, 1f) }));
+            File.WriteAllBytes(Path.Combine(dir, "camera.vmd"), Vmd(new (string, int, Quaternion)[0], cams: new[] { (0, -30f, 27u) }));
+            File.WriteAllBytes(Path.Combine(dir, "song.wav"), Song());
             File.WriteAllText(Path.Combine(dir, "lyrics.json"), "{\"lines\":[{\"start\":0,\"end\":0.5,\"text\":\" la la \"}]}");
             var head = BootWithProps(t);
             var mmd = t.App.mmd;
@@ -146,7 +119,7 @@ namespace VoidTuber.Tests
             using var t = new TestApp(boot: false);
             var dir = Directory.CreateDirectory(Path.Combine(t.DataFolder("dances"), "Broken")).FullName;
             File.WriteAllBytes(Path.Combine(dir, "motion.vmd"), Encoding.ASCII.GetBytes("Vocaloid Motion"));
-            File.WriteAllBytes(Path.Combine(dir, "song.wav"), Wav());
+            File.WriteAllBytes(Path.Combine(dir, "song.wav"), Song());
             BootWithProps(t);
             bool started = false;
             t.App.mmd.Started += _ => started = true;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -13,6 +12,7 @@ using VTuber.Graph;
 using VTuber.Tracking;
 using VTuber.Util;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -20,32 +20,7 @@ namespace VoidTuber.Tests
     /// and the program's own Json reader/writer.
     public class InputAndAutomationTests
     {
-        // ----- helpers: OSC encoding, the repo root, a tiny HTTP server -----
-
-        static byte[] Pad(byte[] b) => b.Concat(new byte[4 - b.Length % 4]).ToArray();
-        static byte[] BigEndian(byte[] b) => BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
-
-        static byte[] Osc(string address, params object[] args)
-        {
-            var tags = new StringBuilder(",");
-            var data = new List<byte>();
-            foreach (var a in args)
-                switch (a)
-                {
-                    case float f: tags.Append('f'); data.AddRange(BigEndian(BitConverter.GetBytes(f))); break;
-                    case int i: tags.Append('i'); data.AddRange(BigEndian(BitConverter.GetBytes(i))); break;
-                    case string s: tags.Append('s'); data.AddRange(Pad(Encoding.UTF8.GetBytes(s))); break;
-                }
-            return Pad(Encoding.UTF8.GetBytes(address)).Concat(Pad(Encoding.UTF8.GetBytes(tags.ToString()))).Concat(data).ToArray();
-        }
-
-        static byte[] Bundle(params byte[][] messages)
-        {
-            var b = new List<byte>(Pad(Encoding.UTF8.GetBytes("#bundle")));
-            b.AddRange(new byte[8]);
-            foreach (var m in messages) { b.AddRange(BigEndian(BitConverter.GetBytes(m.Length))); b.AddRange(m); }
-            return b.ToArray();
-        }
+        // ----- helpers: the repo root, a tiny HTTP server -----
 
         /// Up from the test's base directory to VoidTuber.sln (or from this file, when built elsewhere).
         static string RepoRoot([CallerFilePath] string source = "")
@@ -81,15 +56,13 @@ namespace VoidTuber.Tests
             Assert.True(TestApp.Until(() => t.App.fx != null));
             var hub = t.App.hub;
             var hand = new object[] { 0, 1f, 0f, 0f, 1f, 1f, 0f, 0f }.Concat(Enumerable.Range(0, 20).Select(i => (object)(i / 20f))).ToArray();
-            using var udp = new UdpClient();
-            void Send(int port, byte[] b) => udp.Send(b, b.Length, "127.0.0.1", port);
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/v2/JawOpen", 0.6f));
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/FT/v2/EyeLidLeft", 0f));
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/v2/SmileFrownLeft", -0.4f));
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/v2/EyeX", 0.3f));
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/FT/JawOpen", 0.9f));   // unversioned FT/: neither
-            Send(t.VrchatOscPort, Osc("/avatar/parameters/Outfit", 3));
-            Send(t.VmcPort, Bundle(
+            SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/v2/JawOpen", 0.6f),
+                Osc("/avatar/parameters/FT/v2/EyeLidLeft", 0f),
+                Osc("/avatar/parameters/v2/SmileFrownLeft", -0.4f),
+                Osc("/avatar/parameters/v2/EyeX", 0.3f),
+                Osc("/avatar/parameters/FT/JawOpen", 0.9f),   // unversioned FT/: neither
+                Osc("/avatar/parameters/Outfit", 3));
+            SendUdp(t.VmcPort, Bundle(
                 Osc("/VMC/Ext/Blend/Val", "Joy", 0.5f),
                 Osc("/VMC/Ext/Bone/Pos", "Head", 0f, 1.5f, 0f, 0f, 0.6f, 0f, 0.8f),
                 Osc("/VMC/Ext/Bone/Pos", "LeftUpperArm", 0f, 0f, 0f, 0.6f, 0f, 0f, 0.8f),
@@ -118,19 +91,16 @@ namespace VoidTuber.Tests
         [Fact]
         public void WebcamTrackerRunsTheStandInAndListsCameras()
         {
-            string tools = Directory.CreateTempSubdirectory("vtl-tools-").FullName, path = Environment.GetEnvironmentVariable("PATH");
+            string tools = Directory.CreateTempSubdirectory("vtl-tools-").FullName;
             string replay = Path.Combine(tools, "replay.txt");
             File.WriteAllText(replay, "/VMC/Ext/Blend/Val Joy 0.5\n");
-            File.WriteAllText(Path.Combine(tools, "pw-dump"), "#!/bin/sh\ncat <<'EOF'\n[" +
+            FakeTool(tools, "pw-dump", "cat <<'EOF'\n[" +
                 "{\"id\":30,\"info\":{\"props\":{\"media.class\":\"Video/Source\",\"node.name\":\"v4l2_input.usb-cam\",\"node.description\":\"USB Cam\",\"api.v4l2.path\":\"/dev/video0\"}}}," +
                 "{\"id\":31,\"info\":{\"props\":{\"media.class\":\"Video/Source\",\"node.name\":\"screen\"}}}," +
                 "{\"id\":32,\"info\":{\"props\":{\"media.class\":\"Audio/Sink\",\"node.name\":\"speakers\"}}}]\nEOF\n");
-            File.SetUnixFileMode(Path.Combine(tools, "pw-dump"), (UnixFileMode)Convert.ToInt32("755", 8));
-            Environment.SetEnvironmentVariable("VTL_TRACKER_REPLAY", replay);
-            Environment.SetEnvironmentVariable("VTL_TRACKER_LOOP", "0");
-            Environment.SetEnvironmentVariable("PATH", tools + ":" + path);
             try
             {
+                using var env = new Env(("VTL_TRACKER_REPLAY", replay), ("VTL_TRACKER_LOOP", "0"), ("PATH", tools + ":" + Environment.GetEnvironmentVariable("PATH")));
                 var cams = WebcamTracker.ListCameras();
                 Assert.Equal("v4l2_input.usb-cam USB Cam", string.Join("|", cams.Select(c => c.node + " " + c.description)));
 
@@ -152,13 +122,7 @@ namespace VoidTuber.Tests
                 Assert.Equal("Off", cam.Status);
                 Assert.True(TestApp.Until(() => Gone(second), 3));
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-                Environment.SetEnvironmentVariable("VTL_TRACKER_REPLAY", null);
-                Environment.SetEnvironmentVariable("VTL_TRACKER_LOOP", null);
-                Directory.Delete(tools, true);
-            }
+            finally { Directory.Delete(tools, true); }
         }
 
         // ----- job 22 -----
@@ -185,20 +149,13 @@ namespace VoidTuber.Tests
                 using var t = new TestApp(boot: false);
                 File.WriteAllText(Path.Combine(t.Config, "variables.json"), "{\"items\":[{\"k\":\"greeting\",\"v\":\"hi\"}]}");
                 var file = new GraphData { name = "Alerts" };
-                void Chain(params NodeData[] nodes) { for (int i = 1; i < nodes.Length; i++) file.Link(nodes[i - 1].id, 0, nodes[i].id); }
-                NodeData Node(string type, params string[] kv)
-                {
-                    var n = file.Add(type, 0, 0);
-                    for (int i = 0; i < kv.Length; i += 2) n.Set(kv[i], kv[i + 1]);
-                    return n;
-                }
-                Chain(Node("trigger.start"), Node("data.set", "name", "boots", "mode", "add", "value", "1"));
-                Chain(Node("trigger.timer", "seconds", "1"), Node("data.set", "name", "ticks", "mode", "add", "value", "1"));
-                var ping = Node("trigger.call", "name", "ping");
-                var big = Node("flow.if", "a", "{amount}", "op", ">=", "b", "50");
-                Chain(ping, big, Node("data.web", "url", $"http://127.0.0.1:{webPort}/x?u={{user}}&g={{greeting}}"),
-                      Node("data.set", "name", "reply", "value", "{status} {response}"));
-                file.Link(big.id, 1, Node("data.set", "name", "reply", "value", "small {amount}").id);
+                file.Chain(file.AddNode("trigger.start"), file.AddNode("data.set", "name", "boots", "mode", "add", "value", "1"));
+                file.Chain(file.AddNode("trigger.timer", "seconds", "1"), file.AddNode("data.set", "name", "ticks", "mode", "add", "value", "1"));
+                var ping = file.AddNode("trigger.call", "name", "ping");
+                var big = file.AddNode("flow.if", "a", "{amount}", "op", ">=", "b", "50");
+                file.Chain(ping, big, file.AddNode("data.web", "url", $"http://127.0.0.1:{webPort}/x?u={{user}}&g={{greeting}}"),
+                           file.AddNode("data.set", "name", "reply", "value", "{status} {response}"));
+                file.Link(big.id, 1, file.AddNode("data.set", "name", "reply", "value", "small {amount}").id);
                 file.Save();
                 t.Boot();
 
@@ -233,11 +190,8 @@ namespace VoidTuber.Tests
             Assert.True(TestApp.Until(() => runner.Graphs.Count > 0));
             Assert.True(File.Exists(Path.Combine(t.Config, "graphs", "Examples.json")));
             var g = runner.NewGraph("Api");
-            var call = g.Add("trigger.call", 0, 0); call.Set("name", "greet");
-            var last = g.Add("data.set", 0, 0); last.Set("name", "last"); last.Set("value", "{who} {mood} {trigger}");
-            var cmd = g.Add("trigger.command", 0, 0); cmd.Set("command", "!hug"); cmd.Set("who", "mods");
-            var hug = g.Add("data.set", 0, 0); hug.Set("name", "hug"); hug.Set("value", "{user} {arg1} {badges}");
-            g.Link(call.id, 0, last.id); g.Link(cmd.id, 0, hug.id);
+            g.Chain(g.AddNode("trigger.call", "name", "greet"), g.AddNode("data.set", "name", "last", "value", "{who} {mood} {trigger}"));
+            g.Chain(g.AddNode("trigger.command", "command", "!hug", "who", "mods"), g.AddNode("data.set", "name", "hug", "value", "{user} {arg1} {badges}"));
 
             using var http = new HttpClient();
             string url = "http://127.0.0.1:" + t.WebApiPort;

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using VTuber.Graph;
 using VTuber.Runtime;
 using VTuber.Tracking;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -20,57 +18,9 @@ namespace VoidTuber.Tests
     {
         // ---- helpers ----
 
-        /// One stand-in server (`dotnet Servers.dll NAME ...`) as a child process; its stdout lines are kept.
-        sealed class Server : IDisposable
-        {
-            readonly System.Diagnostics.Process p;
-            readonly List<string> lines = new List<string>();
-            public readonly int Port;
-
-            public Server(params string[] args)
-            {
-                var psi = new System.Diagnostics.ProcessStartInfo("dotnet")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Servers.dll"));
-                foreach (var a in args) psi.ArgumentList.Add(a);
-                p = System.Diagnostics.Process.Start(psi);
-                var first = p.StandardOutput.ReadLine() ?? "";
-                Assert.Contains("listening on", first);
-                var m = Regex.Match(first, @"127\.0\.0\.1:(\d+)");
-                if (m.Success) Port = int.Parse(m.Groups[1].Value);
-                new System.Threading.Thread(() => { string l; while ((l = p.StandardOutput.ReadLine()) != null) lock (lines) lines.Add(l); }) { IsBackground = true }.Start();
-            }
-
-            public void Command(string line) => p.StandardInput.WriteLine(line);
-            public bool Saw(string text) { lock (lines) return lines.Any(l => l.Contains(text)); }
-
-            public void Dispose()
-            {
-                try { p.StandardInput.Close(); if (!p.WaitForExit(3000)) p.Kill(); } catch (InvalidOperationException) { }
-                p.Dispose();
-            }
-        }
-
-        /// Sets environment variables for one test and puts the old values back.
-        sealed class Env : IDisposable
-        {
-            readonly Dictionary<string, string> old = new Dictionary<string, string>();
-            public Env(params (string name, string value)[] vars)
-            {
-                foreach (var (n, v) in vars) { old[n] = Environment.GetEnvironmentVariable(n); Environment.SetEnvironmentVariable(n, v); }
-            }
-            public void Dispose() { foreach (var kv in old) Environment.SetEnvironmentVariable(kv.Key, kv.Value); }
-        }
-
         /// A graph whose trigger (with one setting) sets a global variable when it fires.
-        static void Sets(GraphData g, string trigger, string key, string value, string variable, string text)
-        {
-            var t = g.Add(trigger, 0, 0);
-            if (key != null) t.Set(key, value);
-            var s = g.Add("data.set", 200, 0);
-            s.Set("name", variable); s.Set("value", text);
-            g.Link(t.id, 0, s.id);
-        }
+        static void Sets(GraphData g, string trigger, string key, string value, string variable, string text) =>
+            g.Chain(key != null ? g.AddNode(trigger, key, value) : g.AddNode(trigger), g.AddNode("data.set", "name", variable, "value", text));
 
         static void Post(Server srv, string path, string body)
         {
@@ -78,31 +28,18 @@ namespace VoidTuber.Tests
             Assert.True(http.PostAsync($"http://127.0.0.1:{srv.Port}{path}", new StringContent(body)).Result.IsSuccessStatusCode);
         }
 
+        /// Points the program's EventSub client at the Twitch stand-in.
+        static Env TwitchEnv(Server srv) => new Env(("VTL_EVENTSUB_WS", $"ws://127.0.0.1:{srv.Port}/ws"),
+                                                    ("VTL_EVENTSUB_SUBS", $"http://127.0.0.1:{srv.Port}/helix/eventsub/subscriptions"));
+
         static string Global(TestApp t, string name) => t.App.graphs.Globals.TryGetValue(name, out var v) ? v : null;
 
         /// A dance folder the MMD player accepts: one bone key and ten seconds of silent music.
         static void Dance(TestApp t, string title)
         {
             var dir = Directory.CreateDirectory(Path.Combine(t.DataFolder("dances"), title)).FullName;
-            var m = new MemoryStream(); var w = new BinaryWriter(m);
-            w.Write(Encoding.ASCII.GetBytes("Vocaloid Motion Data 0002")); w.Write(new byte[25]);
-            w.Write(1); w.Write(Convert.FromHexString("835a8393835e815b")); w.Write(new byte[7]);   // センター
-            w.Write(0); w.Write(new byte[12]); w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f); w.Write(new byte[64]);
-            w.Write(0); w.Write(0);
-            File.WriteAllBytes(Path.Combine(dir, "motion.vmd"), m.ToArray());
-            int rate = 8000, n = rate * 10;
-            m = new MemoryStream(); w = new BinaryWriter(m);
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + n * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(n * 2); w.Write(new byte[n * 2]);
-            File.WriteAllBytes(Path.Combine(dir, "song.wav"), m.ToArray());
-        }
-
-        static void LoadAvatar(TestApp t, GameObject root = null)
-        {
-            TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"), root ?? TestAvatar.Build("Mika"));
-            t.Boot();
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
+            File.WriteAllBytes(Path.Combine(dir, "motion.vmd"), Vmd(new[] { ("835a8393835e815b", 0, Quaternion.identity) }));   // センター
+            File.WriteAllBytes(Path.Combine(dir, "song.wav"), Wav(10, 8000));
         }
 
         // ---- job 24: Twitch EventSub ----
@@ -111,8 +48,7 @@ namespace VoidTuber.Tests
         public void TwitchMockConnectsAndEachEventFiresItsTrigger()
         {
             using var srv = new Server("twitch", "--port", "0");
-            using var env = new Env(("VTL_EVENTSUB_WS", $"ws://127.0.0.1:{srv.Port}/ws"),
-                                    ("VTL_EVENTSUB_SUBS", $"http://127.0.0.1:{srv.Port}/helix/eventsub/subscriptions"));
+            using var env = TwitchEnv(srv);
             using var t = new TestApp(boot: false);
             var g = new GraphData { name = "Twitch" };
             Sets(g, "trigger.redeem", "reward", "Hydrate", "redeem", "{user} {reward} {input}");
@@ -150,8 +86,7 @@ namespace VoidTuber.Tests
         public void TwitchReconnectMovesTheSessionAndEventsStillFireOnce()
         {
             using var srv = new Server("twitch", "--port", "0");
-            using var env = new Env(("VTL_EVENTSUB_WS", $"ws://127.0.0.1:{srv.Port}/ws"),
-                                    ("VTL_EVENTSUB_SUBS", $"http://127.0.0.1:{srv.Port}/helix/eventsub/subscriptions"));
+            using var env = TwitchEnv(srv);
             using var t = new TestApp(boot: false);
             var g = new GraphData { name = "Count" };
             Sets(g, "trigger.follow", null, null, "follows", "1");
@@ -177,10 +112,9 @@ namespace VoidTuber.Tests
             using var srv = new Server("obs", "--port", "0", "--password", "pw", "--scenes", "Main:Cam,Chat;BRB:Logo");
             using var t = new TestApp("{\"obsEnabled\":true,\"obsPort\":" + srv.Port + ",\"obsPassword\":\"pw\"}", boot: false);
             var g = new GraphData { name = "Obs" };
-            var call = g.Add("trigger.call", 0, 0); call.Set("name", "break");
-            var scene = g.Add("obs.scene", 200, 0); scene.Set("scene", "BRB");
-            var hide = g.Add("obs.source", 200, 100); hide.Set("scene", "Main"); hide.Set("source", "Chat"); hide.Set("mode", "hide");
-            g.Link(call.id, 0, scene.id); g.Link(call.id, 0, hide.id);
+            var call = g.AddNode("trigger.call", "name", "break");
+            g.Chain(call, g.AddNode("obs.scene", "scene", "BRB"));
+            g.Chain(call, g.AddNode("obs.source", "scene", "Main", "source", "Chat", "mode", "hide"));
             Sets(g, "trigger.obsScene", "scene", "Main", "back", "{scene}");
             g.Save();
             t.Boot();
@@ -229,9 +163,7 @@ namespace VoidTuber.Tests
             File.WriteAllText(Path.Combine(t.Config, "vrchat-dances.json"), "{\"dances\":[{\"id\":3,\"title\":\"Snow\"}]}");
             File.WriteAllText(Path.Combine(t.Config, "vrchat-puppet.json"), "{\"muscles\":[\"Spine Front-Back\"],\"parameters\":[\"VTL/Spine\"]}");
             var g = new GraphData { name = "Hat" };
-            var on = g.Add("trigger.avatar", 0, 0);
-            var hat = g.Add("avatar.param", 200, 0); hat.Set("name", "Hat"); hat.Set("value", "1");
-            g.Link(on.id, 0, hat.id);
+            g.Chain(g.AddNode("trigger.avatar"), g.AddNode("avatar.param", "name", "Hat", "value", "1"));
             g.Save();
             var root = TestAvatar.Build("Mika");
             root.AddComponent<VTAnimatorData>().parameters = new[]
@@ -243,16 +175,7 @@ namespace VoidTuber.Tests
             Assert.True(TestApp.Until(() => Seen("/avatar/parameters/Hat", 1) && seen.ContainsKey("/tracking/trackers/1/position")
                                             && seen.ContainsKey("/tracking/trackers/head/rotation")));
 
-            using var u = new UdpClient();
-            void Send(string address, char tag, byte[] value)
-            {
-                var b = new List<byte>();
-                void S(string s) { b.AddRange(Encoding.ASCII.GetBytes(s)); do b.Add(0); while (b.Count % 4 != 0); }
-                S(address); S("," + tag); Array.Reverse(value); b.AddRange(value);
-                u.Send(b.ToArray(), b.Count, "127.0.0.1", t.VrcReceivePort);
-            }
-            Send("/avatar/parameters/Mood", 'f', BitConverter.GetBytes(0.5f));
-            Send("/avatar/parameters/VTL/Dance", 'i', BitConverter.GetBytes(3));
+            SendUdp(t.VrcReceivePort, Osc("/avatar/parameters/Mood", 0.5f), Osc("/avatar/parameters/VTL/Dance", 3));
             Assert.True(TestApp.Until(() => t.App.fx.Get("Mood") == 0.5f && t.App.mmd.Playing != null), t.App.mmd.Status);
             Assert.Equal("Snow", t.App.mmd.Playing.title);
             Assert.True(TestApp.Until(() => Seen("/avatar/parameters/VTL/Dance", 3)));
@@ -274,12 +197,7 @@ namespace VoidTuber.Tests
                 // pactl keeps its loaded modules and VRChat's source in files; pw-cli lists the ports of
                 // the mic (node 50), the two sinks (80, 81) and our playback stream (70).
                 string log = Path.Combine(dir, "log");
-                void Tool(string name, string body)
-                {
-                    var f = Path.Combine(dir, name);
-                    File.WriteAllText(f, "#!/bin/sh\nD=" + dir + "\necho \"" + name + " $*\" >> $D/log\n" + body);
-                    File.SetUnixFileMode(f, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-                }
+                void Tool(string name, string body) => FakeTool(dir, name, "D=" + dir + "\necho \"" + name + " $*\" >> $D/log\n" + body);
                 Tool("pactl", @"touch $D/modules; [ -f $D/src ] || echo 1 > $D/src
 has() { grep -q ""sink_name=$1 "" $D/modules; }
 case ""$*"" in

@@ -2,6 +2,7 @@ using System.IO;
 using UnityEngine;
 using VTuber.App;
 using Xunit;
+using static VoidTuber.Tests.TestTools;
 
 namespace VoidTuber.Tests
 {
@@ -13,7 +14,7 @@ namespace VoidTuber.Tests
             using var t = new TestApp(boot: false);
             var avatar = TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
             t.Boot();
-            Assert.True(TestApp.Until(() => t.App.loader.Current != null && !t.App.loader.Loading));
+            Loaded(t);
             var head = t.App.loader.Animator.GetBoneTransform(HumanBodyBones.Head);
             Assert.Equal("Head", head.name);
             TestApp.Frames(5);
