@@ -20,7 +20,6 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
         public bool applyRootMotion { get => m_ApplyRootMotion; set => m_ApplyRootMotion = value; }
         public AnimatorCullingMode cullingMode { get => m_CullingMode; set => m_CullingMode = value; }
-        public float speed { get => m_Speed; set => m_Speed = value; }
         public bool isHuman => m_Avatar && m_Avatar.isHuman;
 
         // The transform mapped to a human bone, searched under this animator's own transform (so a clone finds its

@@ -41,7 +41,6 @@ namespace UnityEngine
             return i;
         }
 
-        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
         public Object LoadAsset(string name, Type type)
         {
             if (m_Unloaded) return null;
@@ -51,7 +50,6 @@ namespace UnityEngine
             if (a is GameObject g && typeof(Component).IsAssignableFrom(type)) return g.GetComponent(type);
             return a && type.IsInstanceOfType(a) ? a : null;
         }
-        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
         public Object[] LoadAllAssets(Type type) => m_Unloaded ? new Object[0] : m_All.Where(o => o && type.IsInstanceOfType(o)).ToArray();
 
         public AssetBundleRequest LoadAssetAsync<T>(string name) => LoadAssetAsync(name, typeof(T));
@@ -76,7 +74,6 @@ namespace UnityEngine
         }
 
         // ---- loading ----
-        public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0, 0);
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
             try

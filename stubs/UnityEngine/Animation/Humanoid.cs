@@ -47,9 +47,6 @@ namespace UnityEngine
 
     public static partial class HumanTrait
     {
-        public static int MuscleCount => 95;
-        public static int BoneCount => 55;
-
         static readonly string[] boneNames;
         static readonly string[] muscleNames;
         internal static readonly int[] muscleBone = new int[95];   // the human bone each muscle turns
@@ -59,7 +56,6 @@ namespace UnityEngine
         public static string[] BoneName => (string[])boneNames.Clone();
         public static string[] MuscleName => (string[])muscleNames.Clone();
         public static bool RequiredBone(int i) => Array.IndexOf(Required, i) >= 0;
-        public static int BoneFromMuscle(int i) => i >= 0 && i < 95 ? muscleBone[i] : -1;
 
         // A human bone index from a name, in Unity's form ("Left Thumb Proximal") or the enum's ("LeftThumbProximal").
         internal static int BoneIndex(string name)
@@ -190,7 +186,7 @@ namespace UnityEngine
     // by the rest hips height, bodyRotation the hips' root-space rotation relative to its rest.
     public partial class HumanPoseHandler : IDisposable
     {
-        public const float Range = 60f;
+        const float Range = 60f;
         readonly Transform root;
         readonly Transform[] bones;
         readonly Quaternion[] rest = new Quaternion[55];

@@ -63,7 +63,6 @@ namespace UnityEngine
             set { Check(); m_SubMeshes = new List<int[]> { CheckIndices(value) }; }
         }
         public void SetTriangles(int[] triangles, int submesh) { Check(); if (submesh >= m_SubMeshes.Count) subMeshCount = submesh + 1; m_SubMeshes[submesh] = CheckIndices(triangles); }
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh);
         int[] CheckIndices(int[] t)
         {
             t = Copy(t);
@@ -170,43 +169,20 @@ namespace UnityEngine
         [SerializeField] Mesh m_Mesh;
         [NonSerialized] bool m_Owned;
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-        // Unity gives the filter its own copy the first time `mesh` is read.
-        public Mesh mesh
-        {
-            get { if (m_Mesh && !m_Owned) { var c = Instantiate(m_Mesh); c.name = m_Mesh.name + " Instance"; m_Mesh = c; m_Owned = true; } return m_Mesh; }
-            set { m_Mesh = value; m_Owned = true; }
-        }
     }
 
     public partial class Renderer : Component
     {
         [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
-        [NonSerialized] bool m_Instanced;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); } }
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; m_Instanced = false; }
+            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
-        // Unity gives the renderer its own copies of its materials the first time these are read.
-        public Material[] materials
-        {
-            get
-            {
-                if (!m_Instanced)
-                {
-                    for (int i = 0; i < m_Materials.Length; i++)
-                        if (m_Materials[i]) { var c = Instantiate(m_Materials[i]); c.name = m_Materials[i].name + " (Instance)"; m_Materials[i] = c; }
-                    m_Instanced = true;
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = true; }
-        }
-        public Material material { get { var m = materials; return m.Length > 0 ? m[0] : null; } set => materials = new[] { value }; }
 
         // The local-space box whose world-space bounds the renderer reports.
         internal virtual Bounds LocalBox() => default;

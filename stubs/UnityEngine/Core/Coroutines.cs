@@ -13,8 +13,6 @@ namespace UnityEngine
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
@@ -39,59 +37,23 @@ namespace UnityEngine
         }
         public override void Reset() => m_End = -1;
     }
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
 
-    /// <summary>An asynchronous operation. Subclasses call SetDone (from any thread) or CompleteWith(task);
-    /// `completed` handlers then run on the main thread.</summary>
+    /// <summary>An asynchronous operation. Subclasses call SetDone (from any thread) or CompleteWith(task).</summary>
     public partial class AsyncOperation : YieldInstruction
     {
         volatile bool m_Done;
-        internal float m_Progress;
-        Action<AsyncOperation> m_Completed;
-        bool m_Raised;
 
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : m_Progress;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { lock (this) { if (!m_Raised) { m_Completed += value; return; } } value?.Invoke(this); }
-            remove { lock (this) m_Completed -= value; }
-        }
-
-        /// <summary>Marks the operation done; `completed` runs on the main thread (at once if called there).</summary>
-        internal void SetDone()
-        {
-            if (m_Done) return;
-            m_Done = true;
-            if (PlayerLoop.IsMainThread) Raise(); else PlayerLoop.Post(Raise);
-        }
+        /// <summary>Marks the operation done.</summary>
+        internal void SetDone() => m_Done = true;
         /// <summary>Done when the task ends (whatever its outcome).</summary>
         internal void CompleteWith(Task task) => task.ContinueWith(_ => SetDone(), TaskScheduler.Default);
-
-        void Raise()
-        {
-            Action<AsyncOperation> h;
-            lock (this) { if (m_Raised) return; m_Raised = true; h = m_Completed; m_Completed = null; }
-            try { h?.Invoke(this); } catch (Exception e) { Debug.LogException(e); }
-        }
     }
 
     /// <summary>A running coroutine: a stack of enumerators (nested IEnumerators run inside it).</summary>
     public sealed partial class Coroutine : YieldInstruction
     {
-        internal enum Wait { None, NextFrame, Seconds, EndOfFrame, Op, Routine }
+        internal enum Wait { None, NextFrame, Seconds, Op, Routine }
         internal readonly MonoBehaviour m_Owner;
         internal readonly IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
@@ -130,7 +92,6 @@ namespace UnityEngine
                     case IEnumerator nested: m_Stack.Push(nested); continue;
                     case Coroutine c: if (c.m_Done) continue; m_Wait = Wait.Routine; m_On = c; return;
                     case WaitForSeconds w: m_Wait = Wait.Seconds; m_Until = Time.timeAsDouble + w.m_Seconds; return;
-                    case WaitForEndOfFrame _: m_Wait = Wait.EndOfFrame; return;
                     case AsyncOperation op: m_Wait = Wait.Op; m_On = op; return;
                     default: m_Wait = Wait.NextFrame; return;
                 }

@@ -16,10 +16,8 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float smoothDeltaTime => s_Smooth;
-        public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.1f;
         public static float timeScale { get; set; } = 1f;
@@ -33,14 +31,10 @@ namespace UnityEngine
     public static partial class Application
     {
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isBatchMode { get; internal set; }
-        public static bool isFocused => !isBatchMode;
         public static string companyName => "galvadex";
         public static string productName => "VoidTuber";
         public static string version => "0.2.0-alpha.10";
-        public static string unityVersion => "2022.3.0f1";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "VoidTuber_Data");
@@ -62,13 +56,11 @@ namespace UnityEngine
         public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        /// <summary>Every Debug message, on the thread that logged it.</summary>
-        public static event LogCallback logMessageReceivedThreaded;
         /// <summary>Every Debug message (raised on whichever thread logs; the stand-in has no queue).</summary>
         public static event LogCallback logMessageReceived;
         internal static void RaiseLog(string msg, string stack, LogType type)
         {
-            try { logMessageReceivedThreaded?.Invoke(msg, stack, type); logMessageReceived?.Invoke(msg, stack, type); }
+            try { logMessageReceived?.Invoke(msg, stack, type); }
             catch (Exception e) { Console.Error.WriteLine("log callback failed: " + e); }
         }
     }
@@ -84,18 +76,14 @@ namespace UnityEngine
         }
         static string S(object m) => m?.ToString() ?? "Null";
         public static void Log(object message) => Write(LogType.Log, S(message));
-        public static void Log(object message, Object context) => Write(LogType.Log, S(message));
         public static void LogWarning(object message) => Write(LogType.Warning, S(message));
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
         public static void LogError(object message) => Write(LogType.Error, S(message));
-        public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
         public static void LogException(Exception exception)
         {
             // The frames of the engine's reflective call into the script are left out, as Unity's log does.
             var text = string.Join("\n", (exception?.ToString() ?? "Null").Split('\n').Where(l => !l.Contains(" System.Reflection.") && !l.Contains(" InvokeStub_")));
             Write(LogType.Exception, text, exception?.StackTrace ?? "");
         }
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
     public partial struct RefreshRate
@@ -116,7 +104,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 

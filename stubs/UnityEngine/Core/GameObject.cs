@@ -21,10 +21,8 @@ namespace UnityEngine
             m_Transform = (Transform)AddComponentInternal(typeof(Transform), true);
             PlayerLoop.s_Objects.Add(this);
         }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string tag) => this.tag == tag;
@@ -64,8 +62,6 @@ namespace UnityEngine
         // ---- component look-ups (depth-first, the object itself first) ----
         public Component GetComponent(Type type) { foreach (var c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c; return null; }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public Component[] GetComponents(Type type) => m_Components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed && c is T).Cast<T>().ToArray();
 
         static void Walk(GameObject g, Type t, bool all, bool active, List<Component> into, bool one)
@@ -82,13 +78,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { var l = new List<Component>(); Walk(this, type, includeInactive, activeInHierarchy, l, false); return l.ToArray(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GO.activeInHierarchy) l.AddRange(t.m_GO.GetComponents(type));
-            return l.ToArray();
-        }
         public Component GetComponentInParent(Type type, bool includeInactive = false)
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
@@ -96,23 +85,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        /// <summary>An active object by name, or by a path with '/' from a root object.</summary>
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            bool rooted = name[0] == '/'; var path = name.TrimStart('/'); int slash = path.IndexOf('/');
-            foreach (var go in PlayerLoop.s_Objects.ToArray())
-            {
-                if (go.m_Destroyed || !go.activeInHierarchy) continue;
-                if (slash < 0) { if (go.m_Name == path && (!rooted || go.m_Transform.m_Parent == null)) return go; continue; }
-                if (go.m_Name != path.Substring(0, slash) || (rooted && go.m_Transform.m_Parent != null)) continue;
-                var t = go.m_Transform.Find(path.Substring(slash + 1));
-                if (t != null && t.m_GO.activeInHierarchy) return t.m_GO;
-            }
-            return null;
-        }
     }
 
     public partial class Component : Object
@@ -125,20 +97,12 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GO;
         public Transform transform => m_GO?.m_Transform;
-        public string tag { get => m_GO.tag; set => m_GO.tag = value; }
         public bool CompareTag(string tag) => m_GO.CompareTag(tag);
-        public Component GetComponent(Type type) => m_GO.GetComponent(type);
         public T GetComponent<T>() => m_GO.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => m_GO.TryGetComponent(out component);
-        public Component[] GetComponents(Type type) => m_GO.GetComponents(type);
         public T[] GetComponents<T>() => m_GO.GetComponents<T>();
-        public Component GetComponentInChildren(Type t, bool includeInactive = false) => m_GO.GetComponentInChildren(t, includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GO.GetComponentInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GO.GetComponentsInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GO.GetComponentsInChildren<T>(includeInactive);
-        public Component GetComponentInParent(Type t, bool includeInactive = false) => m_GO.GetComponentInParent(t, includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_GO.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GO.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -156,7 +120,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_Owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in PlayerLoop.s_Coroutines.ToArray()) if (c.m_Owner == this && c.m_Root == routine) c.Stop(); }
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
         public void Invoke(string methodName, float time) => PlayerLoop.AddInvoke(this, methodName, time);
     }

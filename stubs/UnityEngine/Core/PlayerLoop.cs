@@ -29,8 +29,6 @@ namespace UnityEngine
         /// <summary>The code given to Application.Quit.</summary>
         public static int ExitCode { get; internal set; }
         public static bool IsMainThread => Environment.CurrentManagedThreadId == s_MainThread;
-        /// <summary>Runs the action on the main thread during the next frame.</summary>
-        public static void Post(Action action) => s_Context.Post(_ => action(), null);
         public static void SetBatchMode(bool batch) => Application.isBatchMode = batch;
 
         // Hooks for other parts of the stand-in engine.
@@ -116,11 +114,10 @@ namespace UnityEngine
                 }
             ForEach(m => m.Update);
             RunInvokes();
-            RunCoroutines(false);
+            RunCoroutines();
             try { AudioEngine.Tick(Time.unscaledDeltaTime); } catch (Exception e) { Debug.LogException(e); }
             ForEach(m => m.LateUpdate);
             try { OnGUIBegin?.Invoke(); ForEach(m => m.OnGUI); OnGUIEnd?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
-            RunCoroutines(true);
             ProcessDestroyQueue();
         }
 
@@ -368,13 +365,13 @@ namespace UnityEngine
 
         internal static void StopCoroutines(MonoBehaviour owner) { foreach (var c in s_Coroutines) if (c.m_Owner == owner) c.Stop(); }
 
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             foreach (var co in s_Coroutines.ToArray())
             {
                 if (co.m_Done) continue;
                 if (co.m_Owner.m_Destroyed || !co.m_Owner.m_GO.activeInHierarchy) { co.Stop(); continue; }
-                if (endOfFrame ? co.m_Wait == Coroutine.Wait.EndOfFrame : co.Ready) { co.m_Wait = Coroutine.Wait.None; co.Advance(); }
+                if (co.Ready) { co.m_Wait = Coroutine.Wait.None; co.Advance(); }
             }
             s_Coroutines.RemoveAll(c => c.m_Done);
         }

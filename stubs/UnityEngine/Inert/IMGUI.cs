@@ -129,7 +129,7 @@ namespace UnityEngine
         static GUIStyle S() => new GUIStyle { padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 2, 2) };
     }
 
-    public sealed class ExitGUIException : Exception { }
+    internal sealed class ExitGUIException : Exception { }
 
     public partial class GUIUtility
     {

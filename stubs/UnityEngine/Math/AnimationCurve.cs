@@ -4,11 +4,9 @@ using System;
 namespace UnityEngine
 {
     [Serializable]
-    public partial struct Keyframe
+    internal partial struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     [Serializable]
@@ -16,14 +14,7 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Curve = new Keyframe[0];
         public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])m_Curve.Clone();
-            set { m_Curve = (Keyframe[])(value ?? new Keyframe[0]).Clone(); Array.Sort(m_Curve, (a, b) => a.time.CompareTo(b.time)); }
-        }
         public int length => m_Curve.Length;
-        public Keyframe this[int i] => m_Curve[i];
         // Clamped outside the keys; cubic Hermite with the keys' tangents between them.
         public float Evaluate(float t)
         {

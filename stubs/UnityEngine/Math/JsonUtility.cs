@@ -38,14 +38,6 @@ namespace UnityEngine
             Fill(obj, Root(json), 0);
             return obj;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            var t = objectToOverwrite.GetType();
-            if (IsEngineObject(t) && !IsScript(t)) throw new ArgumentException("Engine types cannot be overwritten from JSON.");
-            if (string.IsNullOrEmpty(json)) return;
-            Fill(objectToOverwrite, Root(json), 0);
-        }
 
         // ---- type rules ----
         enum K { None, Str, Bool, Int, Float, Enum, Ref, Arr, List, Obj }

@@ -70,7 +70,6 @@ namespace UnityEngine
         public static int outputSampleRate => Rate;
         static double s_Dsp;
         public static double dspTime { get => System.Threading.Volatile.Read(ref s_Dsp); internal set => System.Threading.Volatile.Write(ref s_Dsp, value); }
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = BlockFrames; numBuffers = 4; }
     }
 
     /// <summary>No microphones on this machine.</summary>
@@ -79,7 +78,6 @@ namespace UnityEngine
         public static string[] devices => new string[0];
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) => null;
         public static void End(string deviceName) { }
-        public static bool IsRecording(string deviceName) => false;
         public static int GetPosition(string deviceName) => 0;
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
     }
@@ -120,7 +118,6 @@ namespace UnityEngine
             get => m_Clip && m_Clip.frequency > 0 ? (float)(m_Pos / m_Clip.frequency) : 0f;
             set { if (m_Clip) m_Pos = Math.Clamp(value * (double)m_Clip.frequency, 0, Math.Max(0, m_Clip.samples - 1)); }
         }
-        public int timeSamples { get => (int)m_Pos; set { if (m_Clip) m_Pos = Math.Clamp(value, 0, Math.Max(0, m_Clip.samples - 1)); } }
 
         public void Play()
         {
@@ -130,8 +127,6 @@ namespace UnityEngine
             m_Playing = true; m_Paused = false;
         }
         public void Stop() { m_Playing = m_Paused = false; m_Pos = 0; m_Shots.Clear(); }
-        public void Pause() { if (m_Playing) m_Paused = true; }
-        public void UnPause() { m_Paused = false; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

@@ -35,8 +35,6 @@ namespace UnityEngine.Networking
         Result m_Result = Result.InProgress;
         long m_Length = -1, m_Received;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -58,7 +56,6 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value?.AbsoluteUri; }
         public string method { get; set; } = "GET";
         /// <summary>Seconds; 0 waits for ever.</summary>
         public int timeout { get; set; }
@@ -169,7 +166,6 @@ namespace UnityEngine.Networking
             {
                 dh?.Receive(buf, n);
                 Interlocked.Add(ref m_Received, n);
-                if (m_Op != null) m_Op.m_Progress = downloadProgress;
             }
         }
 
@@ -212,7 +208,6 @@ namespace UnityEngine.Networking
         readonly UnityWebRequest m_Request;
         readonly SynchronizationContext m_Context;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request, SynchronizationContext context) { m_Request = request; m_Context = context; }
-        public UnityWebRequest webRequest => m_Request;
 
         internal void Publish() => SetDone();
 

@@ -32,7 +32,6 @@ namespace UnityEngine
         [SerializeField] Color32[] m_Pixels;   // row-major, row 0 = bottom
         [SerializeField] bool m_Readable = true, m_Linear;
         public TextureFormat format => m_Format;
-        public bool isReadable => m_Readable;
         public override GraphicsFormat graphicsFormat => m_Format == TextureFormat.RGBAFloat ? GraphicsFormat.R32G32B32A32_SFloat
             : m_Linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
 
@@ -64,16 +63,7 @@ namespace UnityEngine
             return v < 0 ? 0 : v >= n ? n - 1 : v;
         }
 
-        public Color GetPixel(int x, int y) { CheckReadable(); return m_Pixels[Index(x, y)]; }
         public void SetPixel(int x, int y, Color color) { CheckReadable(); m_Pixels[Index(x, y)] = color; }
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
-        }
-        public Color32[] GetPixels32() { CheckReadable(); return (Color32[])m_Pixels.Clone(); }
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
@@ -87,14 +77,7 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, colors.Length);
         }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); if (makeNoLongerReadable) m_Readable = false; }
-
-        public bool Reinitialize(int width, int height)
-        {
-            CheckReadable(); if (width <= 0 || height <= 0) return false;
-            Allocate(width, height); return true;
-        }
 
         /// <summary>Decodes a PNG/JPG/... file; on failure returns false and keeps the old content.</summary>
         public bool LoadImage(byte[] data) => LoadImage(data, false);
@@ -136,14 +119,6 @@ namespace UnityEngine
         {
             var ms = new MemoryStream();
             new ImageWriter().WritePng(TopDownRgba(), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-            return ms.ToArray();
-        }
-
-        public byte[] EncodeToJPG() => EncodeToJPG(75);
-        public byte[] EncodeToJPG(int quality)
-        {
-            var ms = new MemoryStream();
-            new ImageWriter().WriteJpg(TopDownRgba(), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, Math.Clamp(quality, 1, 100));
             return ms.ToArray();
         }
 
