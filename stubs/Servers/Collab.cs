@@ -6,7 +6,6 @@
 //         {"t":"get","file"} -> binary chunks, then {"t":"got","file"};   problems -> {"t":"error","why"}
 //   binary 0x01 + 8-byte target (zeros = everyone) + sealed body: relayed with the target swapped for the sender
 //          0x02 + 16-byte file id + data: upload chunk, kept on disk as STORE/ROOM/FILEID
-// GET /rooms lists rooms, peers and stored files.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -34,7 +33,7 @@ sealed class Collab : Service
         store = Path.GetFullPath(o.Get("--store", Path.Combine(Path.GetTempPath(), "vtl-collab-store")));
         maxSize = long.TryParse(o.Get("--max-size", null), out var m) ? m : 1L << 30;
         Directory.CreateDirectory(store);
-        int port = Http.Listen(o.Int("--port", 6102), OnHttp, OnWs, ct);
+        int port = Http.Listen(o.Int("--port", 6102), null, OnWs, ct);
         Log($"listening on ws://127.0.0.1:{port}/collab (store {store})");
         return Task.CompletedTask;
     }
@@ -51,16 +50,6 @@ sealed class Collab : Service
             foreach (var f in new DirectoryInfo(dir).GetFiles().Where(f => IsHex(f.Name, 32)).OrderBy(f => f.Name))
                 list.Add(new JsonObject { ["file"] = f.Name, ["size"] = f.Length });
         return list;
-    }
-
-    Task<Resp> OnHttp(Req req)
-    {
-        if (req.Method != "GET" || req.Path.TrimEnd('/') != "/rooms") return Task.FromResult<Resp>(null);
-        var o = new JsonObject();
-        lock (gate)
-            foreach (var (room, peers) in rooms)
-                o[room] = new JsonObject { ["peers"] = new JsonArray(peers.Select(p => (JsonNode)p.Id).ToArray()), ["files"] = Files(room) };
-        return Task.FromResult(new Resp(200, new JsonObject { ["rooms"] = o }));
     }
 
     static Task SendText(Peer p, JsonObject o) => p.Ws.Send(o);

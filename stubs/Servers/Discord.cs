@@ -1,6 +1,6 @@
 // Stand-in of the Discord desktop client's local RPC/IPC socket (not Discord's code): a Unix socket
 // at $XDG_RUNTIME_DIR/discord-ipc-N speaking frames of int32 LE opcode, int32 LE length, UTF-8 JSON.
-// Handshake -> READY, SET_ACTIVITY recorded and echoed, PING -> PONG, CLOSE. stdin: status
+// Handshake -> READY, SET_ACTIVITY recorded and echoed, CLOSE.
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -10,11 +10,10 @@ namespace Servers;
 sealed class Discord : Service
 {
     public override string Tag => "discord";
-    const int Handshake = 0, Frame = 1, CloseOp = 2, Ping = 3, Pong = 4;
+    const int Handshake = 0, Frame = 1, CloseOp = 2, Pong = 4;
 
-    sealed class Conn { public int N; public string ClientId; public JsonNode Activity; public long Pid; }
+    sealed class Conn { public int N; public string ClientId; public long Pid; }
 
-    readonly List<Conn> conns = new();
     string path, requiredId, user;
     Socket listener;
     int count;
@@ -87,7 +86,6 @@ sealed class Discord : Service
                     var id = Str(msg, "client_id") ?? msg?["client_id"]?.ToJsonString(Service.Jo);
                     if (string.IsNullOrEmpty(id) || requiredId != null && id != requiredId) { await Bye(4000, "Invalid Client ID"); break; }
                     c.ClientId = id;
-                    lock (conns) conns.Add(c);
                     await Write(s, Frame, new JsonObject
                     {
                         ["cmd"] = "DISPATCH", ["evt"] = "READY", ["nonce"] = null,
@@ -121,12 +119,10 @@ sealed class Discord : Service
                         echo = (JsonObject)act.DeepClone();
                         echo["application_id"] = c.ClientId; echo["type"] = 0; echo["name"] = "VoidTuber";
                     }
-                    c.Activity = echo;
                     await Write(s, Frame, new JsonObject { ["cmd"] = cmd, ["evt"] = null, ["nonce"] = nonce, ["data"] = echo });
                     Log(echo == null ? $"#{c.N} activity cleared (pid {c.Pid})"
                                      : $"#{c.N} activity (pid {c.Pid}): {Str(act, "details")} | {Str(act, "state")}");
                 }
-                else if (op == Ping) await Write(s, Pong, msg ?? new JsonObject());
                 else if (op == Pong) { }
                 else if (op == CloseOp) { Log($"#{c.N} client closed"); break; }
                 else { await Bye(4000, "unknown opcode " + op); break; }
@@ -134,17 +130,6 @@ sealed class Discord : Service
         }
         catch (EndOfStreamException) { }
         catch (IOException) { }
-        lock (conns) conns.Remove(c);
         Log($"#{c.N} disconnected");
-    }
-
-    public override void Command(string line)
-    {
-        if (line != "status") { Log("commands: status"); return; }
-        lock (conns)
-        {
-            Log($"{conns.Count} client(s)");
-            foreach (var c in conns) Log($"#{c.N} client_id {c.ClientId} pid {c.Pid}: {c.Activity?.ToJsonString(Service.Jo) ?? "no activity"}");
-        }
     }
 }

@@ -87,18 +87,9 @@ sealed class Obs : Service
                     await ws.Send(Op(2, new JsonObject { ["negotiatedRpcVersion"] = 1 }));
                     Log($"client identified (events {c.Events})");
                     break;
-                case 3:
-                    c.Events = (int)(Num(d, "eventSubscriptions") ?? c.Events);
-                    await ws.Send(Op(2, new JsonObject { ["negotiatedRpcVersion"] = 1 }));
-                    break;
                 case 6:
                     if (Str(d, "requestType") == null || Str(d, "requestId") == null) { await Close(4003, "requestType and requestId are required"); break; }
                     await ws.Send(Op(7, Answer(d)));
-                    break;
-                case 8:
-                    var results = new JsonArray();
-                    foreach (var r in (d["requests"] as JsonArray ?? []).OfType<JsonObject>()) results.Add(Answer(r));
-                    await ws.Send(Op(9, new JsonObject { ["requestId"] = Str(d, "requestId"), ["results"] = results }));
                     break;
                 default: await Close(4006, "unknown op code " + op); break;
             }
@@ -117,9 +108,6 @@ sealed class Obs : Service
         if (data != null) res["responseData"] = data;
         return res;
     }
-
-    static readonly string[] Requests = ["GetVersion", "GetSceneList", "GetCurrentProgramScene", "SetCurrentProgramScene",
-        "GetSceneItemList", "GetSceneItemId", "GetSceneItemEnabled", "SetSceneItemEnabled"];
 
     (int, string, JsonObject) Do(string type, JsonObject a)
     {
@@ -148,11 +136,6 @@ sealed class Obs : Service
         {
             switch (type)
             {
-                case "GetVersion":
-                    r = (100, null, new JsonObject { ["obsVersion"] = "30.2.0", ["obsWebSocketVersion"] = "5.5.0", ["rpcVersion"] = 1,
-                        ["availableRequests"] = new JsonArray(Requests.Select(x => (JsonNode)x).ToArray()),
-                        ["supportedImageFormats"] = new JsonArray("png"), ["platform"] = "linux", ["platformDescription"] = "VoidTuber test stand-in" });
-                    break;
                 case "GetSceneList":
                     // OBS lists scenes bottom-up: the last one shown in its UI comes first.
                     var list = new JsonArray();
@@ -161,19 +144,10 @@ sealed class Obs : Service
                     r = (100, null, new JsonObject { ["currentProgramSceneName"] = current.Name, ["currentProgramSceneUuid"] = current.Uuid,
                         ["currentPreviewSceneName"] = null, ["currentPreviewSceneUuid"] = null, ["scenes"] = list });
                     break;
-                case "GetCurrentProgramScene":
-                    r = (100, null, new JsonObject { ["sceneName"] = current.Name, ["sceneUuid"] = current.Uuid,
-                        ["currentProgramSceneName"] = current.Name, ["currentProgramSceneUuid"] = current.Uuid });
-                    break;
                 case "SetCurrentProgramScene":
                     NeedScene();
                     r = err ?? (100, null, null);
                     if (err == null) after.Add(SetScene(sc));
-                    break;
-                case "GetSceneItemList":
-                    NeedScene();
-                    r = err ?? (100, null, new JsonObject { ["sceneItems"] = new JsonArray(sc.Items.Select((i, n) => (JsonNode)new JsonObject
-                    { ["sceneItemId"] = i.Id, ["sceneItemIndex"] = n, ["sourceName"] = i.Source, ["sceneItemEnabled"] = i.Enabled, ["inputKind"] = null, ["isGroup"] = false }).ToArray()) });
                     break;
                 case "GetSceneItemId":
                     NeedScene();

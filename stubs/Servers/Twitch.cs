@@ -2,7 +2,7 @@
 // for TwitchClient's mock mode (VTL_EVENTSUB_WS=ws://127.0.0.1:PORT/ws,
 // VTL_EVENTSUB_SUBS=http://127.0.0.1:PORT/helix/eventsub/subscriptions).
 // Control: POST /inject {"subscription":{"type":T[,"version","condition"]},"event":{...}}, POST /reconnect[?session=ID],
-// POST /revoke?type=T, GET /sessions; the same from stdin: inject T {json event} | reconnect | revoke T | sessions.
+// POST /revoke?type=T; the same from stdin: inject T {json event} | reconnect | revoke T.
 using System.Text.Json.Nodes;
 
 namespace Servers;
@@ -28,7 +28,7 @@ sealed class Twitch : Service
     {
         defKeepalive = Math.Clamp(o.Int("--keepalive", 10), 1, 600);
         port = Http.Listen(o.Int("--port", 6101), OnHttp, OnWs, ct);
-        Log($"listening on ws://127.0.0.1:{port}/ws (subscriptions http://127.0.0.1:{port}/helix/eventsub/subscriptions; control POST /inject /reconnect /revoke, GET /sessions)");
+        Log($"listening on ws://127.0.0.1:{port}/ws (subscriptions http://127.0.0.1:{port}/helix/eventsub/subscriptions; control POST /inject /reconnect /revoke)");
         _ = Task.Run(async () =>
         {
             while (!ct.IsCancellationRequested)
@@ -107,26 +107,6 @@ sealed class Twitch : Service
         switch (req.Method, req.Path.TrimEnd('/'))
         {
             case ("POST", subsPath): return Subscribe(req);
-            case ("GET", subsPath):
-                lock (gate)
-                {
-                    var all = sessions.Values.SelectMany(s => s.Subs).Where(x => req.Q("type") == null || Str(x, "type") == req.Q("type")).ToList();
-                    return new(200, new JsonObject { ["data"] = new JsonArray(all.Select(x => (JsonNode)x.DeepClone()).ToArray()), ["total"] = all.Count,
-                        ["total_cost"] = 0, ["max_total_cost"] = 10, ["pagination"] = new JsonObject() });
-                }
-            case ("DELETE", subsPath):
-                lock (gate)
-                    foreach (var s in sessions.Values)
-                        if (s.Subs.RemoveAll(x => Str(x, "id") == req.Q("id")) > 0) { Log($"subscription {req.Q("id")} deleted"); return new(204, null); }
-                return Err(404, "Not Found", "subscription not found");
-            case ("GET", "/sessions"):
-                lock (gate)
-                    return new(200, new JsonObject { ["sessions"] = new JsonArray(sessions.Values.Select(s =>
-                    {
-                        var j = SessionJson(s);
-                        j["subscriptions"] = new JsonArray(s.Subs.Select(x => (JsonNode)JsonValue.Create(Str(x, "type"))).ToArray());
-                        return (JsonNode)j;
-                    }).ToArray()) });
             case ("POST", "/inject"): return await Inject(req.Json() as JsonObject, req.Q("session"));
             case ("POST", "/reconnect"): return await Reconnect(req.Q("session"));
             case ("POST", "/revoke"): return await Revoke(req.Q("type") ?? Str(req.Json()?["subscription"], "type") ?? Str(req.Json(), "type"), req.Q("status") ?? "authorization_revoked");
@@ -225,10 +205,9 @@ sealed class Twitch : Service
             "inject" when p.Length == 3 => Inject(new JsonObject { ["subscription"] = new JsonObject { ["type"] = p[1] }, ["event"] = JsonNode.Parse(p[2]) }, null).Result,
             "reconnect" => Reconnect(p.Length > 1 ? p[1] : null).Result,
             "revoke" when p.Length > 1 => Revoke(p[1], "authorization_revoked").Result,
-            "sessions" => OnHttp(new Req { Method = "GET", Path = "/sessions" }).Result,
             _ => null
         };
-        if (r == null) Log("commands: inject TYPE {event json} | reconnect [SESSION] | revoke TYPE | sessions");
+        if (r == null) Log("commands: inject TYPE {event json} | reconnect [SESSION] | revoke TYPE");
         else Log(r.Body?.ToJsonString(Service.Jo) ?? "");
     }
 }

@@ -142,7 +142,7 @@ namespace VoidTuber.Tests
             Directory.CreateDirectory(Path.Combine(t.Config, "graphs"));
             File.WriteAllText(Path.Combine(t.Config, "graphs", "Alerts.json"), @"{""name"":""Alerts"",""enabled"":true,""nextId"":5,
                 ""nodes"":[{""id"":1,""type"":""trigger.call"",""props"":[{""k"":""name"",""v"":""alert""}]},
-                           {""id"":2,""type"":""media.text"",""props"":[{""k"":""text"",""v"":""Hi {user}""},{""k"":""seconds"",""v"":""0.5""},{""k"":""position"",""v"":""middle""}]},
+                           {""id"":2,""type"":""media.text"",""props"":[{""k"":""text"",""v"":""Hi {user}""},{""k"":""seconds"",""v"":""0.5""},{""k"":""position"",""v"":""middle""},{""k"":""color"",""v"":""notacolor""}]},
                            {""id"":3,""type"":""media.sound"",""props"":[{""k"":""file"",""v"":""Boop""}]},
                            {""id"":4,""type"":""media.sound"",""props"":[{""k"":""file"",""v"":""Nope""}]}],
                 ""links"":[{""from"":1,""port"":0,""to"":2},{""from"":2,""port"":0,""to"":3},{""from"":1,""port"":0,""to"":4}]}");
@@ -152,6 +152,8 @@ namespace VoidTuber.Tests
             Func<UnityEngine.UI.Text> shown = () => t.App.overlay.GetComponentsInChildren<UnityEngine.UI.Text>().FirstOrDefault(x => x.enabled);
             Assert.True(TestApp.Until(() => shown() != null));
             Assert.Equal("Hi Ann", shown().text);
+            // A colour that does not parse gives white text.
+            Assert.Equal(Color.white, shown().color);
             Assert.True(TestApp.Until(() => t.App.sounds.Playing > 0));
             Assert.True(TestApp.Until(() => shown() == null, 3));
             // A sound that isn't there is told in the graph log.

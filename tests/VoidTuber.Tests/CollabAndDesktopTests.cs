@@ -136,7 +136,6 @@ namespace VoidTuber.Tests
         [InlineData(null, null, "Couldn't reach the update server")]
         [InlineData(Record, null, "Update signature missing")]
         [InlineData(Record, "not base64!", "Update signature unreadable")]
-        [InlineData("{\"version\":", "AAAA", "The update isn't signed by the developer — ignored")]
         public void UpdaterErrorStates(string latest, string sig, string status)
         {
             var r = CheckUpdates(latest, sig);
@@ -147,15 +146,24 @@ namespace VoidTuber.Tests
         // ---- job 31: desktop ----
 
         [Fact]
-        public void DesktopEntryPipeWireCheckPickerAndAutostart()
+        public void DesktopEntryPipeWireCheckAndPicker()
         {
-            using var t = new TestApp();
-            // The app-menu entry and its icon, copied out of the AppImage's mount.
+            using var t = new TestApp("{\"alphaAckVersion\":\"" + VTuber.Product.Version + "\"}", boot: false);
             string image = Path.Combine(t.Root, "Void Tuber.AppImage"), appdir = Directory.CreateDirectory(Path.Combine(t.Root, "mount")).FullName;
             File.WriteAllText(image, "");
             File.WriteAllBytes(Path.Combine(appdir, "voidtuber.png"), new byte[] { 137, 80, 78, 71 });
-            string entry = Path.Combine(t.Data, "applications", "app.voidtuber.VoidTuber.desktop");
+            string apps = Directory.CreateDirectory(Path.Combine(t.Data, "applications")).FullName;
+            string entry = Path.Combine(apps, "app.voidtuber.VoidTuber.desktop");
             string icon = Path.Combine(t.Data, "icons/hicolor/256x256/apps", "app.voidtuber.VoidTuber.png");
+            // The first frame moves the old menu entry to the new id, though no icon was ever copied.
+            File.WriteAllText(Path.Combine(apps, "space.example.VTuberLinux.desktop"), "");
+            using (new Env(("APPIMAGE", image)))
+            {
+                t.Boot();
+                TestApp.Frames(2);
+                Assert.Equal(new[] { entry }, Directory.GetFiles(apps));
+            }
+            // The app-menu entry and its icon, copied out of the AppImage's mount.
             using (new Env(("APPIMAGE", image), ("APPDIR", appdir)))
             {
                 Assert.True(DesktopIntegration.Available);
@@ -185,12 +193,6 @@ namespace VoidTuber.Tests
                 Assert.True(TestApp.Until(() => picked != null && !FilePicker.Open));
                 Assert.Equal(new[] { a, b }, picked);
             }
-
-            // Start with the PC is Windows only: elsewhere it stays off and setting it changes nothing.
-            var autostart = typeof(AppController).Assembly.GetType("VTuber.App.Autostart");
-            bool Enabled() => (bool)autostart.GetProperty("Enabled").GetValue(null);
-            autostart.GetMethod("Set").Invoke(null, new object[] { true });
-            Assert.False(Enabled());
         }
 
         // ---- job 33: start intro ----

@@ -92,8 +92,12 @@ namespace VoidTuber.Tests
             var rest = head.rotation;
 
             var g = t.App.graphs.NewGraph("Dance");
-            t.App.graphs.TestTrigger(g, Chain(g, ("media.dance", "dance", "snow")));
+            var trig = g.AddNode("trigger.command");
+            g.Chain(trig, g.AddNode("media.dance", "dance", "snow"), g.AddNode("data.set", "name", "picked"));
+            t.App.graphs.TestTrigger(g, trig);
             Assert.True(TestApp.Until(() => mmd.Playing != null, 10), mmd.Status);
+            // "next" runs when the dance starts, not when it ends.
+            Assert.True(t.App.graphs.Globals.ContainsKey("picked"));
             TestApp.Frames(3);
             Assert.True(Quaternion.Angle(rest, head.rotation) > 10f);
             Assert.True(t.App.transform.Find("DanceMusic").GetComponent<AudioSource>().isPlaying);

@@ -55,7 +55,7 @@ namespace VoidTuber.Tests
             var names = HumanTrait.BoneName;
             var desc = new HumanDescription
             {
-                human = bones.Select(b => new HumanBone { humanName = names[(int)b.Key], boneName = b.Value.name, limit = new HumanLimit { useDefaultValues = true } }).ToArray(),
+                human = bones.Select(b => new HumanBone { humanName = names[(int)b.Key], boneName = b.Value.name }).ToArray(),
                 skeleton = root.GetComponentsInChildren<Transform>().Select(t => new SkeletonBone { name = t.name, position = t.localPosition, rotation = t.localRotation, scale = t.localScale }).ToArray(),
             };
             var animator = root.AddComponent<Animator>();

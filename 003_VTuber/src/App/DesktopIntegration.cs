@@ -35,7 +35,7 @@ namespace VTuber.App
                 if (File.Exists(DesktopPath(OldId)))
                 {
                     File.Delete(DesktopPath(OldId));
-                    File.Delete(IconPath(OldId));
+                    if (File.Exists(IconPath(OldId))) File.Delete(IconPath(OldId));
                     // Install also recreates the current entry, so a migration leaves exactly one
                     // launcher.
                     Install();

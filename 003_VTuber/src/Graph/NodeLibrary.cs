@@ -592,7 +592,7 @@ namespace VTuber.Graph
                 float before = fx.Get(p);              // back to whatever it was, not 0
                 if (puppet) fx.Set(p, r.F("amount", 1f));
                 else fx.SetControl(c, "toggle", 1f);
-                r.Out(0);
+                r.OutLater(0);
                 yield return new WaitForSeconds(r.F("seconds", 10f));
                 // The fx check guards against the controller having gone away during the wait, as
                 // when the avatar was unloaded; the "ended" output still fires either way.
@@ -622,7 +622,7 @@ namespace VTuber.Graph
             if (d == null) { r.Log("no dance matching \"" + want + "\""); yield break; }
             r.ctx["dance"] = d.title;
             mmd.Play(d);
-            r.Out(0);
+            r.OutLater(0);
             // "Finished" when the dance ends or gets stopped; stop waiting for it to start after 20 s.
             float timeout = Time.unscaledTime + 20f;
             while (mmd.Playing != d && Time.unscaledTime < timeout) yield return null;

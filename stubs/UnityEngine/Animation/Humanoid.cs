@@ -20,14 +20,9 @@ namespace UnityEngine
         UpperChest, LastBone
     }
 
-    [Serializable] public struct HumanLimit
-    {
-        public Vector3 min, max, center; public float axisLength; public bool useDefaultValues;
-    }
-
     [Serializable] public struct HumanBone
     {
-        public string humanName, boneName; public HumanLimit limit;
+        public string humanName, boneName;
     }
 
     [Serializable] public struct SkeletonBone

@@ -81,7 +81,7 @@ namespace UnityEngine
         // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name.
         public static bool TryParseHtmlString(string s, out Color color)
         {
-            color = new Color(0, 0, 0, 1);
+            color = default;
             if (string.IsNullOrEmpty(s)) return false;
             if (s[0] != '#')
             {
