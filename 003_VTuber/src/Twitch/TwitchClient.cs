@@ -371,7 +371,11 @@ namespace VTuber.Twitch
             try { await sock.ConnectAsync(new Uri(url), CancellationToken.None); }
             catch (Exception e) { AddLog("reconnect failed: " + e.Message); return; }
             // The new session's welcome re-confirms the subscriptions; once it's there we drop the old socket.
+            // Twitch may have closed the old socket before this connect returned; the session lives on
+            // here, so the old loop's teardown is undone.
             ws = sock;
+            Connected = true;
+            reconnectAt = -1f;
             // The previous token source is replaced without being cancelled; the old loop ends
             // through CloseAsync and its ws check, not through cancellation.
             cts = new CancellationTokenSource();
