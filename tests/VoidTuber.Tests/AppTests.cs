@@ -99,6 +99,14 @@ namespace VoidTuber.Tests
             Assert.True(TestApp.Until(() => t.App.loader.CurrentPath == packed && !t.App.loader.Loading), t.App.loader.Status);
             Assert.Equal("Bea", t.App.loader.Info.avatarName);
             Assert.Equal(packed, Settings.Load().avatarPath);
+
+            // Two borrowers of a file that is still loading share its one load.
+            string aiko = Path.Combine(dir, "Aiko.vtav"), sha = VTuber.Avatar.AvatarFactory.Sha256File(aiko);
+            var got = new List<string>();
+            for (int i = 0; i < 2; i++)
+                t.App.StartCoroutine(VTuber.Avatar.AvatarFactory.Acquire(aiko, sha, (h, e) => got.Add(h != null ? h.sha : e)));
+            Assert.True(TestApp.Until(() => got.Count == 2));
+            Assert.Equal(new[] { sha, sha }, got);
         }
 
         [Theory]

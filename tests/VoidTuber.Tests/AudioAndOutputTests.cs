@@ -47,6 +47,10 @@ namespace VoidTuber.Tests
             sp.Play("boop");
             Assert.True(TestApp.Until(() => sp.Playing > 0));
             Assert.True(TestApp.Until(() => sp.Playing == 0));
+            // A file named by a path relative to the working folder plays too.
+            sp.Play(Path.GetRelativePath(Environment.CurrentDirectory, Path.Combine(dir, "Boop.wav")));
+            Assert.True(TestApp.Until(() => sp.Playing > 0, 3));
+            Assert.True(TestApp.Until(() => sp.Playing == 0));
             // The mix went to the PipeWire sink, so the app's own output stayed silent.
             Assert.True(t.App.soundBus.Separate);
             Assert.Equal(0f, heard.peak);

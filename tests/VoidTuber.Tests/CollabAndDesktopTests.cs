@@ -79,6 +79,8 @@ namespace VoidTuber.Tests
             var tampered = sealedFile.ToArray();
             tampered[40] ^= 1;
             Assert.False(Opens(invite.Secret, tampered));
+            // A stream cut inside the next chunk's length prefix.
+            Assert.False(Opens(invite.Secret, sealedFile.ToArray().Concat(new byte[2]).ToArray()));
             // A code with letters outside the alphabet, or too short, is no invite.
             Assert.Null(VTuber.Collab.Invite.Parse(invite.ToString().Replace(invite.ToString()[5], '0')));
             Assert.Null(VTuber.Collab.Invite.Parse(invite.ToString().Substring(0, 30)));
@@ -225,6 +227,8 @@ namespace VoidTuber.Tests
             File.WriteAllText(Path.Combine(themes, "my-colours.json"), "{\"ThemeName\":\"My colours\",\"Panel\":\"#102030\"}");
             t.Boot();
             Assert.Equal("Paper", UiTheme.Current.ThemeName);
+            // A square with an outline keeps its fill inside the edge pixels.
+            Assert.NotEqual(UiTheme.Rounded(Color.white, 0, Color.blue).EncodeToPNG(), UiTheme.Rounded(Color.blue, 0).EncodeToPNG());
             Assert.True(UiTheme.IsLight);
             Assert.Contains(UiTheme.Available, th => th.ThemeName == "My colours");
             TestApp.Frames(60);

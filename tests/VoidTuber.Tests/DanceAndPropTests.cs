@@ -27,12 +27,13 @@ namespace VoidTuber.Tests
         static byte[] Png(int w, int h) => new Texture2D(w, h).EncodeToPNG();
 
         /// A binary glTF with one triangle (JSON chunk + BIN chunk); extra is spliced into the JSON.
-        static byte[] Glb(string extra = "", long count = 3)
+        static byte[] Glb(string extra = "", params long[] counts)
         {
             var json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"mesh\":0,\"name\":\"Tri\"}]," +
                        "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0}}]}],\"buffers\":[{\"byteLength\":36}]," +
                        "\"bufferViews\":[{\"buffer\":0,\"byteLength\":36}]," + extra +
-                       "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":" + count + ",\"type\":\"VEC3\",\"min\":[0,0,0],\"max\":[0.2,0.2,0]}]}";
+                       "\"accessors\":[" + string.Join(",", (counts.Length > 0 ? counts : new long[] { 3 }).Select(count =>
+                       "{\"bufferView\":0,\"componentType\":5126,\"count\":" + count + ",\"type\":\"VEC3\",\"min\":[0,0,0],\"max\":[0.2,0.2,0]}")) + "]}";
             var j = Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) & ~3));
             var bin = new float[] { 0, 0, 0, 0.2f, 0, 0, 0, 0.2f, 0 }.SelectMany(BitConverter.GetBytes).ToArray();
             var m = new MemoryStream(); var w = new BinaryWriter(m);
@@ -79,10 +80,12 @@ namespace VoidTuber.Tests
             var turn = Quaternion.Euler(0, 40, 0);
             File.WriteAllBytes(Path.Combine(dir, "motion.vmd"), Vmd(
                 new[] { ("93aa", 0, Quaternion.identity), ("93aa", 15, turn), ("8fe394bc9067", 0, turn) },
-                new[] { ("82a0", 0, 1f) }));
+                new[] { ("82a0", 0, 1f), ("82a0", 40, 0f) }));
             File.WriteAllBytes(Path.Combine(dir, "camera.vmd"), Vmd(new (string, int, Quaternion)[0], cams: new[] { (0, -30f, 27u) }));
             File.WriteAllBytes(Path.Combine(dir, "song.wav"), Song());
             File.WriteAllText(Path.Combine(dir, "lyrics.json"), "{\"lines\":[{\"start\":0,\"end\":0.5,\"text\":\" la la \"}]}");
+            // Facial keys past the last bone key make the motion longer.
+            Assert.Equal(40, VTuber.Mmd.Vmd.Load(Path.Combine(dir, "motion.vmd")).lastFrame);
             var head = BootWithProps(t);
             var mmd = t.App.mmd;
             Assert.Equal("Snow Halation", Assert.Single(mmd.Dances).title);
@@ -144,10 +147,14 @@ namespace VoidTuber.Tests
             var props = t.App.props;
             Assert.Equal(new[] { "box:model", "hat:image", "pet:gif", "tri:model" }, props.Library.Select(l => l.name + ":" + l.kind));
             foreach (var item in props.Library) props.Add(item, "Head");
+            // A second rebuild while the model still loads leaves one copy, not two.
+            props.Rebuild(props.Props.Find(p => p.name == "tri"));
             props.Add(props.Library.Find(l => l.kind == "gif"), "Scene");
             Assert.True(TestApp.Until(() => new[] { "box", "hat", "pet", "tri" }.All(n => head.Find("Prop " + n))
                                             && t.App.transform.Find("SceneProps/Prop pet")), props.LastError);
             Assert.NotNull(head.Find("Prop tri").GetComponentInChildren<MeshFilter>());
+            TestApp.Frames(3);
+            Assert.Single(head.Cast<Transform>(), c => c.name == "Prop tri");
             Assert.NotNull(head.Find("Prop box").GetComponentInChildren<MeshRenderer>());
             Assert.NotNull(head.Find("Prop pet").GetComponentInChildren<GifPlayer>());
             var saved = File.ReadAllText(Path.Combine(t.Config, "props.json"));
@@ -161,6 +168,7 @@ namespace VoidTuber.Tests
         [InlineData("zero.gif", "GIF too large")]
         [InlineData("ext.glb", "other files")]
         [InlineData("huge.glb", "too detailed")]
+        [InlineData("wrap.glb", "too detailed")]
         [InlineData("long.gif", "file size")]
         public void PropSecurityRefusesFilesPastItsLimits(string name, string error)
         {
@@ -171,7 +179,9 @@ namespace VoidTuber.Tests
                 "big.png" => Png(5000, 1),
                 "zero.gif" => gif0,
                 "ext.glb" => Glb("\"images\":[{\"uri\":\"x.png\"}],"),
-                "huge.glb" => Glb(count: 5_000_000),
+                "huge.glb" => Glb("", 5_000_000),
+                // Two counts whose sum is past the 64-bit range.
+                "wrap.glb" => Glb("", 5_000_000_000_000_000_000, 5_000_000_000_000_000_000),
                 _ => new byte[64],
             };
             File.WriteAllBytes(path, data);

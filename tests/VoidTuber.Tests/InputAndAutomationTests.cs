@@ -50,13 +50,15 @@ namespace VoidTuber.Tests
         [Fact]
         public void OscAndVmcReachTheHubAndTheAvatarParameters()
         {
+            using var logs = new LogCapture();
             using var t = new TestApp(boot: false);
             TestAvatar.Write(Path.Combine(t.DataFolder("avatars"), "Mika.vtav"));
             t.Boot();
             Assert.True(TestApp.Until(() => t.App.fx != null));
             var hub = t.App.hub;
             var hand = new object[] { 0, 1f, 0f, 0f, 1f, 1f, 0f, 0f }.Concat(Enumerable.Range(0, 20).Select(i => (object)(i / 20f))).ToArray();
-            SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/v2/JawOpen", 0.6f),
+            SendUdp(t.VrchatOscPort, Osc("/avatar/parameters/v2/", 1f),   // a bare prefix names nothing
+                Osc("/avatar/parameters/v2/JawOpen", 0.6f),
                 Osc("/avatar/parameters/FT/v2/EyeLidLeft", 0f),
                 Osc("/avatar/parameters/v2/SmileFrownLeft", -0.4f),
                 Osc("/avatar/parameters/v2/EyeX", 0.3f),
@@ -84,6 +86,7 @@ namespace VoidTuber.Tests
             Assert.Equal((0.2f, -0.1f), (hub.TorsoYaw, hub.TorsoRoll));
             Assert.Equal((0.8f, -1f), (hub.Arms[1].weight, hub.Arms[1].fore.y));
             Assert.Equal((0.95f, 1f), (hub.Hands[0].spread[4], hub.Hands[0].fwd.z));
+            Assert.Empty(logs.Of(UnityEngine.LogType.Exception));
         }
 
         // ----- job 21 -----
@@ -210,13 +213,14 @@ namespace VoidTuber.Tests
             Assert.Equal(t.App.webcam.Status, Json.Str(status, "webcam"));
             Assert.Equal(new object[] { "Examples (off)", "Api" }, (List<object>)Json.Get(status, "graphs"));
 
-            // A foreign Host matches none of the listener's prefixes, so HttpListener turns it away itself.
+            // A foreign Host matches none of the listener's prefixes, so HttpListener turns it away itself
+            // (last: after its 404 it can leave a stray empty reply on the kept-alive connection).
             var foreign = new HttpRequestMessage(HttpMethod.Get, url + "/trigger/greet?who=Eve");
             foreign.Headers.Host = "evil.example";
             var browser = new HttpRequestMessage(HttpMethod.Get, url + "/trigger/greet?who=Eve");
             browser.Headers.Add("Origin", "http://evil.example");
-            Assert.StartsWith("404 ", Send(http, foreign));
             Assert.Equal("403 {\"error\":\"forbidden\"}", Send(http, browser));
+            Assert.StartsWith("404 ", Send(http, foreign));
             Assert.Equal("Ann happy greet", runner.Globals["last"]);
         }
 

@@ -92,6 +92,8 @@ namespace VTuber.Mmd
             foreach (var kv in dm)
             {
                 kv.Value.Sort((x, y) => x.Item1.CompareTo(y.Item1));
+                // Facial keys count toward the motion's length too, so a face-only motion isn't 0.
+                v.lastFrame = Math.Max(v.lastFrame, kv.Value[kv.Value.Count - 1].Item1);
                 v.morphs[kv.Key] = new MorphTrack
                 {
                     frames = kv.Value.ConvertAll(x => x.Item1).ToArray(),

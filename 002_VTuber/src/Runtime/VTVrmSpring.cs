@@ -66,9 +66,9 @@ namespace VTuber.Runtime
             else
             {
                 var child = t.GetChild(0);
-                // Only the first child sets the bone axis. The axis is scaled so length is a
-                // world-space distance.
-                axis = Vector3.Scale(child.localPosition, child.lossyScale);
+                // Only the first child sets the bone axis. Its local position is in the bone's
+                // space, so the bone's scale makes the length a world-space distance.
+                axis = Vector3.Scale(child.localPosition, t.lossyScale);
             }
 
             var j = new Joint

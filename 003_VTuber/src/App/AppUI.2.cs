@@ -98,10 +98,9 @@ namespace VTuber.App
 
             var puppet = ToggleRow("Copy my movement to VRChat", s.vrcPuppet,
                 "Your VRChat avatar moves like the one here — dances, emotes, tracking. The avatar needs the VTL Puppet add-on (uploaded).");
-            // The sub-toggle is drawn only while puppeting is on; otherwise puppetOnly is false.
-            // When puppeting is switched on from off, the "only while animating" option is
-            // therefore stored as false.
-            var puppetOnly = s.vrcPuppet && ToggleRow("    Only while a dance or emote plays", s.vrcPuppetOnlyAnimating, null);
+            // The sub-toggle is drawn only while puppeting is on; otherwise puppetOnly keeps the
+            // stored "only while animating" option, so switching puppeting on again keeps it.
+            var puppetOnly = s.vrcPuppet ? ToggleRow("    Only while a dance or emote plays", s.vrcPuppetOnlyAnimating, null) : s.vrcPuppetOnlyAnimating;
             // The second clause is gated on s.vrcPuppet so the hidden sub-toggle's false cannot
             // overwrite the stored option while puppeting is off.
             if (puppet != s.vrcPuppet || (s.vrcPuppet && puppetOnly != s.vrcPuppetOnlyAnimating))
@@ -129,9 +128,9 @@ namespace VTuber.App
 
             var trackers = ToggleRow("Dance with my VR body", s.vrcTrackers,
                 "VR only: hips, chest, feet, knees and elbows follow dances here. In VRChat also turn on OSC Trackers and calibrate full body.");
-            // This works like the puppet sub-toggle: switching trackers on from off stores "only
-            // while animating" as false.
-            var trackerOnly = s.vrcTrackers && ToggleRow("    Only while a dance or emote plays", s.vrcTrackersOnlyAnimating, null);
+            // This works like the puppet sub-toggle: switching trackers on from off keeps "only
+            // while animating" as it was stored.
+            var trackerOnly = s.vrcTrackers ? ToggleRow("    Only while a dance or emote plays", s.vrcTrackersOnlyAnimating, null) : s.vrcTrackersOnlyAnimating;
             if (trackers != s.vrcTrackers || (s.vrcTrackers && trackerOnly != s.vrcTrackersOnlyAnimating))
             { s.vrcTrackers = trackers; s.vrcTrackersOnlyAnimating = trackerOnly; app.ApplyTrackers(); s.Save(); }
             if (s.vrcTrackers) Status(Tone.Ok, t.Status);

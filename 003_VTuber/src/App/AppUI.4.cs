@@ -103,7 +103,8 @@ public partial class AppUI
         // Exact float comparison is enough: the sliders return their input unchanged unless moved.
         // Round-tripping through HSV can still alter the hex slightly, which is why the hex path
         // above uses SameColour.
-        if (nh != hue || ns != sat || nv != val) SetColour(t, field, Color.HSVToRGB(nh, ns, nv));
+        // The row's cached hex is dropped, or a focused hex field would set the old colour back.
+        if (nh != hue || ns != sat || nv != val) { SetColour(t, field, Color.HSVToRGB(nh, ns, nv)); hexEdits.Remove(key); }
         Gap(4f);
     }
 
@@ -189,6 +190,7 @@ public partial class AppUI
             Path.Combine(Application.dataPath, "..", "..", "..", "tools", "vtpw-vcam-add") });
         if (helper == null) { vcamCreateStatus = "The helper program (vtpw-vcam-add) is missing from the app folder."; return; }
         vcamCreating = true; vcamCreateStatus = "Waiting for your password…";
+        string copy = null;
         try
         {
             // Inside an AppImage the helper is copied out to the cache and run from there.
@@ -200,7 +202,7 @@ public partial class AppUI
                 File.Copy(helper, cp, true);
                 // 0x1ED is octal 755: owner rwx, group and others rx.
                 ChildProcess.Chmod(cp, 0x1ED); // 0755
-                helper = cp;
+                helper = copy = cp;
             }
             string device = null, restart = null;
             var err = new System.Text.StringBuilder();
@@ -228,6 +230,8 @@ public partial class AppUI
                 // A short pause lets the last output and error lines arrive before the result is
                 // read.
                 System.Threading.Thread.Sleep(30);
+                // This run's copy of the helper is done with.
+                if (copy != null) try { File.Delete(copy); } catch { }
                 string e; lock (err) e = err.ToString().Trim();
                 // Only the last error line is shown, to keep the status to one line.
                 if (e.Contains("\n")) e = e.Substring(e.LastIndexOf('\n') + 1);

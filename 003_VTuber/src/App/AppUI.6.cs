@@ -94,8 +94,9 @@ namespace VTuber.App
             // top, whatever the hint's height.
             DrawSwitch(new Rect(r.xMax - 46, r.y + (nameH - 20) / 2f, 38, 20),
                 v, GUIUtility.GetControlID(FocusType.Passive));
-            // Every click saves the settings at once. The caller gets the flipped value back.
-            if (GUI.Button(r, GUIContent.none, GUIStyle.none)) { v = !v; app.settings.Save(); }
+            // Every click saves the settings on the next Update (SaveWindows writes them all), once
+            // the caller has stored the flipped value it gets back.
+            if (GUI.Button(r, GUIContent.none, GUIStyle.none)) { v = !v; saveWinAt = Time.unscaledTime; }
             return v;
         }
 

@@ -223,7 +223,7 @@ namespace VTuber.App
                 // The invisible button over the tile is drawn after the picture, so it is the
                 // click target for the whole tile.
                 if (GUI.Button(r, GUIContent.none, GUIStyle.none)) app.selectedCamera = i;
-                uiRects.Add(new RectOffset(2, 2, 2, 22).Add(r));     // the tile and its strip
+                uiRects.Add(new RectOffset(2, 2, 2, 27).Add(r));     // the tile and its strip
                 x += w + Margin;
             }
         }

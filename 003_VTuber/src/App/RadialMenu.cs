@@ -68,8 +68,8 @@ namespace VTuber.App
             if (puppet != null) { ExitPuppet(); return; }
             if (stack.Count <= 1) { Close(); return; }
             stack.RemoveAt(stack.Count - 1);
-            // Only some submenu entries push onto openedVia (those with a param), so this pops the
-            // most recent one even if it belongs to a deeper level.
+            // Every submenu entry pushes onto openedVia, so this pops the one being left; Set
+            // ignores a param-less one.
             if (openedVia.Count > 0) { fx.Set(openedVia[openedVia.Count - 1].param, 0); openedVia.RemoveAt(openedVia.Count - 1); }
         }
         void ExitPuppet()
@@ -300,7 +300,9 @@ namespace VTuber.App
                     // Out-of-range submenu indices are ignored rather than pushed, so stack always
                     // indexes a valid menu.
                     if (ctl.subMenu < 0 || ctl.subMenu >= fx.data.menus.Length) break;
-                    if (!string.IsNullOrEmpty(ctl.param)) { fx.Set(ctl.param, ctl.value); openedVia.Add(ctl); }
+                    // Every submenu is pushed, with a param or not, so Back lowers only its own.
+                    if (!string.IsNullOrEmpty(ctl.param)) fx.Set(ctl.param, ctl.value);
+                    openedVia.Add(ctl);
                     stack.Add(ctl.subMenu); break;
                 case ControlType.RadialPuppet:
                 case ControlType.TwoAxisPuppet:

@@ -227,8 +227,9 @@ namespace VTuber.App
                     float cx = Mathf.Clamp(x + 0.5f, radius, n - radius);
                     float cy = Mathf.Clamp(y + 0.5f, radius, n - radius);
                     float d = Vector2.Distance(new Vector2(x + .5f, y + .5f), new Vector2(cx, cy)) - radius;
-                    // With no radius every pixel is filled, giving a plain square.
-                    if (radius == 0) d = -1f;
+                    // With no radius the distance is to the nearest side, giving a plain square
+                    // whose outline is the edge pixels.
+                    if (radius == 0) d = -Mathf.Min(Mathf.Min(x, y), Mathf.Min(n - 1 - x, n - 1 - y)) - .5f;
                     // A pixel is fully covered half a pixel inside the edge and empty half a pixel
                     // outside.
                     float a = Mathf.Clamp01(.5f - d);

@@ -148,9 +148,9 @@ namespace VTuber.App
 
         public void CheckNow()
         {
-            // Unlike the timed loop, this still allows a check while Ready. A newer record then
-            // replaces Latest and sets the state back to Available or UpToDate.
-            if (Enabled && state != State.Checking && state != State.Downloading && state != State.Installing)
+            // Like the timed loop, no check runs while an update is Ready: it would set the state
+            // back to Available and the staged update would not be applied at quit.
+            if (Enabled && state != State.Checking && state != State.Downloading && state != State.Installing && state != State.Ready)
                 StartCoroutine(Check());
         }
 

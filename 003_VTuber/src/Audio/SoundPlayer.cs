@@ -111,7 +111,8 @@ namespace VTuber.Audio
             if (loading.Contains(path)) yield break;
             loading.Add(path);
             var type = Path.GetExtension(path).ToLowerInvariant() switch { ".mp3" => AudioType.MPEG, ".ogg" => AudioType.OGGVORBIS, ".wav" => AudioType.WAV, _ => AudioType.UNKNOWN };
-            using var req = UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, type);
+            // Made absolute first: a path relative to the working folder is no URI of its own.
+            using var req = UnityWebRequestMultimedia.GetAudioClip(new Uri(Path.GetFullPath(path)).AbsoluteUri, type);
             ((DownloadHandlerAudioClip)req.downloadHandler).streamAudio = false;
             yield return req.SendWebRequest();
             loading.Remove(path);

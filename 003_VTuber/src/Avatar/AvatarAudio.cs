@@ -255,7 +255,8 @@ namespace VTuber.Avatar
                 case VTuber.Runtime.VTAnimatorData.PlayOrder.Random:
                     i = Random.Range(0, n); break;
                 case VTuber.Runtime.VTAnimatorData.PlayOrder.RandomNoRepeat:
-                    lastRandom.TryGetValue(op, out var l);
+                    // With no pick yet, a random "last" keeps the first pick even over all clips.
+                    if (!lastRandom.TryGetValue(op, out var l)) l = Random.Range(0, n);
                     // Adding 1..n-1 to the last index mod n never repeats it; e.g. n = 3, last =
                     // 2, offset 1 or 2 gives 0 or 1.
                     i = n < 2 ? 0 : (l + Random.Range(1, n)) % n;

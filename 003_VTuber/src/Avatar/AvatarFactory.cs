@@ -39,6 +39,7 @@ namespace VTuber.Avatar
             internal int refs;
         }
         static readonly Dictionary<string, Handle> loaded = new Dictionary<string, Handle>();
+        static readonly HashSet<string> loading = new HashSet<string>();
 
         /// <summary>The avatar file as a handle, loading it the first time (coroutine):
         /// security check first, then the file's hash off the main thread unless it is
@@ -59,16 +60,20 @@ namespace VTuber.Avatar
                 if (hashTask.IsFaulted) { done(null, "Can't read the file"); yield break; }
                 sha = hashTask.Result;
             }
+            // A second borrower of a file that is still loading waits for that load: the same
+            // bundle can't be loaded twice.
+            while (loading.Contains(sha)) yield return null;
             // A cached entry whose bundle has already been unloaded is not reused; the file is
             // loaded again and replaces the entry.
             if (loaded.TryGetValue(sha, out var h) && h.bundle)
             { h.refs++; done(h, null); yield break; }
 
+            loading.Add(sha);
             var load = AssetBundle.LoadFromFileAsync(path, 0, dataOffset);
             yield return load;
             var bundle = load.assetBundle;
             if (!bundle)
-            { done(null, "Not a valid avatar file (made for another Unity version or platform?)"); yield break; }
+            { loading.Remove(sha); done(null, "Not a valid avatar file (made for another Unity version or platform?)"); yield break; }
 
             GameObject named = null;
             // An asset named exactly vsfavatar takes precedence over every heuristic below.
@@ -89,9 +94,10 @@ namespace VTuber.Avatar
                 .ThenByDescending(g => g.GetComponentsInChildren<Transform>(true).Length)
                 .FirstOrDefault();
             if (!prefab)
-            { bundle.Unload(true); done(null, "The file has no avatar in it"); yield break; }
+            { loading.Remove(sha); bundle.Unload(true); done(null, "The file has no avatar in it"); yield break; }
             h = new Handle { sha = sha, path = path, bundle = bundle, prefab = prefab, refs = 1 };
             loaded[sha] = h;
+            loading.Remove(sha);
             done(h, null);
         }
 

@@ -72,6 +72,8 @@ namespace VTuber.Avatar
 
         public void Bind(VTAnimatorData d, FaceDriver f, string key)
         {
+            // A change still waiting to be saved goes to the previous avatar's file first.
+            if (dirtySave) SaveNow();
             // The name-to-base cache is cleared because it was built from the previous avatar's
             // parameter names.
             data = d; face = f; avatarKey = key; Params.Clear(); defs.Clear(); baseByName = null;
@@ -350,10 +352,12 @@ namespace VTuber.Avatar
             float age = Time.time - sk.enteredAt;
             foreach (var t in l.anyTransitions)
             {
-                if (t.dest < 0 || !CondsTrue(t.conds)) continue;
+                // A transition into a sub-state machine has no state of its own; Dest resolves it.
+                if ((t.dest < 0 && t.destMachine < 0) || !CondsTrue(t.conds)) continue;
                 // a conditionless AnyState transition without exit time would fire every frame
                 if (t.conds.Length == 0 && !t.hasExitTime) continue;
                 int d = Dest(l, t);
+                if (d < 0) continue;
                 // Re-entering the current state is allowed only after it has been active for at
                 // least the transition's duration, and never sooner than 0.1 s, so it cannot
                 // restart on every frame.

@@ -553,7 +553,7 @@ namespace VTuber.Avatar
                 nc.shapeType     = (VTSpringCollider.Shape)Mathf.Clamp(c.shapeType, 0, 2);
                 nc.radius = c.radius; nc.height = c.height; nc.position = c.position;
                 // A default all-zero quaternion is not a valid rotation, so it becomes identity.
-                nc.rotation      = c.rotation == default ? Quaternion.identity : c.rotation;
+                nc.rotation      = c.rotation.Equals(default(Quaternion)) ? Quaternion.identity : c.rotation;
                 nc.insideBounds  = c.insideBounds;
                 map[c] = nc;
             }
@@ -620,7 +620,8 @@ namespace VTuber.Avatar
         static int ConvertFace(GameObject root, string fileName)
         {
             // An existing VTAvatar is reused, and fields already set on it are left alone below.
-            var avatar = root.GetComponent<VTAvatar>() ?? root.AddComponent<VTAvatar>();
+            var avatar = root.GetComponent<VTAvatar>();
+            if (!avatar) avatar = root.AddComponent<VTAvatar>();
             var meta   = root.GetComponentInChildren<VRM.VRMMeta>(true);
             if (string.IsNullOrEmpty(avatar.avatarName))
                 avatar.avatarName = AvatarSecurity.SafeName(meta && meta.Meta ? meta.Meta.Title : null, fileName);
@@ -688,7 +689,8 @@ namespace VTuber.Avatar
                 foreach (var shape in names)
                     built.Add(new VTExpressionClips.Clip { name = shape, id = nextId++, source = "VRM", bindings = binds.ToArray() });
             }
-            var fill = root.GetComponent<VTExpressionClips>() ?? root.AddComponent<VTExpressionClips>();
+            var fill = root.GetComponent<VTExpressionClips>();
+            if (!fill) fill = root.AddComponent<VTExpressionClips>();
             // New clips are appended to whatever the component already held.
             fill.clips = fill.clips.Concat(built).ToArray();
 

@@ -25,7 +25,8 @@ namespace VTuber.Collab
         {
             // Reuses an existing index on the root so repeated captures overwrite one component
             // instead of stacking duplicates.
-            var idx = root.GetComponent<AvatarIndex>() ?? root.AddComponent<AvatarIndex>();
+            var idx = root.GetComponent<AvatarIndex>();
+            if (!idx) idx = root.AddComponent<AvatarIndex>();
             // Includes inactive children and the root itself, so indices line up with locked by
             // position.
             idx.objects = root.GetComponentsInChildren<Transform>(true);

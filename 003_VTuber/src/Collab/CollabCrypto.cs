@@ -127,9 +127,10 @@ namespace VTuber.Collab
         public bool OpenFile(Stream input, Stream output)
         {
             byte[] len = new byte[4];
-            // A clean end is a short read of the length field; a partial length prefix also ends
-            // the loop and returns true.
-            while (ReadFull(input, len) == 4)
+            // A clean end is an empty read of the length field; a partial length prefix is a cut
+            // stream and fails.
+            int got;
+            while ((got = ReadFull(input, len)) == 4)
             {
                 int n = BitConverter.ToInt32(len, 0);
                 // Rejects lengths that a 1 MiB chunk could never produce before allocating for
@@ -143,7 +144,7 @@ namespace VTuber.Collab
                 // later one fails.
                 output.Write(plain, 0, plain.Length);
             }
-            return true;
+            return got == 0;
         }
 
         static int ReadFull(Stream s, byte[] buf)

@@ -94,10 +94,13 @@ namespace VTuber.Collab
             {
                 Error("Can't reach the collab server: " + e.Message);
                 Post(new Event { kind = Kind.Closed });
+                FailQueued();
                 return;
             }
             Task.Run(SendPump);
-            await SendText("{\"t\":\"join\",\"room\":\"" + Invite.RoomHex + "\",\"peer\":\"" + MyId + "\"}");
+            // A join that can't be sent means the socket is already gone; the loop below reports it.
+            try { await SendText("{\"t\":\"join\",\"room\":\"" + Invite.RoomHex + "\",\"peer\":\"" + MyId + "\"}"); }
+            catch (InvalidOperationException) { }
 
             var buf = new byte[1 << 20];
             var msg = new System.IO.MemoryStream();
@@ -125,6 +128,7 @@ namespace VTuber.Collab
         public void Dispose()
         {
             cts.Cancel();
+            FailQueued();
             try { ws?.Abort(); } catch { }
             try { udp?.Close(); } catch { }
             lock (downloads) foreach (var f in downloads.Values) f.Dispose();
@@ -446,6 +450,7 @@ namespace VTuber.Collab
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             bulk.Enqueue((b, type, done));
             sendSignal.Release();
+            if (sendsFail) FailQueued();
             return done.Task;
         }
 
@@ -462,22 +467,38 @@ namespace VTuber.Collab
                     if (bulk.TryDequeue(out var x))
                     {
                         any = true;
-                        await Raw(x.bytes, x.type).ConfigureAwait(false);
-                        x.done.TrySetResult(true);
+                        // A send that didn't go out fails its task, so an upload doesn't report
+                        // data that was never sent.
+                        if (await Raw(x.bytes, x.type).ConfigureAwait(false)) x.done.TrySetResult(true);
+                        else x.done.TrySetException(new InvalidOperationException("not sent: the collab connection is closed"));
                     }
                     if (!any) break;
                 }
             }
         }
 
-        async Task Raw(byte[] b, WebSocketMessageType type)
+        /// <returns>false when the message could not be sent.</returns>
+        async Task<bool> Raw(byte[] b, WebSocketMessageType type)
         {
             try
             {
                 if (ws != null && ws.State == WebSocketState.Open)
+                {
                     await ws.SendAsync(new ArraySegment<byte>(b), type, true, cts.Token).ConfigureAwait(false);
+                    return true;
+                }
             }
             catch { }
+            return false;
+        }
+
+        // With no pump to send them (never connected, or disposed), queued and later sends fail
+        // at once instead of waiting forever.
+        volatile bool sendsFail;
+        void FailQueued()
+        {
+            sendsFail = true;
+            while (bulk.TryDequeue(out var x)) x.done.TrySetException(new InvalidOperationException("not sent: the collab connection is closed"));
         }
 
         // ------------------------------------------------------------ attachments

@@ -602,7 +602,9 @@ namespace VTuber.Collab
                 myHandler = new HumanPoseHandler(loader.Animator.avatar, loader.Current.transform);
                 myHandler.GetHumanPose(ref myPose);
             }
-            myFileId = null; // the old one is no longer on disk
+            // The old one is no longer on disk; an upload of it still running no longer holds up
+            // this model's.
+            myFileId = null; uploading = false;
             if (state == State.InCollab)
             {
                 SendMeta(null);
@@ -950,7 +952,10 @@ namespace VTuber.Collab
             m.progress = -1;
             AvatarFactory.Handle h = null;
             string error = null;
-            yield return AvatarFactory.Acquire(path, m.sha, (hh, e) => { h = hh; error = e; });
+            string sha = m.sha;
+            yield return AvatarFactory.Acquire(path, sha, (hh, e) => { h = hh; error = e; });
+            // They switched avatars while this one loaded: the load of the new one shows theirs.
+            if (m.sha != sha) { AvatarFactory.Release(h); yield break; }
             m.loading = false;
             if (h == null) { m.status = "Can't show their avatar: " + error; yield break; }
 
@@ -1001,7 +1006,8 @@ namespace VTuber.Collab
             myFileId = fid; // before the first byte: a late joiner can wait on it
             var t = net.Upload(loader.CurrentPath, key, p => UploadProgress = p);
             while (!t.IsCompleted) yield return null;
-            if (t.IsFaulted)
+            // A failure of an earlier model's upload leaves the current one alone.
+            if (t.IsFaulted && myFileId == fid)
             {
                 uploading = false;
                 UploadProgress = -1;

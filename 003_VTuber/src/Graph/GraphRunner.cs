@@ -73,9 +73,9 @@ namespace VTuber.Graph
         IEnumerator AfterAvatar(AvatarLoader l)
         {
             yield return null;
-            // Clearing the generations does not strip overrides; a pending Release finds no entry
-            // and does nothing, even though its hold never ended.
-            holdGen.Clear();    // an expression held on the old model is gone with it
+            // Bumping the generations orphans every pending Release, so a hold on the new model
+            // can't be cleared by an old one's timer.
+            ClearExpressions();    // an expression held on the old model is gone with it
             Fire("trigger.avatar", new Dictionary<string, string>
             {
                 ["avatar"] = Path.GetFileNameWithoutExtension(l.CurrentPath)
@@ -332,10 +332,11 @@ namespace VTuber.Graph
         {
             float now = Time.unscaledTime;
             bool typing = UnityEngine.GUIUtility.keyboardControl != 0;
-            foreach (var g in Graphs)
+            // Copies, as in Fire: a chain started here can add or remove graphs and nodes.
+            foreach (var g in Graphs.ToList())
             {
                 if (!g.enabled) continue;
-                foreach (var n in g.nodes)
+                foreach (var n in g.nodes.ToList())
                 {
                     if (n.type == "trigger.timer")
                     {

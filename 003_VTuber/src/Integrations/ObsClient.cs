@@ -173,19 +173,18 @@ namespace VTuber.Integrations
 
         static async Task<string> ReceiveText(ClientWebSocket sock, CancellationToken token)
         {
-            // Large messages arrive in chunks of up to 64 KiB; chunks are appended until
-            // EndOfMessage. Decoding per chunk can split a multi-byte UTF-8 character that
-            // straddles a boundary.
+            // Large messages arrive in chunks of up to 64 KiB; their bytes are gathered until
+            // EndOfMessage and decoded once, so a character split between chunks stays whole.
             var buf = new byte[1 << 16];
-            var sb = new StringBuilder();
+            var ms = new System.IO.MemoryStream();
             WebSocketReceiveResult r;
             do
             {
                 r = await sock.ReceiveAsync(new ArraySegment<byte>(buf), token);
                 if (r.MessageType == WebSocketMessageType.Close) throw new System.Exception("closed (" + r.CloseStatusDescription + ")");
-                sb.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                ms.Write(buf, 0, r.Count);
             } while (!r.EndOfMessage);
-            return sb.ToString();
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         async Task SendRaw(ClientWebSocket sock, string text)

@@ -277,6 +277,8 @@ namespace VTuber.Integrations
             float yaw = Mathf.DeltaAngle(0f, hpose.bodyRotation.eulerAngles.y);
             bundle.Add((pmap.yaw, 'f', Mathf.Clamp(yaw / pmap.yawRange, -1f, 1f)));
             SendBundle(bundle);
+            // A failed send has closed the socket and said why in PuppetStatus.
+            if (udp == null) return;
             puppetOn = true;
             PuppetStatus = "Puppeting your VRChat avatar (" + bundle.Count + " params at " + puppetRate.ToString("0") + " Hz" + (playing ? ", animating" : "") + ")";
         }

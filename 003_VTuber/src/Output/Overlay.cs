@@ -127,8 +127,9 @@ namespace VTuber.Output
                 // Unrecognised extensions go through as UNKNOWN and are left to the request to
                 // handle.
                 var type = ext == ".mp3" ? AudioType.MPEG : ext == ".ogg" ? AudioType.OGGVORBIS : ext == ".wav" ? AudioType.WAV : AudioType.UNKNOWN;
-                // The local path is turned into a file URI because UnityWebRequest loads by URI.
-                using (var req = UnityWebRequestMultimedia.GetAudioClip(new System.Uri(path).AbsoluteUri, type))
+                // The local path, made absolute, is turned into a file URI because UnityWebRequest
+                // loads by URI.
+                using (var req = UnityWebRequestMultimedia.GetAudioClip(new System.Uri(System.IO.Path.GetFullPath(path)).AbsoluteUri, type))
                 {
                     yield return req.SendWebRequest();
                     if (req.result != UnityWebRequest.Result.Success) { onError?.Invoke("sound: " + req.error); yield break; }

@@ -284,6 +284,8 @@ namespace VTuber.Props
             if (!tpl || !this || !save.props.Contains(p)) return;   // avatar changed / prop deleted while it loaded
             var go = Instantiate(tpl);
             go.name = "Prop " + p.name;
+            // Another Rebuild of this placement may have finished during the await: only one stays.
+            if (instances.TryGetValue(p.id, out old) && old) Destroy(old);
             instances[p.id] = go;
             Apply(p);
         }
@@ -353,12 +355,16 @@ namespace VTuber.Props
             // share that one load instead of starting another.
             if (templates.TryGetValue(item.path, out var t)) return t;
             // The task is stored before it finishes, so a second request for the same path during
-            // loading gets this same task.
-            return templates[item.path] = LoadTemplate(item);
+            // loading gets this same task. A load that failed before its first await has already
+            // left the cache, and isn't stored, so the file is tried again next time.
+            t = LoadTemplate(item);
+            if (!t.IsCompleted || t.Result) templates[item.path] = t;
+            return t;
         }
 
         async Task<GameObject> LoadTemplate(LibItem item)
         {
+            GameObject root = null;
             try
             {
                 if (item.untrusted)
@@ -366,7 +372,7 @@ namespace VTuber.Props
                     // a file from a peer is checked before it's parsed
                     var path = item.path; await Task.Run(() => PropSecurity.Check(path));
                 }
-                var root = new GameObject(item.name);
+                root = new GameObject(item.name);
                 root.transform.SetParent(templateRoot, false);
                 if (item.kind == "model" && IsBundle(item.path))
                 {
@@ -408,6 +414,8 @@ namespace VTuber.Props
             {
                 LastError = item.file + ": " + e.Message;
                 Debug.LogWarning("[Props] " + LastError);
+                // The half-built object goes too, or each failed attempt leaves one behind.
+                if (root) Destroy(root);
                 // A failed load is taken out of the cache so a later request can try the file
                 // again.
                 templates.Remove(item.path);

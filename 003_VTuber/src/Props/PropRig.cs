@@ -97,8 +97,9 @@ namespace VTuber.Props
             s.radius = radius / Mathf.Max(0.0001f, t.lossyScale.x);
             if (bone == HumanBodyBones.Head)
             {
-                // Centre raised by 0.6 of the radius so hits land toward the top of the head.
-                s.center = Vector3.up * s.radius * 0.6f; // bias toward the crown
+                // Centre raised by 0.6 of the radius, along the world's up in the bone's space at
+                // rest, so hits land toward the top of the head whatever way the bone points.
+                s.center = t.InverseTransformDirection(Vector3.up) * s.radius * 0.6f; // bias toward the crown
                 var hb = c.AddComponent<HeadHitbox>();
                 hb.manager = manager; hb.rig = this;
             }

@@ -154,13 +154,14 @@ namespace VTuber.Props
                     CheckImage(b, binOff + (int)off, (int)len);
                 }
             // Summed over all accessors, so many small ones can't exceed the cap between them.
-            long count = 0;
+            // Kept as a double so a huge count or sum can't wrap below the cap.
+            double count = 0;
             if (json.TryGetValue("accessors", out var ao) && ao is List<object> accs)
                 foreach (var ae in accs)
                     if (ae is Dictionary<string, object> acc && acc.TryGetValue("count", out var cv) && cv is double cd)
                     {
                         if (cd < 0) throw new Exception("damaged .glb");
-                        count += (long)cd;
+                        count += cd;
                     }
             if (count > MaxAccessorElements) throw new Exception("the model is too detailed");
         }

@@ -155,9 +155,10 @@ namespace VTuber.Tracking
 
             int w = Width, h = Height;
             byte[] buf;
-            // Reuses the buffer the sender handed back through latest only when the size still
-            // matches, avoiding a new allocation per frame.
-            lock (gate) buf = (latest != null && latest.Length == w * h * 3) ? latest : null;
+            // Reuses an unsent frame's buffer when the size still matches, avoiding a new
+            // allocation per frame. It is taken out of latest, so the sender can't write it to the
+            // socket while it is refilled.
+            lock (gate) { buf = (latest != null && latest.Length == w * h * 3) ? latest : null; latest = null; }
             if (buf == null) buf = new byte[w * h * 3];
 
             for (int row = 0; row < h; row++)
@@ -206,15 +207,18 @@ namespace VTuber.Tracking
 
         void SendLoop()
         {
+            // This connection's own client: after a Close and a new Open, it is no longer the
+            // current one and the loop ends without touching the new tracker's.
+            var c = client;
             try
             {
-                var stream = client.GetStream();
-                while (!stopping)
+                var stream = c.GetStream();
+                while (!stopping && client == c)
                 {
                     byte[] buf;
                     lock (gate)
                     {
-                        while (latest == null && !stopping) Monitor.Wait(gate, 500);
+                        while (latest == null && !stopping && client == c) Monitor.Wait(gate, 500);
                         buf = latest;
                         // Swaps buffers so OnFrame can refill the previously sent array; latest is
                         // then cleared so the same frame isn't sent twice.
@@ -230,7 +234,7 @@ namespace VTuber.Tracking
                 if (!stopping) Debug.LogWarning($"[Camera] tracker connection: {e.Message}");
             }
             // Clearing this stops Update from reading back frames until a new tracker connects.
-            client = null;
+            if (client == c) client = null;
         }
     }
 }

@@ -122,9 +122,8 @@ namespace VTuber.Tracking
                         return;
                     }
                     // Names ending in a digit or in "Negative" are skipped rather than sent as
-                    // expressions; name is never empty here because a bare prefix fails every
-                    // switch case.
-                    if (char.IsDigit(name[name.Length - 1]) || name.EndsWith("Negative")) return;
+                    // expressions, and so is the empty name a bare prefix leaves.
+                    if (name.Length == 0 || char.IsDigit(name[name.Length - 1]) || name.EndsWith("Negative")) return;
                     hub.SetExpression(name, Mathf.Clamp01(v));
                     return;
             }

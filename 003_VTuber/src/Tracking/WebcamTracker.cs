@@ -219,7 +219,9 @@ namespace VTuber.Tracking
                 // handled in Update.
                 proc.OutputLine += l => { lock (lines) lines.Enqueue(l); };
                 proc.ErrorLine += l => { lock (lines) lines.Enqueue(l); };
-                proc.Exited += () => { exited = true; };
+                // Only this process's exit counts: a killed predecessor can exit after it started.
+                var started = proc;
+                proc.Exited += () => { if (proc == started) exited = true; };
                 startedAt = Time.unscaledTime;
                 Status = "Starting…";
                 AddLog($"started (pid {proc.Id}) source={source}");

@@ -237,6 +237,8 @@ namespace VTuber.Twitch
                 // Validation failures while a token remains, such as network errors, are retried
                 // with backoff; lost auth stops reconnecting.
                 if (!await Validate()) { ScheduleReconnectIfTransient(); return; }
+                // Disconnect while the login was being checked: the socket stays closed.
+                if (!wantConnected) return;
                 _ = FetchRewards();
             }
             else url = (url == EventSubUrl) ? MockWs : url;
@@ -271,26 +273,28 @@ namespace VTuber.Twitch
         async Task ReceiveLoop(ClientWebSocket sock, CancellationToken token)
         {
             var buf = new byte[16 * 1024];
-            var sb = new StringBuilder();
+            // A frame's bytes are gathered and decoded once, so a character split between chunks
+            // stays whole.
+            var ms = new System.IO.MemoryStream();
             try
             {
                 while (sock.State == WebSocketState.Open && !token.IsCancellationRequested)
                 {
-                    sb.Clear();
+                    ms.SetLength(0);
                     WebSocketReceiveResult res;
                     do
                     {
                         res = await sock.ReceiveAsync(new ArraySegment<byte>(buf), token);
                         if (res.MessageType == WebSocketMessageType.Close)
                             throw new WebSocketException($"closed by Twitch ({(int?)res.CloseStatus} {res.CloseStatusDescription})");
-                        sb.Append(Encoding.UTF8.GetString(buf, 0, res.Count));
+                        ms.Write(buf, 0, res.Count);
                     } while (!res.EndOfMessage);
 
                     // Checked after the whole frame is assembled: once SwapTo has installed a new
                     // socket, a frame still arriving on the old one is dropped instead of
                     // dispatched twice.
                     if (ws != sock) return;   // a swap replaced this socket mid-loop
-                    await HandleMessage(sock, sb.ToString());
+                    await HandleMessage(sock, Encoding.UTF8.GetString(ms.ToArray()));
                 }
             }
             catch (Exception e)
@@ -612,15 +616,16 @@ namespace VTuber.Twitch
 
             // For a failed request with no body the error string is returned in its place, so
             // callers can log it as the message.
-            return (req.responseCode, req.downloadHandler?.text ?? req.error);
+            return (req.responseCode, string.IsNullOrEmpty(req.downloadHandler?.text) ? req.error : req.downloadHandler.text);
         }
 
         static async Task<(bool ok, string text)> Post(string url, Dictionary<string, string> form)
         {
             using var req = UnityWebRequest.Post(url, form);
             await req.SendWebRequest();
+            // A failure with no body gives its error string instead.
             return (req.result == UnityWebRequest.Result.Success,
-                    req.downloadHandler?.text ?? req.error);
+                    string.IsNullOrEmpty(req.downloadHandler?.text) ? req.error : req.downloadHandler.text);
         }
 
         static object SafeParse(string s) { try { return Json.Parse(s); } catch { return null; } }
