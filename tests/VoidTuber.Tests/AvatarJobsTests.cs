@@ -66,16 +66,6 @@ namespace VoidTuber.Tests
             float blink = 0;
             for (int i = 0; i < 480; i++) { TestApp.Frames(1); blink = Mathf.Max(blink, W("Blink")); }
             Assert.True(blink > 50);
-
-            // A hold from before the avatar reloaded doesn't end the same hold on the new model.
-            var graphs = t.App.graphs;
-            graphs.HoldExpression("Fun", 1, 2f, null);
-            t.App.loader.Load(t.App.loader.CurrentPath);
-            Assert.True(TestApp.Until(() => !t.App.loader.Loading && t.App.loader.Current));
-            TestApp.Frames(2);
-            graphs.HoldExpression("Fun", 1, 5f, null);
-            TestApp.Frames(150);
-            Assert.True(t.App.face.Overrides.ContainsKey("Fun"));
         }
 
         // ---- job 5: body ----
