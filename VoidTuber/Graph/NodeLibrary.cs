@@ -103,9 +103,9 @@ namespace VTuber.Graph
         {
             if (!App?.fx) return Enumerable.Empty<string>();
             return App.fx.AllControls()
-                .Where(x => x.Item2.type == VTAnimatorData.ControlType.Toggle || x.Item2.type == VTAnimatorData.ControlType.Button ||
-                            (int)x.Item2.type == 203) // RadialPuppet
-                .Select(x => x.Item1);
+                .Where(x => x.c.type == VTAnimatorData.ControlType.Toggle || x.c.type == VTAnimatorData.ControlType.Button ||
+                            x.c.type == VTAnimatorData.ControlType.RadialPuppet)
+                .Select(x => x.path);
         }
         static IEnumerable<string> ParamOptions()
         {
@@ -126,11 +126,11 @@ namespace VTuber.Graph
             // badges must not be null; an empty string yields one empty entry and so only passes
             // "anyone".
             var b = new HashSet<string>(badges.Split(','), StringComparer.OrdinalIgnoreCase);
-            bool mod = b.Contains("broadcaster"), manage = mod || b.Contains("moderator"), vip = manage || b.Contains("vip");
+            bool broadcaster = b.Contains("broadcaster"), mod = broadcaster || b.Contains("moderator"), vip = mod || b.Contains("vip");
             switch ((who ?? "anyone").Trim().ToLowerInvariant())
             {
-                case "broadcaster": return mod;
-                case "mods": return manage;
+                case "broadcaster": return broadcaster;
+                case "mods": return mod;
                 case "vips": return vip;
                 case "subscribers": return vip || b.Contains("subscriber") || b.Contains("founder");
             }
@@ -583,9 +583,7 @@ namespace VTuber.Graph
             string mode = r.node.Get("mode", "toggle");
             if (mode == "hold for")
             {
-                // The control type is compared as the number 203 rather than by enum member, both
-                // here and in ToggleOptions, so the two must stay in step.
-                bool puppet = (int)c.type == 203; // RadialPuppet
+                bool puppet = c.type == VTAnimatorData.ControlType.RadialPuppet;
                 string p = puppet ? (c.subParams.Length > 0 ? c.subParams[0] : "") : c.param;
                 // The value is read before anything is set so the restore puts back the prior
                 // state (for example 0.3 on a slider), not a fixed 0.
