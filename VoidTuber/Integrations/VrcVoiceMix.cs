@@ -105,10 +105,10 @@ namespace VTuber.Integrations {
 
             // Put VRChat's mic stream on the mix, remembering the real mic it was on.
             var vrc = SourceOutputs().FirstOrDefault(s => s.app == "VRChat.exe");
-            var ssources = Sources();
-            var vsource = ssources.FirstOrDefault(s => s.name == Mix + ".monitor");
-            if (vrc != null && vsource != null && vrc.source != vsource.index) {
-                var current = ssources.FirstOrDefault(s => s.index == vrc.source);
+            var sources = Sources();
+            var mixSource = sources.FirstOrDefault(s => s.name == Mix + ".monitor");
+            if (vrc != null && mixSource != null && vrc.source != mixSource.index) {
+                var current = sources.FirstOrDefault(s => s.index == vrc.source);
                 // Only a mic outside our own vtl_ sinks is remembered, so a later pass can't
                 // record the mix itself as the place to restore VRChat to.
                 if (current != null && !current.name.StartsWith("vtl_")) vrcOriginalSource = current.name;
@@ -119,13 +119,13 @@ namespace VTuber.Integrations {
             // Before VRChat has been moved, the system default source stands in for the real mic.
             string micName = vrcOriginalSource ?? Pactl("get-default-source").Trim();
             // A mic whose name starts with vtl_ is refused so the mix is never linked into itself.
-            var mic = ssources.FirstOrDefault(s => s.name == micName && !s.name.StartsWith("vtl_"));
+            var mic = sources.FirstOrDefault(s => s.name == micName && !s.name.StartsWith("vtl_"));
             var ports = Ports();
-            var snodes = Sinks();
+            var sinks = Sinks();
             // -2 matches no port node, so a sink that doesn't exist yet leaves its port lists
             // empty and its links are skipped.
-            int mixNode = snodes.FirstOrDefault(s => s.name == Mix)?.nodeId ?? -2;
-            int musicNode = snodes.FirstOrDefault(s => s.name == Music)?.nodeId ?? -2;
+            int mixNode = sinks.FirstOrDefault(s => s.name == Mix)?.nodeId ?? -2;
+            int musicNode = sinks.FirstOrDefault(s => s.name == Music)?.nodeId ?? -2;
 
             var mixIn = ports.Where(p => p.node == mixNode && !p.dirOut).ToList();
             if (mic != null)
