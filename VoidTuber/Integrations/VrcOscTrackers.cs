@@ -144,7 +144,7 @@ namespace VTuber.Integrations
             if (!force && Time.unscaledTime < nextConfigCheck) return;
             nextConfigCheck = Time.unscaledTime + 5f;
             string best = null;
-            DateTime bt = DateTime.MinValue;
+            DateTime bestTime = DateTime.MinValue;
             foreach (string root in OscConfigRoots())
             {
                 if (!Directory.Exists(root)) continue;
@@ -154,12 +154,12 @@ namespace VTuber.Integrations
                     // considered. Before that, the most recently written config file is used.
                     if (currentAvatarId != null && !f.Contains(currentAvatarId)) continue; // VRChat told us exactly which one
                     DateTime t = File.GetLastWriteTimeUtc(f);
-                    if (t > bt) { bt = t; best = f; }
+                    if (t > bestTime) { bestTime = t; best = f; }
                 }
             }
             // The config is re-read only when a different file is chosen or the chosen file has
             // been rewritten.
-            if (best == null || (best == vrcConfigFile && bt == vrcConfigStamp)) return;
+            if (best == null || (best == vrcConfigFile && bestTime == vrcConfigStamp)) return;
             try
             {
                 // The byte order mark is stripped because the JSON parser would reject it.
@@ -177,7 +177,7 @@ namespace VTuber.Integrations
                         // kept, which is the one with the fewest VF prefixes.
                         if (!vrcNames.TryGetValue(b, out string prev) || pn.Length < prev.Length) vrcNames[b] = pn;
                     }
-                vrcConfigFile = best; vrcConfigStamp = bt;
+                vrcConfigFile = best; vrcConfigStamp = bestTime;
                 NameMapStatus = "VRChat avatar \"" + Util.Json.Str(cfg, "name", "") + "\": " + vrcNames.Count + " inputs"
                     + (vrcNames.ContainsKey("VTL/Puppet") ? ", puppet rig found" : ", no puppet rig")
                     + (vrcNames.ContainsKey("VTL/Dance") ? ", dances found" : "");
