@@ -139,7 +139,7 @@ namespace VTuber.App
             def.name = $"{baseName} {n}";
             // New cameras always start with output kinds set to 2, not the kinds of the copied
             // camera.
-            def.outputs = 2;
+            def.outputs = CameraDef.OutMain;
             settings.cameras.Add(def);
             var rig = CreateRig(def);
             rigs.Add(rig);
@@ -490,7 +490,7 @@ namespace VTuber.App
             if (!loader.Current) return;
             // The scale is held between 0.1 and 5, both for the live avatar and for the saved
             // value.
-            scale = Mathf.Clamp(scale, 0.1f, 5f);
+            scale = Mathf.Clamp(scale, Settings.MinAvatarScale, Settings.MaxAvatarScale);
             loader.Current.transform.localScale = Vector3.one * scale;
             if (save)
             {
