@@ -452,18 +452,18 @@ namespace VTuber.App
         public static int Compare(string a, string b)
         {
             // A null version counts as "0", which compares as 0.0.0.
-            var A = Parts(a ?? "0", out string av); var B = Parts(b ?? "0", out string bv);
+            var aParts = Parts(a ?? "0", out string aTag); var bParts = Parts(b ?? "0", out string bTag);
             for (int i = 0; i < 3; i++)
             {
                 // A missing or non-numeric part counts as 0. For example, "1.2.3" against "1.10.0"
                 // gives 2 < 10, so -1.
-                int x = i < A.Length && int.TryParse(A[i], out var px) ? px : 0;
-                int y = i < B.Length && int.TryParse(B[i], out var py) ? py : 0;
+                int x = i < aParts.Length && int.TryParse(aParts[i], out var px) ? px : 0;
+                int y = i < bParts.Length && int.TryParse(bParts[i], out var py) ? py : 0;
                 if (x != y) return x.CompareTo(y);
             }
             // A release ranks above any of its tags. For example, 1.0.0-rc.1 < 1.0.0.
-            if (av == null || bv == null) return av != null ? -1 : bv != null ? 1 : 0;   // a tag is lower than the release
-            var sa = av.Split('.'); var sb = bv.Split('.');
+            if (aTag == null || bTag == null) return aTag != null ? -1 : bTag != null ? 1 : 0;   // a tag is lower than the release
+            var sa = aTag.Split('.'); var sb = bTag.Split('.');
             for (int i = 0; i < Math.Max(sa.Length, sb.Length); i++)
             {
                 // A shorter tag ranks lower when the shared fields are equal. For example, alpha <
