@@ -30,11 +30,10 @@ namespace VTuber.Avatar
         public static string[] ListAvatarFiles()
         {
             if (!Directory.Exists(AvatarDir)) return new string[0];
-            var files = Directory.GetFiles(AvatarDir)
+            return Directory.GetFiles(AvatarDir)
                 .Where(IsAvatarFile)
                 .OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            return files;
         }
 
         public static bool IsAvatarFile(string f) =>
