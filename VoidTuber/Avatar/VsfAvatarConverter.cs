@@ -310,10 +310,10 @@ namespace VTuber.Avatar
                     m.SetFloat("_LightingMinLightBrightness", 0.05f);
 
                     // mat cap
-                    var mat = m.GetTexture("_MatCapTex");
-                    if (mat && F("_UseMatCap", 0f) > 0.5f)
+                    var matcapTex = m.GetTexture("_MatCapTex");
+                    if (matcapTex && F("_UseMatCap", 0f) > 0.5f)
                     {
-                        m.SetTexture("_Matcap", mat);
+                        m.SetTexture("_Matcap", matcapTex);
                         var matcapBlend = F("_MatCapBlend", 1f);
                         // lilToon's blend mode 1 and any unknown mode fall through to additive.
                         switch ((int)F("_MatCapBlendMode", 1f))
@@ -598,7 +598,7 @@ namespace VTuber.Avatar
                 c.target = vc.TargetTransform;
                 c.active = vc.IsActive; c.weight = vc.GlobalWeight;
                 c.localSpace = vc.SolveInLocalSpace;
-                c.executionGroup = (int)vc.cachedExecutionGroupIndex;
+                c.executionGroup = vc.cachedExecutionGroupIndex;
                 c.positionAtRest = vc.PositionAtRest; c.rotationAtRest = vc.RotationAtRest; c.scaleAtRest = vc.ScaleAtRest;
                 c.positionOffset = vc.PositionOffset; c.rotationOffset = vc.RotationOffset; c.scaleOffset = vc.ScaleOffset;
                 c.affectsPosX = vc.AffectsPositionX; c.affectsPosY = vc.AffectsPositionY; c.affectsPosZ = vc.AffectsPositionZ;
