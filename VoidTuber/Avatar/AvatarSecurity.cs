@@ -293,12 +293,12 @@ namespace VTuber.Avatar
         // drop destroyed keys
         void Forget()
         {
-            var dead = new List<VTuber.Runtime.VTContact>();
-            foreach (var k in owners.Keys) if (!k) dead.Add(k);
-            foreach (var k in dead) owners.Remove(k);
-            var dead2 = new List<VTuber.Runtime.VTContactReceiver>();
-            foreach (var k in touching.Keys) if (!k) dead2.Add(k);
-            foreach (var k in dead2) { touching.Remove(k); pulseUntil.Remove(k); }
+            var deadContacts = new List<VTuber.Runtime.VTContact>();
+            foreach (var k in owners.Keys) if (!k) deadContacts.Add(k);
+            foreach (var k in deadContacts) owners.Remove(k);
+            var deadReceivers = new List<VTuber.Runtime.VTContactReceiver>();
+            foreach (var k in touching.Keys) if (!k) deadReceivers.Add(k);
+            foreach (var k in deadReceivers) { touching.Remove(k); pulseUntil.Remove(k); }
             withBuiltIns.RemoveWhere(i => !i);
         }
 
@@ -342,16 +342,16 @@ namespace VTuber.Avatar
                     ("L", HumanBodyBones.LeftHand, HumanBodyBones.LeftMiddleProximal, HumanBodyBones.LeftFoot),
                     ("R", HumanBodyBones.RightHand, HumanBodyBones.RightMiddleProximal, HumanBodyBones.RightFoot)})
                 {
-                    var u = B(hand);
+                    var wrist = B(hand);
                     var k = B(knuckle);
                     // The palm centre sits midway between the wrist and the middle-finger knuckle.
                     // Without a knuckle it falls back to the wrist.
-                    if (u) SetBuiltIn(u, k ? (u.position + k.position) * 0.5f : u.position, 0.05f * unit, new[] { "Hand", "Hand" + side });
+                    if (wrist) SetBuiltIn(wrist, k ? (wrist.position + k.position) * 0.5f : wrist.position, 0.05f * unit, new[] { "Hand", "Hand" + side });
                     var ft = B(foot);
                     // feet are tagged Foot so they never count as hands
                     if (ft) SetBuiltIn(ft, ft.position, 0.06f * unit, new[] { "Foot", "Foot" + side });
-                    bool mir = side == "L";
-                    foreach (var (finger, tip) in new[] { ("Index", mir ? HumanBodyBones.LeftIndexDistal : HumanBodyBones.RightIndexDistal), ("Middle", mir ? HumanBodyBones.LeftMiddleDistal : HumanBodyBones.RightMiddleDistal), ("Ring", mir ? HumanBodyBones.LeftRingDistal : HumanBodyBones.RightRingDistal), ("Little", mir ? HumanBodyBones.LeftLittleDistal : HumanBodyBones.RightLittleDistal) })
+                    bool left = side == "L";
+                    foreach (var (finger, tip) in new[] { ("Index", left ? HumanBodyBones.LeftIndexDistal : HumanBodyBones.RightIndexDistal), ("Middle", left ? HumanBodyBones.LeftMiddleDistal : HumanBodyBones.RightMiddleDistal), ("Ring", left ? HumanBodyBones.LeftRingDistal : HumanBodyBones.RightRingDistal), ("Little", left ? HumanBodyBones.LeftLittleDistal : HumanBodyBones.RightLittleDistal) })
                     {
                         var t = B(tip);
                         if (t) SetBuiltIn(t, t.position, 0.012f * unit, new[] { "Finger", "Finger" + side, "Finger" + finger, "Finger" + finger + side });
