@@ -314,7 +314,7 @@ namespace VTuber.Avatar
                 // of summing past 1.
                 goal[k] = goal.TryGetValue(k, out float g) ? Mathf.Max(g, w) : w;
             }
-            if (r.clip != null) clipGoal[r.clip] = clipGoal.TryGetValue(r.clip, out float g2) ? Mathf.Max(g2, w) : w;
+            if (r.clip != null) clipGoal[r.clip] = clipGoal.TryGetValue(r.clip, out float old) ? Mathf.Max(old, w) : w;
         }
 
         /// <summary>Swap Left↔Right in the name, so each side keeps its own shape even where left and
@@ -407,9 +407,9 @@ namespace VTuber.Avatar
             fxShapes.Clear();
             for (int i = 0; i < fxOrdered.Count;)
             {
-                int L = fxOrdered[i].layer;
+                int layer = fxOrdered[i].layer;
                 layerShapes.Clear();
-                while (i < fxOrdered.Count && fxOrdered[i].layer == L)
+                while (i < fxOrdered.Count && fxOrdered[i].layer == layer)
                 {
                     var (_, clip, w) = fxOrdered[i++];
                     foreach (var b in clip.bindings)
@@ -512,7 +512,7 @@ namespace VTuber.Avatar
                 bool on = kv.Value;
                 const float fxMargin = 0.5f; // a layer's clip decides from half weight up
                 int runner = -1; float runnerW = fxMargin; bool runnerOn = on; bool runnerRun = false;
-                foreach (var (layer, f, w) in fxOrdered)
+                foreach (var (layer, clip, w) in fxOrdered)
                 {
                     // A new layer number ends the previous run: its top clip's setting, if any,
                     // becomes the state the next layer starts from, so later layers win.
@@ -520,7 +520,7 @@ namespace VTuber.Avatar
                     // Within a layer only a clip at or above the heaviest weight seen so far, and
                     // at least half weight, may set the flag.
                     if (w < runnerW) continue; // only the TOP clip of a run decides the layer
-                    foreach (var b in f.bindings)
+                    foreach (var b in clip.bindings)
                         if (b.kind == VTExpressionClips.Kind.Active && b.transform == kv.Key)
                         { runnerOn = b.value > 0.5f; runnerW = w; runnerRun = true; }
                 }
