@@ -157,7 +157,7 @@ namespace VTuber.Avatar
                 string side = (a == 0 ? "Left " : "Right ");
                 for (int fi = 0; fi < 5; fi++)
                 {
-                    string[] join = { "1 Stretched", "Spread", "2 Stretched", "3 Stretched" };
+                    string[] jointNames = { "1 Stretched", "Spread", "2 Stretched", "3 Stretched" };
                     var baseBones = a == 0
                         ? new[] { HumanBodyBones.LeftThumbProximal, HumanBodyBones.LeftIndexProximal, HumanBodyBones.LeftMiddleProximal,
                                   HumanBodyBones.LeftRingProximal, HumanBodyBones.LeftLittleProximal }
@@ -166,7 +166,7 @@ namespace VTuber.Avatar
                     for (int j = 0; j < 4; j++)
                     {
                         int r = fi * 4 + j;
-                        arm.muscle[r] = System.Array.IndexOf(names, side + FingerNames[fi] + " " + join[j]);
+                        arm.muscle[r] = System.Array.IndexOf(names, side + FingerNames[fi] + " " + jointNames[j]);
                         arm.degFar[r] = 0;
                         arm.mRest[r] = rest[arm.muscle[r]];   // curl 0 = the avatar's own rest pose
                         // The far value is -1 for the curl joints and +1 for the spread.
@@ -174,8 +174,7 @@ namespace VTuber.Avatar
                         // The 1st joint and the spread both move the proximal bone, the 2nd and
                         // 3rd the bones after it. Directions are taken in hand space when the
                         // hand exists, so the probe is independent of the arm's pose.
-                        var b = anim.GetBoneTransform(baseBones[fi] + (j <= 1 ? 0 : j - 1));
-                        Transform bone = b;
+                        Transform bone = anim.GetBoneTransform(baseBones[fi] + (j <= 1 ? 0 : j - 1));
                         // The local function captures bone and is only called after the null and
                         // child check below.
                         Vector3 Dir() { var t = bone.GetChild(0); return arm.hand ? Quaternion.Inverse(arm.hand.rotation) * (t.position - bone.position) : t.position - bone.position; }
@@ -303,9 +302,9 @@ namespace VTuber.Avatar
             torsoW = Mathf.MoveTowards(torsoW, seen ? 1 : 0, dt / FadeTime);
             if (seen)
             {
-                float lean = hub.TorsoYaw * torsoAmount;
+                float yaw = hub.TorsoYaw * torsoAmount;
                 float roll = hub.TorsoRoll * torsoAmount;
-                var target = mirror ? Quaternion.Euler(0, -lean, -roll) : Quaternion.Euler(0, lean, roll);
+                var target = mirror ? Quaternion.Euler(0, -yaw, -roll) : Quaternion.Euler(0, yaw, roll);
                 // Eases at half the arm rate, which makes the torso steadier than the limbs.
                 torsoS = Quaternion.Slerp(torsoS, target, Ease(dt) * 0.5f);
             }
