@@ -114,11 +114,11 @@ namespace VTuber.Tracking
                     return;
                 default:
                     // Signed parameters split into two non-negative expressions: -0.4 gives 0 to
-                    // Item1 and 0.4 to Item2.
+                    // plus and 0.4 to minus.
                     if (ExpressionMap.SignedVrcft.TryGetValue(name, out var pair))
                     {
-                        hub.SetExpression(pair.Item1, Mathf.Max(0f, v));
-                        hub.SetExpression(pair.Item2, Mathf.Max(0f, -v));
+                        hub.SetExpression(pair.plus, Mathf.Max(0f, v));
+                        hub.SetExpression(pair.minus, Mathf.Max(0f, -v));
                         return;
                     }
                     // Names ending in a digit or in "Negative" are skipped rather than sent as
