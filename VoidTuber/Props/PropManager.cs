@@ -308,16 +308,16 @@ namespace VTuber.Props
             if (go.transform.parent != parent) go.transform.SetParent(parent, false);
             // bone children inherit the model's scale — compensate, and undo the bone's rest rotation
             // so Pos/Rot mean the same for any model
-            var model = parent == sceneRoot ? 1f : Mathf.Max(0.0001f, parent.lossyScale.x) / Mathf.Max(0.0001f, Mathf.Abs(rig.anim.transform.lossyScale.x));
+            var modelScale = parent == sceneRoot ? 1f : Mathf.Max(0.0001f, parent.lossyScale.x) / Mathf.Max(0.0001f, Mathf.Abs(rig.anim.transform.lossyScale.x));
             // The rest rotation is undone so the saved position and rotation mean the same thing
             // on any model, whatever way its bone points at rest.
             var lean = parent != sceneRoot && rig.restRot.TryGetValue(parent, out var r) ? r : Quaternion.identity;
             // X is negated so a saved offset keeps the same side of the avatar when placed on a
             // bone.
             var offset = new Vector3(-p.position.x, p.position.y, p.position.z);
-            go.transform.localPosition = Quaternion.Inverse(lean) * offset / model;
+            go.transform.localPosition = Quaternion.Inverse(lean) * offset / modelScale;
             go.transform.localRotation = Quaternion.Inverse(lean) * Quaternion.Euler(p.rotation);
-            go.transform.localScale = Vector3.one * p.scale / model;
+            go.transform.localScale = Vector3.one * p.scale / modelScale;
             go.SetActive(p.visible);
             var bill = go.GetComponent<Billboard>();
             if (p.faceCamera && !bill) go.AddComponent<Billboard>();
@@ -466,8 +466,8 @@ namespace VTuber.Props
         async Task LoadBundle(string path, Transform parent)
         {
             // the same file check as avatars
-            var header = VTuber.Avatar.AvatarSecurity.CheckFile(path, out var bundleOffset);
-            if (header != null) throw new Exception(header);
+            var error = VTuber.Avatar.AvatarSecurity.CheckFile(path, out var bundleOffset);
+            if (error != null) throw new Exception(error);
             // The bundle is read starting at the offset the file check returned, not from the
             // start of the file.
             var req = AssetBundle.LoadFromFileAsync(path, 0, bundleOffset);
@@ -491,8 +491,8 @@ namespace VTuber.Props
             if (!parent || parent.gameObject.activeInHierarchy) throw new Exception("internal: props must load under an inactive parent");
             var go = Instantiate(tpl, parent);
             go.name = VTuber.Avatar.AvatarSecurity.SafeName(tpl.name, "Prop");
-            var R = VTuber.Avatar.AvatarSecurity.Sanitize(go);                 // strip what a prop file mustn't carry
-            if (R.removed > 0 || R.clamped > 0) Debug.Log($"[Props] {Path.GetFileName(path)} security: {R}");
+            var report = VTuber.Avatar.AvatarSecurity.Sanitize(go);                 // strip what a prop file mustn't carry
+            if (report.removed > 0 || report.clamped > 0) Debug.Log($"[Props] {Path.GetFileName(path)} security: {report}");
             int swapped = VTuber.Avatar.VsfAvatarConverter.ReplaceUnsupportedShaders(go, false);
             if (swapped > 0) Debug.Log($"[Props] {swapped} material(s) had shaders that can't run here: using VTuber/Toon");
         }
