@@ -84,13 +84,13 @@ namespace VTuber.Output
             try
             {
                 Vtpw.vtpw_init();
-                if ((kinds & 1) != 0) video = Vtpw.vtpw_video_create_ex(nodeName, width, height, fps, 0);
-                if ((kinds & 2) != 0) stream = Vtpw.vtpw_video_create_ex(nodeName + " (Spout)", width, height, fps, 1);
+                if ((kinds & OutputTargets.Webcam) != 0) video = Vtpw.vtpw_video_create_ex(nodeName, width, height, fps, 0);
+                if ((kinds & OutputTargets.Stream) != 0) stream = Vtpw.vtpw_video_create_ex(nodeName + " (Spout)", width, height, fps, 1);
                 // Error is set only when a node kind was requested and none could be created;
                 // webcam failures go to VcamError.
                 Error = (kinds & 3) != 0 && video == IntPtr.Zero && stream == IntPtr.Zero
                     ? "Could not create the PipeWire video output" : null;
-                if ((kinds & 4) != 0) OpenVcam();
+                if ((kinds & OutputTargets.VirtualCamera) != 0) OpenVcam();
                 Debug.Log($"[PipeWire] '{nodeName}' {width}x{height}@{fps}: camera-style {(video != IntPtr.Zero ? "on" : "off")}, Spout-style stream {(stream != IntPtr.Zero ? "on" : "off")} (vtpw {Vtpw.Version})");
             }
             catch (DllNotFoundException e)
@@ -159,7 +159,7 @@ namespace VTuber.Output
         void StartSpout()
         {
             Error = null;
-            if ((kinds & 4) != 0)
+            if ((kinds & OutputTargets.VirtualCamera) != 0)
                 VcamError = "The virtual webcam isn't available on Windows yet — use OBS's Virtual Camera.";
             // With neither node kind requested no sender is created, but the webcam message still
             // stands.
