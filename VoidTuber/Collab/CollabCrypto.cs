@@ -114,11 +114,11 @@ namespace VTuber.Collab
             int n;
             while ((n = ReadFull(input, buf)) > 0)
             {
-                byte[] sealed_ = Seal(buf, 0, n);
+                byte[] sealedChunk = Seal(buf, 0, n);
                 // Length prefix uses BitConverter, so it is in the machine's native byte order on
                 // both ends.
-                output.Write(BitConverter.GetBytes(sealed_.Length), 0, 4);
-                output.Write(sealed_, 0, sealed_.Length);
+                output.Write(BitConverter.GetBytes(sealedChunk.Length), 0, 4);
+                output.Write(sealedChunk, 0, sealedChunk.Length);
                 done += n;
                 if (total > 0) progress?.Invoke((float)done / total);
             }
@@ -136,9 +136,9 @@ namespace VTuber.Collab
                 // Rejects lengths that a 1 MiB chunk could never produce before allocating for
                 // them.
                 if (n <= 0 || n > (1 << 21)) return false;
-                byte[] sealed_ = new byte[n];
-                if (ReadFull(input, sealed_) != n) return false;
-                byte[] plain = Open(sealed_, 0, n);
+                byte[] sealedChunk = new byte[n];
+                if (ReadFull(input, sealedChunk) != n) return false;
+                byte[] plain = Open(sealedChunk, 0, n);
                 if (plain == null) return false;
                 // Chunks are written as they verify, so output may hold earlier chunks when a
                 // later one fails.

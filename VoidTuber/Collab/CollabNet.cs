@@ -309,8 +309,8 @@ namespace VTuber.Collab
         {
             if (udp == null) return;
             var bundle = string.Join(",", MyCandidates().Select(e => e.ToString()));
-            var sealed_ = Crypto.Seal(Encoding.UTF8.GetBytes(bundle));
-            SendText("{\"t\":\"signal\",\"to\":\"" + to + "\",\"data\":\"" + Convert.ToBase64String(sealed_) + "\"}");
+            var sealedCandidates = Crypto.Seal(Encoding.UTF8.GetBytes(bundle));
+            SendText("{\"t\":\"signal\",\"to\":\"" + to + "\",\"data\":\"" + Convert.ToBase64String(sealedCandidates) + "\"}");
         }
 
         void OnSignal(string from, string data)
