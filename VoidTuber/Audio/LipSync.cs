@@ -249,15 +249,15 @@ namespace VTuber.Audio
             if (!enabledLipSync) return;
 
             float aa = vis[0], E = vis[1], ih = vis[2], oh = vis[3], ou = vis[4];
-            avc("JawOpen", aa * 0.8f + oh * 0.5f + E * 0.35f + ih * 0.25f + ou * 0.2f);
-            avc("LipFunnel", oh * 0.6f);
-            avc("LipPucker", ou * 0.8f);
-            avc("MouthStretchLeft", E * 0.4f); avc("MouthStretchRight", E * 0.4f);
-            avc("MouthSmileLeft", ih * 0.25f); avc("MouthSmileRight", ih * 0.25f);
+            RaiseShape("JawOpen", aa * 0.8f + oh * 0.5f + E * 0.35f + ih * 0.25f + ou * 0.2f);
+            RaiseShape("LipFunnel", oh * 0.6f);
+            RaiseShape("LipPucker", ou * 0.8f);
+            RaiseShape("MouthStretchLeft", E * 0.4f); RaiseShape("MouthStretchRight", E * 0.4f);
+            RaiseShape("MouthSmileLeft", ih * 0.25f); RaiseShape("MouthSmileRight", ih * 0.25f);
         }
 
         // Raises (never lowers) a shape something else has already set.
-        void avc(string k, float v)
+        void RaiseShape(string k, float v)
         {
             if (v <= 0.001f) return;
             face.Overrides[k] = face.Overrides.TryGetValue(k, out var o) ? Mathf.Max(o, v) : v;
