@@ -261,7 +261,7 @@ namespace VTuber.Collab
                 m.wantedProps[id] = new RemotePlaced
                 {
                     sha = sha, ext = ext, size = size,
-                    p = new PropManager.Placed
+                    placed = new PropManager.Placed
                     {
                         id = id,
                         name = "partner prop",
@@ -298,7 +298,7 @@ namespace VTuber.Collab
             {
                 if (m.propObjects.TryGetValue(kv.Key, out var held))
                 {
-                    if (held.Item2) props.Attach(held.Item2, kv.Value.p, m.rig);
+                    if (held.Item2) props.Attach(held.Item2, kv.Value.placed, m.rig);
                     continue;
                 }
                 m.propObjects[kv.Key] = (kv.Value.sha, null); // claimed; filled in when ready
@@ -323,7 +323,7 @@ namespace VTuber.Collab
                 return;
             }
             m.propObjects[id] = (sha, go);
-            props.Attach(go, w.p, m.rig);
+            props.Attach(go, w.placed, m.rig);
         }
 
         /// <summary>Gets a prop file we've been told about, from the store. The

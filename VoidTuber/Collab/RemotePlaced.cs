@@ -10,7 +10,7 @@ namespace VTuber.Collab
     /// </summary>
     public class RemotePlaced
     {
-        public PropManager.Placed p;
+        public PropManager.Placed placed;
         public string sha;
         public string ext;
         public long size;
