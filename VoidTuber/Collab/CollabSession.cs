@@ -269,7 +269,7 @@ namespace VTuber.Collab
                         position = Vec(d, "pos", 1f),
                         rotation = Vec(d, "rot", 360f),
                         scale = Num(d, "scale", 1, 0.01f, 5),
-                        faceCamera = d.TryGetValue("face", out var f) && f is bool v2 && v2,
+                        faceCamera = d.TryGetValue("face", out var f) && f is bool faces && faces,
                         visible = true,
                     },
                 };
@@ -390,13 +390,13 @@ namespace VTuber.Collab
                     using (var o = File.Create(outPath + ".part"))
                         if (!crypto.OpenFile(i, o)) return "damaged";
                     if (Sha256(outPath + ".part") != sha) return "doesn't match";
-                    string part = outPath + ".check" + System.IO.Path.GetExtension(outPath);
-                    File.Move(outPath + ".part", part);
+                    string checkPath = outPath + ".check" + System.IO.Path.GetExtension(outPath);
+                    File.Move(outPath + ".part", checkPath);
                     // Checked here too, not only before upload: no message can
                     // smuggle an unsafe file in under an allowed extension.
-                    try { PropSecurity.Check(part); }
-                    catch (Exception ex) { File.Delete(part); return ex.Message; }
-                    File.Move(part, outPath);
+                    try { PropSecurity.Check(checkPath); }
+                    catch (Exception ex) { File.Delete(checkPath); return ex.Message; }
+                    File.Move(checkPath, outPath);
                     return null;
                 }
                 catch (Exception e) { return e.Message; }
@@ -732,8 +732,8 @@ namespace VTuber.Collab
                         if (string.IsNullOrEmpty(ev.file)) break;
                         filesInStore.Add(ev.file);
                         storeSizes[ev.file] = ev.size;
-                        foreach (var m2 in Members.Values)
-                            if (m2.file == ev.file) Fetch(m2);
+                        foreach (var member in Members.Values)
+                            if (member.file == ev.file) Fetch(member);
                         OnPropFileAvailable(ev.file);
                         break;
 
