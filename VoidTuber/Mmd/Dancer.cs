@@ -16,7 +16,7 @@ namespace VTuber.Mmd
         public float frame;
         Transform root;
         Vector3 restHips, restAnkleL, restAnkleR, restToeL, restToeR;
-        float s;
+        float scale;
         public Vector3 shift;
         bool fkL, fkR;
         float restHeadY;
@@ -59,10 +59,10 @@ namespace VTuber.Mmd
             restToeR = B(HumanBodyBones.RightToes) ? L(HumanBodyBones.RightToes) : restAnkleR + new Vector3(0, -restAnkleR.y * 0.7f, leg * 0.25f);
             // Model units per motion unit; a 0.95 leg length gives 0.1. Clamped so an odd rig
             // cannot scale motion by zero or wildly.
-            s = Mathf.Clamp(leg / MMD_LEG, 0.01f, 0.2f);
+            scale = Mathf.Clamp(leg / MMD_LEG, 0.01f, 0.2f);
 
             // Root shift from the motion's mean standing spot
-            shift = CP(vmd.MeanSpot()) * (MMD_UNIT / root.lossyScale.y - s);
+            shift = CP(vmd.MeanSpot()) * (MMD_UNIT / root.lossyScale.y - scale);
 
             // Arm offsets: rotate the rest arms onto the A-pose angle
             aoffL = ArmOffset(HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, -1f);
@@ -82,8 +82,8 @@ namespace VTuber.Mmd
         Transform B(HumanBodyBones h) { return bone[(int)h]; }
 
         /// <summary>Centers the motion's mean standing spot on the root</summary>
-        public void CenterOnSpot() { shift = -CP(vmd.MeanSpot()) * s; }
-        public float Scale { get { return s; } }
+        public void CenterOnSpot() { shift = -CP(vmd.MeanSpot()) * scale; }
+        public float Scale { get { return scale; } }
         public Vector3 Shift { get { return shift; } }
         public float HeadHeight { get { return restHeadY; } }
         public Transform MeshPivot { get { return meshPivot; } }
@@ -106,7 +106,7 @@ namespace VTuber.Mmd
         }
 
         Quaternion Q(B b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CQ(r); }
-        Vector3 P(B b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CP(t) * s; }
+        Vector3 P(B b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CP(t) * scale; }
 
         void Set(HumanBodyBones h, Quaternion d)
         {
