@@ -75,8 +75,8 @@ namespace VTuber.Mmd
             for (meshPivot = B(HumanBodyBones.Hips); meshPivot.parent != null && meshPivot.parent != root; meshPivot = meshPivot.parent) { }
             restPivot = meshPivot.localPosition;
             sink = Mathf.Max(0f, Mathf.Min(restToeL.y, restToeR.y));
-            fkL = !vmd.Has(Mmd.B.LLegIK) && vmd.Has(Mmd.B.LLeg);
-            fkR = !vmd.Has(Mmd.B.RLegIK) && vmd.Has(Mmd.B.RLeg);
+            fkL = !vmd.Has(Mmd.Bone.LLegIK) && vmd.Has(Mmd.Bone.LLeg);
+            fkR = !vmd.Has(Mmd.Bone.RLegIK) && vmd.Has(Mmd.Bone.RLeg);
             return true;
         }
         Transform B(HumanBodyBones h) { return bone[(int)h]; }
@@ -105,8 +105,8 @@ namespace VTuber.Mmd
             return Quaternion.FromToRotation(d, new Vector3(side * Mathf.Cos(a), -Mathf.Sin(a), 0));
         }
 
-        Quaternion Q(B b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CQ(r); }
-        Vector3 P(B b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CP(t) * scale; }
+        Quaternion Q(Bone b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CQ(r); }
+        Vector3 P(Bone b) { Quaternion r; Vector3 t; vmd.Sample(b, frame, out t, out r); return CP(t) * scale; }
 
         void Set(HumanBodyBones h, Quaternion d)
         {
@@ -129,15 +129,15 @@ namespace VTuber.Mmd
 
         void Pose()
         {
-            Quaternion all = Q(Mmd.B.ParentAll), ctr = Q(Mmd.B.Center), gr = Q(Mmd.B.Groove), wa = Q(Mmd.B.Waist);
-            Vector3 allP = P(Mmd.B.ParentAll) + shift;
-            Vector3 hips = allP + all * (restHips + P(Mmd.B.Center) + ctr * (P(Mmd.B.Groove) + gr * P(Mmd.B.Waist)));
+            Quaternion all = Q(Mmd.Bone.ParentAll), ctr = Q(Mmd.Bone.Center), gr = Q(Mmd.Bone.Groove), wa = Q(Mmd.Bone.Waist);
+            Vector3 allP = P(Mmd.Bone.ParentAll) + shift;
+            Vector3 hips = allP + all * (restHips + P(Mmd.Bone.Center) + ctr * (P(Mmd.Bone.Groove) + gr * P(Mmd.Bone.Waist)));
             B(HumanBodyBones.Hips).position = root.TransformPoint(hips);
 
-            Quaternion body = all * ctr * gr * wa, lower = body * Q(Mmd.B.Lower), upper = body * Q(Mmd.B.Upper),
-                       k1 = upper * Q(Mmd.B.Upper2), k2 = k1 * Q(Mmd.B.Upper3), nk = k2 * Q(Mmd.B.Neck), hd = nk * Q(Mmd.B.Head), ey = hd * Q(Mmd.B.Eyes);
+            Quaternion body = all * ctr * gr * wa, lower = body * Q(Mmd.Bone.Lower), upper = body * Q(Mmd.Bone.Upper),
+                       k1 = upper * Q(Mmd.Bone.Upper2), k2 = k1 * Q(Mmd.Bone.Upper3), nk = k2 * Q(Mmd.Bone.Neck), hd = nk * Q(Mmd.Bone.Head), ey = hd * Q(Mmd.Bone.Eyes);
             Set(HumanBodyBones.Hips, lower); Set(HumanBodyBones.Spine, upper); Set(HumanBodyBones.Chest, k1); Set(HumanBodyBones.UpperChest, k2);
-            Set(HumanBodyBones.Neck, nk); Set(HumanBodyBones.Head, hd); Set(HumanBodyBones.LeftEye, ey * Q(Mmd.B.LEye)); Set(HumanBodyBones.RightEye, ey * Q(Mmd.B.REye));
+            Set(HumanBodyBones.Neck, nk); Set(HumanBodyBones.Head, hd); Set(HumanBodyBones.LeftEye, ey * Q(Mmd.Bone.LEye)); Set(HumanBodyBones.RightEye, ey * Q(Mmd.Bone.REye));
 
             Arm(k2, true); Arm(k2, false);
 
@@ -158,15 +158,15 @@ namespace VTuber.Mmd
         // Per-side bone ids, resolved by name with an "L"/"R" prefix
         class Side
         {
-            public B ShoulderP, Shoulder, Arm, ArmTwist, Elbow, HandTwist, Wrist;
-            public B Thumb0, Thumb1, Thumb2, Index1, Index2, Index3, Middle1, Middle2, Middle3;
-            public B Ring1, Ring2, Ring3, Little1, Little2, Little3;
-            public B Leg, Knee, Ankle, LegIKParent, LegIK, ToeIK;
+            public Bone ShoulderP, Shoulder, Arm, ArmTwist, Elbow, HandTwist, Wrist;
+            public Bone Thumb0, Thumb1, Thumb2, Index1, Index2, Index3, Middle1, Middle2, Middle3;
+            public Bone Ring1, Ring2, Ring3, Little1, Little2, Little3;
+            public Bone Leg, Knee, Ankle, LegIKParent, LegIK, ToeIK;
             static Side Make(string p)
             {
                 var s = new Side();
                 foreach (var f in typeof(Side).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
-                    f.SetValue(s, (B)Enum.Parse(typeof(B), p + f.Name));
+                    f.SetValue(s, (Bone)Enum.Parse(typeof(Bone), p + f.Name));
                 return s;
             }
             public static readonly Side L = Make("L"), R = Make("R");
@@ -197,7 +197,7 @@ namespace VTuber.Mmd
             Finger(hand, fore, left ? HumanBodyBones.LeftLittleProximal : HumanBodyBones.RightLittleProximal, s.Little1, s.Little2, s.Little3);
         }
 
-        void Finger(Quaternion wrist, Quaternion aoff, HumanBodyBones proximal, B j1, B j2, B j3)
+        void Finger(Quaternion wrist, Quaternion aoff, HumanBodyBones proximal, Bone j1, Bone j2, Bone j3)
         {
             Quaternion a = wrist * Q(j1), b = a * Q(j2), c = b * Q(j3);
             Set(proximal, a * aoff);

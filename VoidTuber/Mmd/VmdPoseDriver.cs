@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace VTuber.Mmd
 {
-    public enum B
+    public enum Bone
     {
         ParentAll, Center, Groove, Waist, Upper, Upper2, Upper3, Lower, Neck, Head, Eyes,
         LEye, LShoulderP, LShoulder, LArm, LArmTwist, LElbow, LHandTwist, LWrist,
@@ -22,14 +22,14 @@ namespace VTuber.Mmd
 
     public class Vmd
     {
-        public readonly BoneTrack[] bones = new BoneTrack[(int)B.Count];
+        public readonly BoneTrack[] bones = new BoneTrack[(int)Bone.Count];
         public readonly Dictionary<string, MorphTrack> morphs = new Dictionary<string, MorphTrack>();
         public readonly List<(int frame, bool left, bool right)> ikSwitches = new List<(int, bool, bool)>();
         public CameraTrack camera;
         public string path;
         public int boneFrameCount, lastFrame;
 
-        public bool Has(B b) { return bones[(int)b] != null; }
+        public bool Has(Bone b) { return bones[(int)b] != null; }
 
         static string Hex(byte[] buf, int o, int len)
         {
@@ -49,14 +49,14 @@ namespace VTuber.Mmd
             int o = 30;                                     // "Vocaloid Motion Data 0002" + padding
             o += Encoding.ASCII.GetString(b, 0, 25) == "Vocaloid Motion Data 0002" ? 20 : 10;
 
-            var groups = new Dictionary<B, List<(int frame, Vector3 p, Quaternion q, int curve)>>();
+            var groups = new Dictionary<Bone, List<(int frame, Vector3 p, Quaternion q, int curve)>>();
             int n = BitConverter.ToInt32(b, o); o += 4;
             v.boneFrameCount = n;
             for (int i = 0; i < n && o + 111 <= b.Length; i++, o += 111)
             {
                 int f = BitConverter.ToInt32(b, o + 15);
                 v.lastFrame = Math.Max(v.lastFrame, f);
-                if (!Names.Bones.TryGetValue(Hex(b, o, 15), out B bn)) continue;
+                if (!Names.Bones.TryGetValue(Hex(b, o, 15), out Bone bn)) continue;
                 var p = new Vector3(BitConverter.ToSingle(b, o + 19), BitConverter.ToSingle(b, o + 23), BitConverter.ToSingle(b, o + 27));
                 var q = new Quaternion(BitConverter.ToSingle(b, o + 31), BitConverter.ToSingle(b, o + 35), BitConverter.ToSingle(b, o + 39), BitConverter.ToSingle(b, o + 43));
                 if (!groups.TryGetValue(bn, out var g)) groups[bn] = g = new List<(int, Vector3, Quaternion, int)>();
@@ -159,7 +159,7 @@ namespace VTuber.Mmd
         }
 
         /// <summary>そのフレームの値。トラックが無いボーンは恒等。</summary>
-        public void Sample(B b, float f, out Vector3 p, out Quaternion r)
+        public void Sample(Bone b, float f, out Vector3 p, out Quaternion r)
         {
             var t = bones[(int)b];
             if (t == null) { p = Vector3.zero; r = Quaternion.identity; return; }
@@ -184,7 +184,7 @@ namespace VTuber.Mmd
         /// </summary>
         public bool SameMotion(Vmd o)
         {
-            for (int i = 0; i < (int)B.Count; i++)
+            for (int i = 0; i < (int)Bone.Count; i++)
             {
                 var a = bones[i]; var c = o.bones[i];
                 if ((a == null) != (c == null)) return false;
@@ -212,8 +212,8 @@ namespace VTuber.Mmd
             var sum = Vector3.zero; int n = 0;
             for (int f = 0; f <= lastFrame; f += 30)
             {
-                Sample(B.ParentAll, f, out var p, out _);
-                Sample(B.Center, f, out var c, out _);
+                Sample(Bone.ParentAll, f, out var p, out _);
+                Sample(Bone.Center, f, out var c, out _);
                 sum += p + c; n++;
             }
             sum /= Mathf.Max(1, n); sum.y = 0;
