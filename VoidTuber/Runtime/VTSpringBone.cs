@@ -288,7 +288,7 @@ namespace VTuber.Runtime
                     // put back at bone length.
                     if (!c.Resolve(ref restProbe, rad) && c.Resolve(ref p, rad))
                     {
-                        Vector3 t = head; p = t + (p - t).normalized * len;
+                        p = head + (p - head).normalized * len;
                     }
                 }
             }
