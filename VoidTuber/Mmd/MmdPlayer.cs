@@ -113,16 +113,16 @@ namespace VTuber.Mmd
             var vmds = files.Where(f => f.EndsWith(".vmd", StringComparison.OrdinalIgnoreCase)).ToList();
             var audio = files.FirstOrDefault(f => f.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase));
             // Body motion: not camera/facial/lip; prefer "character" files, then the shortest path.
-            var motion = vmds.Where(f => !td(f).Contains("camera") && !td(f).Contains("facial") && !td(f).Contains("lip"))
-                .OrderByDescending(i => td(i).Contains("character")).ThenBy(i => i.Length).FirstOrDefault();
+            var motion = vmds.Where(f => !LowerFileName(f).Contains("camera") && !LowerFileName(f).Contains("facial") && !LowerFileName(f).Contains("lip"))
+                .OrderByDescending(i => LowerFileName(i).Contains("character")).ThenBy(i => i.Length).FirstOrDefault();
             if (motion == null || audio == null) return null;
             return new Dance
             {
                 name = Path.GetFileName(dir), title = Path.GetFileName(dir),
                 motion = motion, music = audio,
-                camera = vmds.FirstOrDefault(f => td(f).Contains("camera")) ?? "",
-                facial = vmds.Where(f => td(f).Contains("facial")).ToArray(),
-                subtitles = files.FirstOrDefault(f => td(f) == "lyrics.json") ?? "",
+                camera = vmds.FirstOrDefault(f => LowerFileName(f).Contains("camera")) ?? "",
+                facial = vmds.Where(f => LowerFileName(f).Contains("facial")).ToArray(),
+                subtitles = files.FirstOrDefault(f => LowerFileName(f) == "lyrics.json") ?? "",
             };
         }
 
@@ -130,7 +130,7 @@ namespace VTuber.Mmd
         /// Matching works on the lower-cased file name only, so keywords in parent folder names are
         /// ignored.
         /// </summary>
-        internal static string td(string f) => Path.GetFileName(f).ToLowerInvariant();
+        internal static string LowerFileName(string f) => Path.GetFileName(f).ToLowerInvariant();
 
         // ---------------------------------------------------------------------
         public void Play(Dance d) { Stop(); StartCoroutine(PlayRoutine(d)); }
@@ -340,10 +340,10 @@ namespace VTuber.Mmd
             var off = rot * new Vector3(0, 0, dist);
             // Height offsets and distance are scaled by one sixteenth of the head height; below
             // 0.01 the dancer's Scale is used instead.
-            var panel = dancer.HeadHeight > 0.01f ? dancer.HeadHeight / 16f : dancer.Scale;
-            var localPos = new Vector3(-tl.x * dancer.Scale, tl.y * panel, -tl.z * dancer.Scale)
+            var heightScale = dancer.HeadHeight > 0.01f ? dancer.HeadHeight / 16f : dancer.Scale;
+            var localPos = new Vector3(-tl.x * dancer.Scale, tl.y * heightScale, -tl.z * dancer.Scale)
                          + new Vector3(dancer.Shift.x, 0, dancer.Shift.z)
-                         + new Vector3(-off.x, off.y, -off.z) * panel;
+                         + new Vector3(-off.x, off.y, -off.z) * heightScale;
             var dancerT = dancer.transform;
             // Quaternion.Euler(0, 180, 0) turns the camera to face the dancer's front.
             app.cam.transform.SetPositionAndRotation(dancerT.TransformPoint(localPos),
