@@ -284,16 +284,16 @@ namespace VTuber.App
             {
                 Section(g.Key);
                 var items = g.ToList();
-                int held = ChipGrid(items.Select(x => x.parts.sub).ToList(),
+                int clicked = ChipGrid(items.Select(x => x.parts.sub).ToList(),
                     i => face.Overrides.TryGetValue(items[i].name, out var w) && w > 0f,
                     // "Show every animation" mixes facial expressions with everything else, so
                     // those chips go one per row instead of two.
                     (showAllClips && g.Key == "Other") ? 1 : 2);
                 // ChipGrid returns the clicked index, or a negative number when nothing was
                 // clicked this frame.
-                if (held >= 0)
+                if (clicked >= 0)
                 {
-                    var name = items[held].name;
+                    var name = items[clicked].name;
                     // Removing the key releases the expression; held means present with weight
                     // above zero.
                     if (face.Overrides.ContainsKey(name)) face.Overrides.Remove(name);
@@ -308,9 +308,9 @@ namespace VTuber.App
 
             // Counts only clips with a positive override, so zero-weight entries don't enable the
             // button.
-            int held2 = face.Clips.Count(c => face.Overrides.TryGetValue(c.name, out var w) && w > 0f);
-            GUI.enabled = held2 > 0;
-            if (Button(held2 > 0 ? $"Release all ({held2})" : "Release all"))
+            int heldCount = face.Clips.Count(c => face.Overrides.TryGetValue(c.name, out var w) && w > 0f);
+            GUI.enabled = heldCount > 0;
+            if (Button(heldCount > 0 ? $"Release all ({heldCount})" : "Release all"))
                 foreach (var c in face.Clips) face.Overrides.Remove(c.name);
             GUI.enabled = true;
         }
@@ -529,9 +529,9 @@ namespace VTuber.App
                     showSecret = ToggleRow("My app is Confidential", showSecret || cfg.clientSecret.Length > 0);
                     if (showSecret)
                     {
-                        var s2 = GUILayout.PasswordField(cfg.clientSecret, '•', field, GUILayout.Height(32));
-                        if (s2 != cfg.clientSecret)
-                        { cfg.clientSecret = s2.Trim(); cfg.Save(); }
+                        var secret = GUILayout.PasswordField(cfg.clientSecret, '•', field, GUILayout.Height(32));
+                        if (secret != cfg.clientSecret)
+                        { cfg.clientSecret = secret.Trim(); cfg.Save(); }
                     }
                 }
                 if (!bundled) LoginButton();
