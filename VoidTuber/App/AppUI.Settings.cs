@@ -74,7 +74,7 @@ public partial class AppUI
         string hex = (string)field.GetValue(t);
         // An unparsable hex leaves col at its default, which still draws.
         ColorUtility.TryParseHtmlString(hex, out var col);
-        Rect r = GUILayoutUtility.GetRect(contentW, 34f, GUILayout.ExpandWidth(true));
+        Rect r = GUILayoutUtility.GetRect(contentW, RowH, GUILayout.ExpandWidth(true));
         bool open = editingColour == key;
         if (r.Contains(Event.current.mousePosition) || open) Fill(r, open ? UiTheme.Surface : UiTheme.SurfaceHover, 5);
         GUI.Label(new Rect(r.x + 8f, r.y, r.width - 150f, r.height), label, rowLabel);
@@ -83,13 +83,13 @@ public partial class AppUI
         if (Repaint) UiTheme.DrawRounded(swatch, col, 4, UiTheme.Line);
         // While a field has keyboard focus the half-typed text is kept per key, so a partial value
         // like "1A2" isn't replaced by the stored colour mid-typing.
-        string h = hexEdits.TryGetValue(key, out var hh) && GUIUtility.keyboardControl != 0
-            ? hh : hex.TrimStart('#').ToUpperInvariant();
-        h = GUI.TextField(new Rect(r.xMax - 90f, r.y + 4f, 84f, r.height - 8f), h, fieldCompact);
-        hexEdits[key] = h;
+        string text = hexEdits.TryGetValue(key, out var pending) && GUIUtility.keyboardControl != 0
+            ? pending : hex.TrimStart('#').ToUpperInvariant();
+        text = GUI.TextField(new Rect(r.xMax - 90f, r.y + 4f, 84f, r.height - 8f), text, fieldCompact);
+        hexEdits[key] = text;
         // Only a full six-digit hex is applied; the SameColour check stops the echo of the current
         // colour from marking the theme dirty every frame.
-        if (h.Length == 6 && ColorUtility.TryParseHtmlString("#" + h, out var typed) && !SameColour(typed, col))
+        if (text.Length == 6 && ColorUtility.TryParseHtmlString("#" + text, out var typed) && !SameColour(typed, col))
             SetColour(t, field, typed);
         // The invisible button stops 96 px short of the right edge, leaving the hex box clickable.
         if (GUI.Button(new Rect(r.x, r.y, r.width - 96f, r.height), GUIContent.none, GUIStyle.none))
@@ -258,7 +258,7 @@ public partial class AppUI
         if (!restartVcamOutputs) return;
         restartVcamOutputs = false;
         foreach (var rig in app.rigs)
-            if ((rig.def.outputs & 4) != 0 && !rig.output.HasVcam) app.RestartOutputs(rig);   // 4: the virtual-camera output
+            if ((rig.def.outputs & CameraDef.OutVirtualWebcam) != 0 && !rig.output.HasVcam) app.RestartOutputs(rig);   // 4: the virtual-camera output
     }
 
     // ── Background ────────────────────────────────────────────────────────────
@@ -318,13 +318,13 @@ public partial class AppUI
         if (s.uiSounds)
         {
             // Saving (and previewing) happens once the slider is let go, not on every drag frame.
-            float nv = Slider("Sound volume", s.uiSoundVolume, 0.05f, 1f, "{0:0%}");
+            float volume = Slider("Sound volume", s.uiSoundVolume, 0.05f, 1f, "{0:0%}");
             // Approximately avoids a dirty flag from float noise when the slider hasn't moved.
-            if (!Mathf.Approximately(nv, s.uiSoundVolume)) { s.uiSoundVolume = nv; uiSoundDirty = true; }
+            if (!Mathf.Approximately(volume, s.uiSoundVolume)) { s.uiSoundVolume = volume; uiSoundDirty = true; }
             if (uiSoundDirty && GUIUtility.hotControl == 0)
             {
                 uiSoundDirty = false; s.Save();
-                app.uiSounds.volume = nv;
+                app.uiSounds.volume = volume;
                 // Hear the level being set, so dragging isn't guesswork.
                 app.uiSounds.Play(VTuber.Audio.UiSound.Success);
             }
@@ -338,11 +338,11 @@ public partial class AppUI
                 case 2: app.uiSounds.Play(VTuber.Audio.UiSound.Success); break;
             }
         }
-        bool dc = ToggleRow("Show what I'm doing on Discord", s.discordEnabled,
+        bool discord = ToggleRow("Show what I'm doing on Discord", s.discordEnabled,
             "Your Discord profile shows \"Playing VoidTuber\" with the dance or avatar. Needs the Discord app (not the browser) running.");
-        if (dc != s.discordEnabled)
+        if (discord != s.discordEnabled)
         {
-            s.discordEnabled = dc; app.discord.enabled2 = dc; app.discord.Restart(); s.Save();
+            s.discordEnabled = discord; app.discord.enabled2 = discord; app.discord.Restart(); s.Save();
         }
         if (s.discordEnabled && !app.discord.Connected) Status(Tone.Off, app.discord.Status);
 
@@ -350,11 +350,11 @@ public partial class AppUI
         var caps = new[] { 0, 30, 60, 120 };
         // An unknown saved rate, like 75, has no index; IndexOf returns -1 and it shows as
         // "Monitor" until another is picked.
-        int ci = Mathf.Max(0, System.Array.IndexOf(caps, s.frameRate));
-        int cn = Segmented(new[] { "Monitor", "30", "60", "120" }, ci);
+        int current = Mathf.Max(0, System.Array.IndexOf(caps, s.frameRate));
+        int picked = Segmented(new[] { "Monitor", "30", "60", "120" }, current);
         // The caps array and the segment labels share order; index 0 means 0, taken as the
         // monitor's rate.
-        if (cn != ci) { s.frameRate = caps[cn]; app.ApplyFrameRate(); s.Save(); }
+        if (picked != current) { s.frameRate = caps[picked]; app.ApplyFrameRate(); s.Save(); }
         Hint("\"Monitor\" is smoothest. A lower cap saves power and GPU time for games.");
 
         Section($"Dances ({app.mmd.Dances.Count})");
