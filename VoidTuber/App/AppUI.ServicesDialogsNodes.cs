@@ -24,24 +24,24 @@ namespace VTuber.App
             GUILayout.Label("Picture", propLabel);
             foreach (var rig in app.rigs)
             {
-                var ca = rig.def; var output = rig.output;
+                var cam = rig.def; var output = rig.output;
                 // Camera names are labelled only when several rigs exist; the first rig is marked
                 // as the main camera.
-                if (app.rigs.Count > 1) GUILayout.Label(ca.name + (rig == app.rigs[0] ? "  · main camera" : ""), small);
+                if (app.rigs.Count > 1) GUILayout.Label(cam.name + (rig == app.rigs[0] ? "  · main camera" : ""), small);
                 if (!string.IsNullOrEmpty(output.Error)) Status(Tone.Error, output.Error);
                 if (Platform.IsWindows)
                 {
-                    if (output.SpoutName != null) Status(Tone.Ok, $"Spout2: Sources ▸ + ▸ Spout2 Capture ▸ \"{output.SpoutName}\" · {ca.width}×{ca.height}");
+                    if (output.SpoutName != null) Status(Tone.Ok, $"Spout2: Sources ▸ + ▸ Spout2 Capture ▸ \"{output.SpoutName}\" · {cam.width}×{cam.height}");
                     else Status(Tone.Off, "Not sent anywhere (preview only)");
                 }
                 else
                 {
                     // Each output target is a flag, so a camera can show several of these lines at
                     // once. A value of 0 means preview only.
-                    if ((ca.outputs & VTuber.Output.OutputTargets.Webcam) != 0) Status(output.CameraConnected ? Tone.Ok : Tone.Off, output.CameraConnected ? "In OBS (Video Capture Device)" : $"Sources ▸ + ▸ Video Capture Device (PipeWire) ▸ \"{ca.name}\"");
-                    if ((ca.outputs & VTuber.Output.OutputTargets.Stream) != 0) Status(output.StreamConnected ? Tone.Ok : Tone.Off, output.StreamConnected ? $"In OBS (PipeWire Video) · {ca.width}×{ca.height}" : $"Or with the PipeWire Video plugin: PipeWire Video ▸ \"{ca.name} (Spout)\"");
-                    if ((ca.outputs & VTuber.Output.OutputTargets.VirtualCamera) != 0) Status(output.HasVcam ? Tone.Ok : Tone.Error, output.HasVcam ? $"Virtual webcam: on ({output.VcamDevice})" : $"Virtual webcam: {output.VcamError ?? "off"}");
-                    if (ca.outputs == 0) Status(Tone.Off, "Not sent anywhere (preview only)");
+                    if ((cam.outputs & VTuber.Output.OutputTargets.Webcam) != 0) Status(output.CameraConnected ? Tone.Ok : Tone.Off, output.CameraConnected ? "In OBS (Video Capture Device)" : $"Sources ▸ + ▸ Video Capture Device (PipeWire) ▸ \"{cam.name}\"");
+                    if ((cam.outputs & VTuber.Output.OutputTargets.Stream) != 0) Status(output.StreamConnected ? Tone.Ok : Tone.Off, output.StreamConnected ? $"In OBS (PipeWire Video) · {cam.width}×{cam.height}" : $"Or with the PipeWire Video plugin: PipeWire Video ▸ \"{cam.name} (Spout)\"");
+                    if ((cam.outputs & VTuber.Output.OutputTargets.VirtualCamera) != 0) Status(output.HasVcam ? Tone.Ok : Tone.Error, output.HasVcam ? $"Virtual webcam: on ({output.VcamDevice})" : $"Virtual webcam: {output.VcamError ?? "off"}");
+                    if (cam.outputs == 0) Status(Tone.Off, "Not sent anywhere (preview only)");
                 }
             }
             if (Platform.IsWindows) Hint("Spout2 Capture needs the OBS Spout2 plugin (github.com/Off-World-Live/obs-spout2-plugin). Hide the interface with Tab while you're live.");
@@ -142,8 +142,8 @@ namespace VTuber.App
 
             if (Foldout("vrchat.ports", "Advanced", false))
             {
-                if (PortField("vrcsend", "Send to VRChat on", s.vrcTrackersPort, out var p)) { s.vrcTrackersPort = p; app.ApplyTrackers(); s.Save(); }
-                if (PortField("vrcrecv", "Listen to VRChat on", s.vrcReceivePort, out var q)) { s.vrcReceivePort = q; app.ApplyTrackers(); s.Save(); }
+                if (PortField("vrcsend", "Send to VRChat on", s.vrcTrackersPort, out var sendPort)) { s.vrcTrackersPort = sendPort; app.ApplyTrackers(); s.Save(); }
+                if (PortField("vrcrecv", "Listen to VRChat on", s.vrcReceivePort, out var receivePort)) { s.vrcReceivePort = receivePort; app.ApplyTrackers(); s.Save(); }
             }
             EndService();
         }
@@ -194,11 +194,11 @@ namespace VTuber.App
                     bool chosen = s.audioLinkApps.Any(x => string.Equals(x, n, System.StringComparison.OrdinalIgnoreCase));
                     bool playing = audioApps.Any(a => string.Equals(a.app, n, System.StringComparison.OrdinalIgnoreCase));
                     var label = n == "VoidTuber" ? n + " (dance music, sounds)" : n;
-                    bool v = ToggleRow(label, chosen, playing ? null : "not playing right now");
-                    if (v != chosen)
+                    bool ticked = ToggleRow(label, chosen, playing ? null : "not playing right now");
+                    if (ticked != chosen)
                     {
                         // Only the displayed spelling is added; removal drops every case variant.
-                        if (v) s.audioLinkApps.Add(n);
+                        if (ticked) s.audioLinkApps.Add(n);
                         else s.audioLinkApps.RemoveAll(x => string.Equals(x, n, System.StringComparison.OrdinalIgnoreCase));
                         app.ApplyAudioLink(); s.Save();
                     }
@@ -260,9 +260,8 @@ namespace VTuber.App
             if (DesktopIntegration.Available && !DesktopIntegration.Installed && !s.menuEntryAsked)
             { Modal(4104, 460, MenuDialog); return; }
             var u = app.updater;
-            // The cast to Object uses Unity's own null test, which also treats a destroyed updater
-            // as absent.
-            if ((Object)u && !updateDialogHidden
+            // Unity's own null test also treats a destroyed updater as absent.
+            if (u && !updateDialogHidden
                 && (u.state == Updater.State.Available || u.state == Updater.State.Downloading
                     || u.state == Updater.State.Installing || u.state == Updater.State.Ready))
             { Modal(4102, 480, UpdateDialog); return; }
@@ -381,8 +380,8 @@ namespace VTuber.App
         {
             if (DesktopIntegration.Available)
             {
-                var e = ToggleRow("Show in the app menu", DesktopIntegration.Installed, "Starts this AppImage from your desktop's application menu.");
-                if (e != DesktopIntegration.Installed) { if (e) DesktopIntegration.Install(); else DesktopIntegration.Remove(); }
+                var inMenu = ToggleRow("Show in the app menu", DesktopIntegration.Installed, "Starts this AppImage from your desktop's application menu.");
+                if (inMenu != DesktopIntegration.Installed) { if (inMenu) DesktopIntegration.Install(); else DesktopIntegration.Remove(); }
             }
             var u = app.updater;
             if (!u) return;
