@@ -15,14 +15,14 @@ namespace VTuber.App
     {
         /// <summary>A camera's output bits (CameraDef.outputs, PipeWireOutput.kinds).</summary>
         enum CameraOutputs { ObsCamera = CameraDef.OutWebcamStyle, Obs = CameraDef.OutMain, Virtual = CameraDef.OutVirtualWebcam }
-        static int I(CameraOutputs o) => (int)o;
+        static int Bits(CameraOutputs o) => (int)o;
 
         void PropField(GraphData g, NodeData n, PropDef p)
         {
-            // Properties are stored as strings; b starts equal to v, and the node is written and
-            // its graph marked dirty only when a branch changes b.
-            var v = n.Get(p.key, p.def);
-            string b = v;
+            // Properties are stored as strings; newValue starts equal to value, and the node is
+            // written and its graph marked dirty only when a branch changes newValue.
+            var value = n.Get(p.key, p.def);
+            string newValue = value;
             if (p.kind != PropKind.Toggle)
             {
                 GUILayout.Label(p.label, propLabel);
@@ -33,19 +33,19 @@ namespace VTuber.App
                 case PropKind.Toggle:
                     // Only the exact text "true" counts as on; any other stored value shows as
                     // off, and toggling writes "false" or "true" back.
-                    bool on = v == "true";
+                    bool on = value == "true";
                     if (ToggleRow(p.label, on) != on)
                     {
-                        b = on ? "false" : "true";
+                        newValue = on ? "false" : "true";
                     }
 
                     break;
                 case PropKind.Multiline:
-                    b = GUILayout.TextArea(v, field, GUILayout.MinHeight(54));
+                    newValue = GUILayout.TextArea(value, field, GUILayout.MinHeight(54));
                     break;
                 case PropKind.Key:
                     GUILayout.BeginHorizontal();
-                    b = TextField(v, "e.g. ctrl+F1");
+                    newValue = TextField(value, "e.g. ctrl+F1");
                     // The record mode is keyed by node id plus property key, so only one key field
                     // in the whole window listens at a time.
                     bool capturing = capturingKey == n.id + p.key;
@@ -66,7 +66,7 @@ namespace VTuber.App
                         // Digit keys are named "Alpha1" and so on in KeyCode, so stripping "Alpha"
                         // stores "ctrl+1" rather than "ctrl+Alpha1".
                         var k = e.keyCode.ToString().Replace("Alpha", "");
-                        b = (e.control ? "ctrl+" : "") + (e.shift ? "shift+" : "") + (e.alt ? "alt+" : "") + k;
+                        newValue = (e.control ? "ctrl+" : "") + (e.shift ? "shift+" : "") + (e.alt ? "alt+" : "") + k;
                         capturingKey = null;
                         // Consuming the event keeps the same key press from also reaching the text
                         // field or any other control this frame.
@@ -83,28 +83,28 @@ namespace VTuber.App
                         // Column count follows the longest option: more than 9 characters gives 2
                         // columns, otherwise 3; an empty list still uses 1 to avoid a zero width.
                         int cols = opts.Count == 0 ? 1 : (opts.Max(o => o.Length) > 9 ? 2 : 3);
-                        int pickIx = ChipGrid(opts, i => opts[i] == v, cols);
+                        int pickIx = ChipGrid(opts, i => opts[i] == value, cols);
                         if (pickIx >= 0)
                         {
-                            b = opts[pickIx];
+                            newValue = opts[pickIx];
                         }
                     }
                     else
                     {
                         GUILayout.BeginHorizontal();
-                        b = TextField(v, "Type or pick…");
-                        bool openL = choiceOpenFor == n.id && choiceOpenKey == p.key;
+                        newValue = TextField(value, "Type or pick…");
+                        bool listOpen = choiceOpenFor == n.id && choiceOpenKey == p.key;
                         if (opts.Count > 0)
                         {
-                            if (Button(openL ? "▴" : "▾", false, RowH))
+                            if (Button(listOpen ? "▴" : "▾", false, RowH))
                             {
-                                choiceOpenFor = openL ? -1 : n.id;
+                                choiceOpenFor = listOpen ? -1 : n.id;
                                 choiceOpenKey = p.key;
                             }
                         }
 
                         GUILayout.EndHorizontal();
-                        if (openL)
+                        if (listOpen)
                         {
                             int shown = 0;
                             foreach (var opt in opts)
@@ -112,15 +112,15 @@ namespace VTuber.App
                                 // Filtering only applies while the typed text is not itself an
                                 // option; once an exact option is chosen, the full list shows
                                 // again.
-                                if (v.Length > 0 && !opts.Contains(v) &&
-                                    opt.IndexOf(v, StringComparison.OrdinalIgnoreCase) < 0)
+                                if (value.Length > 0 && !opts.Contains(value) &&
+                                    opt.IndexOf(value, StringComparison.OrdinalIgnoreCase) < 0)
                                 {
                                     continue;
                                 }
 
-                                if (ListRow(opt, opt == v))
+                                if (ListRow(opt, opt == value))
                                 {
-                                    b = opt;
+                                    newValue = opt;
                                     choiceOpenFor = -1;
                                 }
 
@@ -145,7 +145,7 @@ namespace VTuber.App
 
                     break;
                 default:
-                    b = TextField(v, "");
+                    newValue = TextField(value, "");
                     break;
             }
 
@@ -155,9 +155,9 @@ namespace VTuber.App
             }
 
             Gap(4);
-            if (b != v)
+            if (newValue != value)
             {
-                n.Set(p.key, b);
+                n.Set(p.key, newValue);
                 app.graphs.MarkDirty(g);
             }
         }
@@ -299,10 +299,10 @@ namespace VTuber.App
         void PropEditor(PropManager pm, PropManager.Placed p)
         {
             Section("Selected prop");
-            string nm = TextField(p.name, "Name (redeems use it)");
-            if (nm != p.name)
+            string name = TextField(p.name, "Name (redeems use it)");
+            if (name != p.name)
             {
-                p.name = nm;
+                p.name = name;
                 propsDirty = true;
             }
 
@@ -452,16 +452,16 @@ namespace VTuber.App
             float size = Slider("Size", t.size, 0.05f, 0.6f, "{0:0.00} m");
             float gravity = Slider("Gravity", t.gravity, 0, 2, "{0:0.0}×");
             float stay = Slider("Stay for", t.lifetime, 1, 20, "{0:0} s");
-            float reach = Slider("Head reaction", t.hitStrength, 0, 2, "{0:0%}");
+            float hitStrength = Slider("Head reaction", t.hitStrength, 0, 2, "{0:0%}");
             if (count != t.count || speed != t.speed || size != t.size || gravity != t.gravity ||
-                stay != t.lifetime || reach != t.hitStrength)
+                stay != t.lifetime || hitStrength != t.hitStrength)
             {
                 t.count = count;
                 t.speed = speed;
                 t.size = size;
                 t.gravity = gravity;
                 t.lifetime = stay;
-                t.hitStrength = reach;
+                t.hitStrength = hitStrength;
                 propsDirty = true;
             }
 
@@ -531,10 +531,10 @@ namespace VTuber.App
                 propsDirty = true;
             }
 
-            bool mine = ToggleRow("Collab partners can headpat me", h.partnersCanPat);
-            if (mine != h.partnersCanPat)
+            bool partners = ToggleRow("Collab partners can headpat me", h.partnersCanPat);
+            if (partners != h.partnersCanPat)
             {
-                h.partnersCanPat = mine;
+                h.partnersCanPat = partners;
                 propsDirty = true;
             }
         }
@@ -644,16 +644,16 @@ namespace VTuber.App
             {
                 // On Windows a single Spout2 toggle stands for both OBS flags; it shows as on if
                 // either is set.
-                bool sp = ToggleRow("OBS — Spout2  (recommended)", (cam.outputs & (I(CameraOutputs.Obs) | I(CameraOutputs.ObsCamera))) != 0,
+                bool spout = ToggleRow("OBS — Spout2  (recommended)", (cam.outputs & (Bits(CameraOutputs.Obs) | Bits(CameraOutputs.ObsCamera))) != 0,
                     $"Needs OBS's Spout2 plugin. OBS: Sources ▸ + ▸ Spout2 Capture ▸ \"{cam.name}\", Composite mode: Default.");
-                if (sp)
+                if (spout)
                 {
                     OutputState(rig.output.HasStream, rig.output.StreamConnected, "Sending (Spout2)");
                 }
 
                 // Turning it on stores only Obs, so an old ObsCamera flag is cleared here; the
                 // Virtual bit is kept as is.
-                int set = (sp ? I(CameraOutputs.Obs) : 0) | cam.outputs & I(CameraOutputs.Virtual);
+                int set = (spout ? Bits(CameraOutputs.Obs) : 0) | cam.outputs & Bits(CameraOutputs.Virtual);
                 if (set != cam.outputs)
                 {
                     cam.outputs = set;
@@ -665,26 +665,26 @@ namespace VTuber.App
             }
             else
             {
-                bool stream = ToggleRow("OBS — main source  (recommended)", (cam.outputs & I(CameraOutputs.Obs)) != 0,
+                bool stream = ToggleRow("OBS — main source  (recommended)", (cam.outputs & Bits(CameraOutputs.Obs)) != 0,
                     $"OBS: Sources ▸ + ▸ PipeWire Video ▸ \"{cam.name} (Spout)\".");
-                if ((cam.outputs & I(CameraOutputs.Obs)) != 0)
+                if ((cam.outputs & Bits(CameraOutputs.Obs)) != 0)
                 {
                     OutputState(rig.output.HasStream, rig.output.StreamConnected, "Connected to OBS");
                 }
 
-                bool vcam = ToggleRow("OBS — webcam-style source", (cam.outputs & I(CameraOutputs.ObsCamera)) != 0,
+                bool webcamStyle = ToggleRow("OBS — webcam-style source", (cam.outputs & Bits(CameraOutputs.ObsCamera)) != 0,
                     $"OBS: Sources ▸ + ▸ Video Capture Device (PipeWire) ▸ \"{cam.name}\".");
-                if ((cam.outputs & I(CameraOutputs.ObsCamera)) != 0)
+                if ((cam.outputs & Bits(CameraOutputs.ObsCamera)) != 0)
                 {
                     OutputState(rig.output.HasCamera, rig.output.CameraConnected, "Connected to OBS");
                 }
 
-                bool virt = ToggleRow("Virtual webcam", (cam.outputs & I(CameraOutputs.Virtual)) != 0,
+                bool virt = ToggleRow("Virtual webcam", (cam.outputs & Bits(CameraOutputs.Virtual)) != 0,
                     "Shows up as a webcam in Discord, browsers and video-call apps.");
                 // On other systems the three outputs are separate toggles, and the mask is rebuilt
                 // from all three each frame.
-                int set = (stream ? I(CameraOutputs.Obs) : 0) | (vcam ? I(CameraOutputs.ObsCamera) : 0) |
-                          (virt ? I(CameraOutputs.Virtual) : 0);
+                int set = (stream ? Bits(CameraOutputs.Obs) : 0) | (webcamStyle ? Bits(CameraOutputs.ObsCamera) : 0) |
+                          (virt ? Bits(CameraOutputs.Virtual) : 0);
                 if (set != cam.outputs)
                 {
                     cam.outputs = set;
@@ -762,12 +762,12 @@ namespace VTuber.App
         string OutputsSummary(AppController.CameraRig r)
         {
             var where = new List<string>();
-            if ((r.def.outputs & (I(CameraOutputs.Obs) | I(CameraOutputs.ObsCamera))) != 0)
+            if ((r.def.outputs & (Bits(CameraOutputs.Obs) | Bits(CameraOutputs.ObsCamera))) != 0)
             {
                 where.Add(r.output.Connected ? "in OBS" : "OBS");
             }
 
-            if ((r.def.outputs & I(CameraOutputs.Virtual)) != 0)
+            if ((r.def.outputs & Bits(CameraOutputs.Virtual)) != 0)
             {
                 where.Add("webcam");
             }
@@ -872,12 +872,12 @@ namespace VTuber.App
             }
 
             GUILayout.Label("Background", propLabel);
-            int pick = Array.FindIndex(VcamBackgrounds, x =>
+            int cur = Array.FindIndex(VcamBackgrounds, x =>
                 string.Equals(x.device, cam.vcamBackground, StringComparison.OrdinalIgnoreCase));
-            int next = Segmented(Array.ConvertAll(VcamBackgrounds, x => x.label), pick);
-            if (next != pick && next >= 0)
+            int pick = Segmented(Array.ConvertAll(VcamBackgrounds, x => x.label), cur);
+            if (pick != cur && pick >= 0)
             {
-                cam.vcamBackground = VcamBackgrounds[next].device;
+                cam.vcamBackground = VcamBackgrounds[pick].device;
                 app.RestartOutputs(rig);
                 app.settings.Save();
             }
