@@ -17,52 +17,52 @@ namespace VTuber.App
             styleVersion = UiTheme.Version;
             // UiTheme.Font() is called twice; the font is only replaced when it returns one.
             if (UiTheme.Font()) GUI.skin.font = UiTheme.Font();
-            var C = UiTheme.Text;
-            var D = UiTheme.Dim;
-            var E = new Color(0, 0, 0, 0);
+            var text = UiTheme.Text;
+            var dim = UiTheme.Dim;
+            var clear = new Color(0, 0, 0, 0);
             box = new GUIStyle { padding = new RectOffset(20, 14, 18, 12) };
-            label = UiTheme.Style(GUI.skin.label, 13, C);
+            label = UiTheme.Style(GUI.skin.label, 13, text);
             label.wordWrap = true;
-            small = UiTheme.Style(GUI.skin.label, 12, D);
+            small = UiTheme.Style(GUI.skin.label, 12, dim);
             small.wordWrap = true;
             small.padding = new RectOffset(4, 4, 2, 4);
             header = UiTheme.Style(GUI.skin.label, 11, UiTheme.Faint, FontStyle.Bold);
             header.margin = new RectOffset(4, 4, 22, 8);
-            title = UiTheme.Style(GUI.skin.label, 14, C, FontStyle.Bold);
-            bigTitle = UiTheme.Style(GUI.skin.label, 18, C, FontStyle.Bold);
+            title = UiTheme.Style(GUI.skin.label, 14, text, FontStyle.Bold);
+            bigTitle = UiTheme.Style(GUI.skin.label, 18, text, FontStyle.Bold);
             bigTitle.wordWrap = true;
             bigTitle.padding = new RectOffset(4, 4, 2, 4);
-            rowLabel = UiTheme.Style(GUI.skin.label, 13, C);
+            rowLabel = UiTheme.Style(GUI.skin.label, 13, text);
             rowLabel.alignment = TextAnchor.MiddleLeft;
             rowLabel.wordWrap = false;
             rowLabel.clipping = TextClipping.Clip;
-            rowLabelOn = UiTheme.Style(GUI.skin.label, 13, C, FontStyle.Bold);
+            rowLabelOn = UiTheme.Style(GUI.skin.label, 13, text, FontStyle.Bold);
             rowLabelOn.alignment = TextAnchor.MiddleLeft;
             rowLabelOn.clipping = TextClipping.Clip;
-            valueStyle = UiTheme.Style(GUI.skin.label, 12, D);
+            valueStyle = UiTheme.Style(GUI.skin.label, 12, dim);
             valueStyle.alignment = TextAnchor.MiddleRight;
             valueStyle.clipping = TextClipping.Clip;
-            statusText = UiTheme.Style(GUI.skin.label, 13, C);
+            statusText = UiTheme.Style(GUI.skin.label, 13, text);
             statusText.wordWrap = true;
             statusText.padding = new RectOffset(22, 4, 5, 5);
-            foldStyle = UiTheme.Style(GUI.skin.label, 13, D);
+            foldStyle = UiTheme.Style(GUI.skin.label, 13, dim);
             foldStyle.alignment = TextAnchor.MiddleLeft;
-            serviceName = UiTheme.Style(GUI.skin.label, 14, C, FontStyle.Bold);
+            serviceName = UiTheme.Style(GUI.skin.label, 14, text, FontStyle.Bold);
             serviceName.alignment = TextAnchor.MiddleLeft;
-            chip = UiTheme.Style(GUI.skin.label, 13, C); chip.alignment = TextAnchor.MiddleCenter; chip.clipping = TextClipping.Clip;
+            chip = UiTheme.Style(GUI.skin.label, 13, text); chip.alignment = TextAnchor.MiddleCenter; chip.clipping = TextClipping.Clip;
             chip.padding = new RectOffset(6, 6, 0, 0);
             chipOn = UiTheme.Style(GUI.skin.label, 13, Color.white, FontStyle.Bold); chipOn.alignment = TextAnchor.MiddleCenter; chipOn.clipping = TextClipping.Clip;
             chipOn.padding = chip.padding;
             placeholderStyle = UiTheme.Style(GUI.skin.label, 13, UiTheme.Faint);
             placeholderStyle.alignment = TextAnchor.MiddleLeft;
-            hintKey = UiTheme.Style(GUI.skin.label, 11, C, FontStyle.Bold);
+            hintKey = UiTheme.Style(GUI.skin.label, 11, text, FontStyle.Bold);
             hintKey.alignment = TextAnchor.MiddleCenter;
             hintKey.padding = new RectOffset(0, 0, 0, 0);
-            toastStyle = UiTheme.Style(GUI.skin.label, 14, C, FontStyle.Bold);
+            toastStyle = UiTheme.Style(GUI.skin.label, 14, text, FontStyle.Bold);
             toastStyle.alignment = TextAnchor.MiddleCenter;
-            tabLabel = UiTheme.Style(GUI.skin.label, 13, D); tabLabel.alignment = TextAnchor.MiddleCenter; tabLabel.clipping = TextClipping.Clip;
-            tabLabelOn = UiTheme.Style(GUI.skin.label, 13, C, FontStyle.Bold); tabLabelOn.alignment = TextAnchor.MiddleCenter; tabLabelOn.clipping = TextClipping.Clip;
-            linkStyle = UiTheme.Style(GUI.skin.label, 12, D);
+            tabLabel = UiTheme.Style(GUI.skin.label, 13, dim); tabLabel.alignment = TextAnchor.MiddleCenter; tabLabel.clipping = TextClipping.Clip;
+            tabLabelOn = UiTheme.Style(GUI.skin.label, 13, text, FontStyle.Bold); tabLabelOn.alignment = TextAnchor.MiddleCenter; tabLabelOn.clipping = TextClipping.Clip;
+            linkStyle = UiTheme.Style(GUI.skin.label, 12, dim);
             linkStyle.alignment = TextAnchor.MiddleCenter;
             linkStyle.hover.textColor = UiTheme.C(UiTheme.Accent);
             // Copies rowLabel after its settings above are final, so the wrapping variant keeps
@@ -75,7 +75,7 @@ namespace VTuber.App
             tabLabelOnSmall = new GUIStyle(tabLabelOn) { fontSize = 11 };
             chipSmall = new GUIStyle(chip) { fontSize = 11 };
             chipOnSmall = new GUIStyle(chipOn) { fontSize = 11 };
-            propLabel = UiTheme.Style(GUI.skin.label, 12, D, FontStyle.Bold);
+            propLabel = UiTheme.Style(GUI.skin.label, 12, dim, FontStyle.Bold);
             propLabel.padding = new RectOffset(4, 4, 6, 2);
             // Prominent action button
             primaryButton = UiTheme.Style(GUI.skin.button, 13, UiTheme.ButtonText, FontStyle.Bold);
@@ -83,18 +83,18 @@ namespace VTuber.App
             primaryButton.padding = new RectOffset(14, 14, 6, 6);
             primaryButton.margin = new RectOffset(4, 4, 4, 4);
             primaryButton.border = new RectOffset(7, 7, 7, 7);
-            var fb = UiTheme.ButtonBg;
-            primaryButton.normal.background = primaryButton.onNormal.background = primaryButton.focused.background = UiTheme.Rounded(fb, 6);
+            var buttonBg = UiTheme.ButtonBg;
+            primaryButton.normal.background = primaryButton.onNormal.background = primaryButton.focused.background = UiTheme.Rounded(buttonBg, 6);
             // The hover shade moves toward black on a light theme and toward white on a dark one,
             // so hover always stands out from the base colour.
-            primaryButton.hover.background = UiTheme.Rounded(Color.Lerp(fb, UiTheme.IsLight ? Color.black : Color.white, 0.10f), 6);
-            primaryButton.active.background = UiTheme.Rounded(Color.Lerp(fb, Color.black, 0.15f), 6);
+            primaryButton.hover.background = UiTheme.Rounded(Color.Lerp(buttonBg, UiTheme.IsLight ? Color.black : Color.white, 0.10f), 6);
+            primaryButton.active.background = UiTheme.Rounded(Color.Lerp(buttonBg, Color.black, 0.15f), 6);
             // Secondary button (rounded outline)
-            secondaryButton = UiTheme.Style(GUI.skin.button, 13, C); secondaryButton.alignment = TextAnchor.MiddleCenter;
+            secondaryButton = UiTheme.Style(GUI.skin.button, 13, text); secondaryButton.alignment = TextAnchor.MiddleCenter;
             // Padding, margin and border are shared with the primary button, so both kinds of
             // button line up at the same size.
             secondaryButton.padding = primaryButton.padding; secondaryButton.margin = primaryButton.margin; secondaryButton.border = primaryButton.border;
-            secondaryButton.normal.background = secondaryButton.onNormal.background = secondaryButton.focused.background = UiTheme.Rounded(E, 6, UiTheme.Line);
+            secondaryButton.normal.background = secondaryButton.onNormal.background = secondaryButton.focused.background = UiTheme.Rounded(clear, 6, UiTheme.Line);
             secondaryButton.hover.background = UiTheme.Rounded(UiTheme.SurfaceHover, 6, UiTheme.Line);
             secondaryButton.active.background = UiTheme.Rounded(UiTheme.SurfaceActive, 6, UiTheme.Line);
             // Flat horizontal menu item (label left) + hover highlight
@@ -123,13 +123,13 @@ namespace VTuber.App
             contentPad = new GUIStyle { padding = new RectOffset(6, 12, 2, 16) };
             winTitle = UiTheme.Style(GUI.skin.label, 14, UiTheme.Text, FontStyle.Bold);
             winTitle.alignment = TextAnchor.MiddleLeft;
-            closeButton = UiTheme.Style(GUI.skin.label, 14, D);
+            closeButton = UiTheme.Style(GUI.skin.label, 14, dim);
             closeButton.alignment = TextAnchor.MiddleCenter;
             closeButton.hover.background = UiTheme.Rounded(UiTheme.SurfaceHover, 6);
-            closeButton.hover.textColor = UiTheme.C(C);
+            closeButton.hover.textColor = UiTheme.C(text);
             toolbarStyle = new GUIStyle();
-            toolbarLabel = UiTheme.Style(GUI.skin.label, 11, D); toolbarLabel.alignment = TextAnchor.UpperCenter; toolbarLabel.clipping = TextClipping.Overflow;
-            toolbarLabelOn = UiTheme.Style(GUI.skin.label, 11, C, FontStyle.Bold); toolbarLabelOn.alignment = TextAnchor.UpperCenter; toolbarLabelOn.clipping = TextClipping.Overflow;
+            toolbarLabel = UiTheme.Style(GUI.skin.label, 11, dim); toolbarLabel.alignment = TextAnchor.UpperCenter; toolbarLabel.clipping = TextClipping.Overflow;
+            toolbarLabelOn = UiTheme.Style(GUI.skin.label, 11, text, FontStyle.Bold); toolbarLabelOn.alignment = TextAnchor.UpperCenter; toolbarLabelOn.clipping = TextClipping.Overflow;
             tooltipStyle = UiTheme.Style(GUI.skin.label, 12, UiTheme.Text); tooltipStyle.alignment = TextAnchor.MiddleCenter;
             tooltipStyle.wordWrap = true; tooltipStyle.padding = new RectOffset(10, 10, 4, 4);
             tooltipStyle.border = new RectOffset(7, 7, 7, 7);
@@ -138,7 +138,7 @@ namespace VTuber.App
             gripStyle.alignment = TextAnchor.LowerRight;
             statusStyle = UiTheme.Style(GUI.skin.label, 12, UiTheme.Dim);
             statusStyle.alignment = TextAnchor.MiddleLeft;
-            field = UiTheme.Style(GUI.skin.textField, 13, C);
+            field = UiTheme.Style(GUI.skin.textField, 13, text);
             field.padding = new RectOffset(10, 10, 7, 7);
             field.margin = new RectOffset(4, 4, 4, 4);
             field.border = new RectOffset(7, 7, 7, 7);
@@ -148,10 +148,10 @@ namespace VTuber.App
             fieldCompact = new GUIStyle(field) { padding = new RectOffset(8, 8, 3, 3), margin = new RectOffset(0, 0, 0, 0), alignment = TextAnchor.MiddleLeft };
             // Selection accents
             GUI.skin.settings.cursorColor = UiTheme.C(UiTheme.Accent);
-            var a = UiTheme.Accent;
+            var selection = UiTheme.Accent;
             // The accent at 35% opacity keeps selected text readable under the highlight.
-            a.a = 0.35f;
-            GUI.skin.settings.selectionColor = UiTheme.C(a);
+            selection.a = 0.35f;
+            GUI.skin.settings.selectionColor = UiTheme.C(selection);
             // Rounded, thin slider (Unity's native form, scaled down).
             sliderHit = new GUIStyle { fixedWidth = 18f, fixedHeight = 18f }; // drag hit-target height
             sliderTrack = new GUIStyle(GUI.skin.horizontalSlider) { fixedHeight = 4f, margin = new RectOffset(6, 6, 10, 10), border = new RectOffset(2, 2, 2, 2) };
@@ -160,7 +160,7 @@ namespace VTuber.App
             { fixedWidth = 14f, fixedHeight = 14f, margin = new RectOffset(0, 0, -5, 0), border = new RectOffset(7, 7, 7, 7) };
             sliderThumb.normal.background = UiTheme.Rounded(UiTheme.Accent, 7);
             scrollV = new GUIStyle(GUI.skin.verticalScrollbar) { fixedWidth = 6f, border = new RectOffset(3, 3, 3, 3), margin = new RectOffset(6, 2, 4, 4) }; // Slim thumb, clear of the content edge
-            scrollV.normal.background = UiTheme.Rounded(E, 3);
+            scrollV.normal.background = UiTheme.Rounded(clear, 3);
             scrollThumb = new GUIStyle(GUI.skin.verticalScrollbarThumb) { fixedWidth = 6f, border = new RectOffset(3, 3, 3, 3) };
             scrollThumb.normal.background = UiTheme.Rounded(UiTheme.SurfaceActive, 3);
             // Overriding the global skin gives every scroll view the slim bar, not just ones given
@@ -211,8 +211,8 @@ namespace VTuber.App
             // Each source is listed even when it has stopped sending, marked "(not sending)"
             // instead of being hidden.
             if (h.Sources.Count == 0) Status(Tone.Off, "Nothing connected");
-            foreach (var kv in h.Sources.Values)
-                Status(kv.Alive ? Tone.Ok : Tone.Off, kv.name + (kv.Alive ? "" : " (not sending)"));
+            foreach (var source in h.Sources.Values)
+                Status(source.Alive ? Tone.Ok : Tone.Off, source.name + (source.Alive ? "" : " (not sending)"));
 
             Hint("Use face tracking from a VR headset (Pico 4 Pro, Quest Pro…) or another tracking app instead of the webcam.");
             Section("Pico / Quest");
@@ -224,11 +224,11 @@ namespace VTuber.App
             Gap(Margin);
             if (Foldout("track.advanced", "Advanced", false))
             {
-                if (PortField("faceosc", "Headset face tracking port", s.vrchatOscPort, out int vp))
-                { s.vrchatOscPort = vp; app.inputs.vrchatPort = vp; app.inputs.Restart(); s.Save(); }
-                if (PortField("vmc", "Tracking app (VMC) port", s.vmcPort, out int vmp))
+                if (PortField("faceosc", "Headset face tracking port", s.vrchatOscPort, out int facePort))
+                { s.vrchatOscPort = facePort; app.inputs.vrchatPort = facePort; app.inputs.Restart(); s.Save(); }
+                if (PortField("vmc", "Tracking app (VMC) port", s.vmcPort, out int vmcPort))
                 {
-                    s.vmcPort = vmp; app.inputs.vmcPort = vmp; app.inputs.Restart(); s.Save();
+                    s.vmcPort = vmcPort; app.inputs.vmcPort = vmcPort; app.inputs.Restart(); s.Save();
                     // Changing the VMC port also updates the webcam settings and restarts the
                     // webcam while it is in use.
                     app.ApplyWebcamSettings();
@@ -347,15 +347,15 @@ namespace VTuber.App
         // ---------------- layout helpers ----------------
         static Color ToneColor(Tone t)
         {
-            bool lt = UiTheme.IsLight;
+            bool light = UiTheme.IsLight;
             switch (t)
             {
                 // Fixed status colours, one shade each for light and dark themes; Busy uses the
                 // theme accent.
-                case Tone.Ok: return lt ? new Color32(26, 127, 55, 255) : new Color32(63, 185, 80, 255);
+                case Tone.Ok: return light ? new Color32(26, 127, 55, 255) : new Color32(63, 185, 80, 255);
                 case Tone.Busy: return UiTheme.Accent;
-                case Tone.Warn: return lt ? new Color32(176, 106, 0, 255) : new Color32(210, 153, 34, 255);
-                case Tone.Error: return lt ? new Color32(207, 34, 46, 255) : new Color32(248, 81, 73, 255);
+                case Tone.Warn: return light ? new Color32(176, 106, 0, 255) : new Color32(210, 153, 34, 255);
+                case Tone.Error: return light ? new Color32(207, 34, 46, 255) : new Color32(248, 81, 73, 255);
                 default: return UiTheme.Faint;
             }
         }
@@ -372,7 +372,7 @@ namespace VTuber.App
             // Width is rounded to whole pixels in the key, so small sub-pixel changes during a
             // resize reuse the cached entry.
             var key = (text, style, Mathf.RoundToInt(width));
-            if (fitCache.TryGetValue(key, out var hit)) return hit;
+            if (fitCache.TryGetValue(key, out var cached)) return cached;
             string fit;
             if (style.CalcSize(new GUIContent(text)).x <= width) fit = text;
             else
