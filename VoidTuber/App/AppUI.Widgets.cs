@@ -114,11 +114,11 @@ namespace VTuber.App
             }
             // Smoothstep easing of the raw position: pos 0.25 gives 0.15625 and pos 0.5 gives 0.5,
             // so the knob starts and ends its travel slowly.
-            float e = pos * pos * (3f - 2f * pos);
-            Fill(sw, Color.Lerp(UiTheme.SurfaceActive, UiTheme.Accent, e), 10);
+            float eased = pos * pos * (3f - 2f * pos);
+            Fill(sw, Color.Lerp(UiTheme.SurfaceActive, UiTheme.Accent, eased), 10);
             float knob = sw.height - 4;
-            Fill(new Rect(Mathf.Lerp(sw.x + 2, sw.xMax - 2 - knob, e), sw.y + 2, knob, knob),
-                 UiTheme.IsLight || e > 0.5f ? Color.white : Color.Lerp(UiTheme.Dim, Color.white, e), 8);
+            Fill(new Rect(Mathf.Lerp(sw.x + 2, sw.xMax - 2 - knob, eased), sw.y + 2, knob, knob),
+                 UiTheme.IsLight || eased > 0.5f ? Color.white : Color.Lerp(UiTheme.Dim, Color.white, eased), 8);
         }
 
         // A tab strip of equal slices. Each key remembers its own selection.
@@ -171,15 +171,15 @@ namespace VTuber.App
             // Columns are separated by 4 pt gutters. With an area 300 wide and 2 columns, each
             // chip is 148 wide.
             float cw = (area.width - (columns - 1) * 4) / columns;
-            bool wrap = false;
+            bool tooWide = false;
             // If even one label is too wide, the whole grid switches to the small style, so every
             // chip keeps the same text size.
-            for (int i = 0; i < labels.Count && !wrap; i++)
-                wrap = chipOn.CalcSize(new GUIContent(labels[i])).x > cw; // too wide for the column
+            for (int i = 0; i < labels.Count && !tooWide; i++)
+                tooWide = chipOn.CalcSize(new GUIContent(labels[i])).x > cw; // too wide for the column
             for (int i = 0; i < labels.Count; i++) {
                 Rect r = new Rect(area.x + (i % columns) * (cw + 4),
                                   area.y + (i / columns) * RowH, cw, RowH - 4);
-                if (ToggleChip(r, labels[i], isOn(i), wrap)) picked = i;
+                if (ToggleChip(r, labels[i], isOn(i), tooWide)) picked = i;
             }
             return picked;
         }
@@ -261,12 +261,12 @@ namespace VTuber.App
             GUILayout.Label(labelText, rowLabel, GUILayout.Height(RowH));
             // The typed text lives in portEdits across frames, so a half-typed number isn't
             // overwritten by the current value on the next draw.
-            if (!portEdits.TryGetValue(key, out string s)) s = value.ToString();
-            s = GUILayout.TextField(s, field, GUILayout.Width(72), GUILayout.Height(30));
-            portEdits[key] = s;
+            if (!portEdits.TryGetValue(key, out string text)) text = value.ToString();
+            text = GUILayout.TextField(text, field, GUILayout.Width(72), GUILayout.Height(30));
+            portEdits[key] = text;
             // Accepts 1025 to 65535 only. A number equal to the current port is valid but leaves
             // nothing to apply.
-            bool valid = int.TryParse(s, out result) && result > 1024 && result < 65536;
+            bool valid = int.TryParse(text, out result) && result > 1024 && result < 65536;
             bool go = valid && result != value;
             Event e = Event.current;
             // Enter only counts when the Apply button would be enabled.
@@ -277,7 +277,7 @@ namespace VTuber.App
             // field.
             GUI.enabled = true;
             GUILayout.EndHorizontal();
-            if (!valid && s.Length > 0) Hint("Use a port between 1025 and 65535.");
+            if (!valid && text.Length > 0) Hint("Use a port between 1025 and 65535.");
             // Dropping the buffer makes the box show the caller's port from the next draw on.
             // Clearing keyboard focus matters because Hotkeys does nothing while a box holds
             // focus.
@@ -392,8 +392,8 @@ namespace VTuber.App
             foreach (string k in (Environment.GetEnvironmentVariable("VTL_SHOT_FOLDS") ?? "").Split(new char[]{','}, StringSplitOptions.RemoveEmptyEntries)) folds[k] = true;
             foreach (string kv in (Environment.GetEnvironmentVariable("VTL_SHOT_TABS") ?? "").Split(new char[]{','}, StringSplitOptions.RemoveEmptyEntries)) {
                 // Only entries of the form key=number are taken; anything else is skipped.
-                string[] p = kv.Split('=');
-                if (p.Length == 2 && int.TryParse(p[1], out int v)) tabs[p[0]] = v;
+                string[] parts = kv.Split('=');
+                if (parts.Length == 2 && int.TryParse(parts[1], out int v)) tabs[parts[0]] = v;
             }
             string shot = Environment.GetEnvironmentVariable("VTL_SHOT");
             if (!string.IsNullOrEmpty(shot)) StartCoroutine(Shot(shot));
@@ -536,26 +536,26 @@ namespace VTuber.App
             // Window ids count up from 1000 in the order the windows are created, which is also
             // their toolbar order.
             int id = 1000;
-            Win W(string key, string title, string label, string icon, string tip, Action draw) {
+            Win NewWin(string key, string title, string label, string icon, string tip, Action draw) {
                 Win w = new Win { key = key, title = title, label = label, icon = icon, tip = tip, draw = draw };
                 w.id = id++;
                 return w;
             }
             wins.Clear();
-            wins.Add(W("avatar", "Avatar", "Avatar", "Default", "Your avatar, its toggles and facial expressions", AvatarWindow));
-            wins.Add(W("props", "Props", "Props", "Icons/Props", "Hats, held items, scene objects — and throwing things", PropsWindow));
-            wins.Add(W("sounds", "Sounds", "Sounds", "Icons/Sound", "Soundboard — play sound effects", SoundsWindow));
-            wins.Add(W("track", "Tracking", "Tracking", "HeadHands", "Webcam, lip sync and headset tracking", TrackingWindow));
-            wins.Add(W("scene", "Cameras & light", "Cameras", "Tool_Camera", "Cameras, their outputs, background and lighting", SceneWindow));
-            wins.Add(W("connect", "Integrations", "Integrations", "Tool_Click", "OBS, Twitch, VRChat, AudioLink, Stream Deck", ConnectWindow));
-            wins.Add(W("collab", "Collab", "Collab", "Icons/Collab", "Other people's avatars in your scene, live", CollabWindow));
+            wins.Add(NewWin("avatar", "Avatar", "Avatar", "Default", "Your avatar, its toggles and facial expressions", AvatarWindow));
+            wins.Add(NewWin("props", "Props", "Props", "Icons/Props", "Hats, held items, scene objects — and throwing things", PropsWindow));
+            wins.Add(NewWin("sounds", "Sounds", "Sounds", "Icons/Sound", "Soundboard — play sound effects", SoundsWindow));
+            wins.Add(NewWin("track", "Tracking", "Tracking", "HeadHands", "Webcam, lip sync and headset tracking", TrackingWindow));
+            wins.Add(NewWin("scene", "Cameras & light", "Cameras", "Tool_Camera", "Cameras, their outputs, background and lighting", SceneWindow));
+            wins.Add(NewWin("connect", "Integrations", "Integrations", "Tool_Click", "OBS, Twitch, VRChat, AudioLink, Stream Deck", ConnectWindow));
+            wins.Add(NewWin("collab", "Collab", "Collab", "Icons/Collab", "Other people's avatars in your scene, live", CollabWindow));
             // This window is drawn through drawRaw; its draw stays null.
-            nodesWin = W("nodes", "Redeems & automations", "Redeems", "Icons/Redeems", "Make redeems, chat commands and alerts do things", null);
+            nodesWin = NewWin("nodes", "Redeems & automations", "Redeems", "Icons/Redeems", "Make redeems, chat commands and alerts do things", null);
             nodesWin.drawRaw = RedeemsWindow;
             nodesWin.minSize = new Vector2(640f, 360f);
             nodesWin.defaultSize = new Vector2(1180f, 720f);
             wins.Add(nodesWin);
-            settingsWin = W("settings", "Settings", "Settings", "Gear", "Theme, folders, shortcuts", SettingsWindow);
+            settingsWin = NewWin("settings", "Settings", "Settings", "Gear", "Theme, folders, shortcuts", SettingsWindow);
             wins.Add(settingsWin);
             // Saved layouts are loaded only after every window exists, so each one can find its
             // key.
