@@ -32,19 +32,19 @@ namespace VTuber.App
                 if (w == null || p.Length < 5) continue;
                 // The saved height is what's restored when a collapse is undone, so a window minimised at
                 // startup still gets its real size back when you open it.
-                var saved = new Rect(F(p[0]), F(p[1]), Mathf.Max(w.minSize.x, F(p[2])), Mathf.Max(w.minSize.y, F(p[3])));
+                var saved = new Rect(Num(p[0]), Num(p[1]), Mathf.Max(w.minSize.x, Num(p[2])), Mathf.Max(w.minSize.y, Num(p[3])));
                 w.rect = saved;
                 w.open = p[4] == "1";
                 // Only count a position as "remembered" when it has a width and isn't at the origin;
                 // otherwise the window is placed in a free spot when it opens.
-                w.placed = F(p[2]) > 0 && (F(p[0]) > 0 || F(p[1]) > 0);
+                w.placed = Num(p[2]) > 0 && (Num(p[0]) > 0 || Num(p[1]) > 0);
                 // The full height is kept separately while collapsed. SaveWindows writes it back,
                 // so the collapse survives a restart without losing the size.
                 if (p.Length > 5 && p[5] == "c") { w.collapsed = true; w.fullH = w.rect.height; }
             }
             // Unparseable numbers read as 0. The invariant culture matches the writer, so a comma
             // decimal separator on the user's machine can't split a field.
-            float F(string x) => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : 0;
+            float Num(string x) => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : 0;
         }
         void SaveWindows()
         {
@@ -285,9 +285,9 @@ namespace VTuber.App
                 nodesWin.collapsed = false;
                 // The node graph gets at least its minimum width, never more than its default, and
                 // starts at the left margin.
-                float l = Mathf.Max(nodesWin.minSize.x + Margin, right);
+                float left = Mathf.Max(nodesWin.minSize.x + Margin, right);
                 // 140 px are kept free at the bottom when there is more than one rig.
-                nodesWin.rect = new Rect(Margin, top, Mathf.Min(l - Margin, nodesWin.defaultSize.x), Screen.height - top - Margin - (app.rigs.Count > 1 ? 140 : 0));
+                nodesWin.rect = new Rect(Margin, top, Mathf.Min(left - Margin, nodesWin.defaultSize.x), Screen.height - top - Margin - (app.rigs.Count > 1 ? 140 : 0));
             }
             saveWinAt = Time.unscaledTime + 1f;
         }
@@ -313,7 +313,7 @@ namespace VTuber.App
             bool labels = true;
             // Size the toolbar to fit its own contents, rather than clamping them inside a toolbar that's
             // sized arbitrarily first (which is what overflowed the status pill off the right edge).
-            float GroupsWidth() => groups.Sum(g => g.Sum(k => Toolbar_(k, 88, 40, 6)));
+            float GroupsWidth() => groups.Sum(g => g.Sum(k => ButtonWidth(k, 88, 40, 6)));
             float ToolbarWidth() => 48 + 5 + GroupsWidth() + 5 + 100 + 5 + 48*2 + 8 + StatusWidth() + 8;
             // Labels are dropped when the toolbar would come within 24 px of the screen width. The
             // width is then measured again without them.
@@ -358,7 +358,7 @@ namespace VTuber.App
             StatusDots(x, y, 48);
 
             // Every window's button has the same width: wide with labels, narrow without, plus the gap.
-            float Toolbar_(string key, float wide, float narrow, float gap) => (labels ? wide : narrow) + gap;
+            float ButtonWidth(string key, float wide, float narrow, float gap) => (labels ? wide : narrow) + gap;
             // A labelled icon button at the running x; hovering sets the tooltip, a click runs click.
             void ToolbarButton(string label, string icon, bool on, string hint, Action click)
             {
@@ -408,7 +408,7 @@ namespace VTuber.App
             var rest = watched.Skip(3).ToList();
             // OrderByDescending keeps list order on ties, so among equally severe items the
             // earlier one decides.
-            var worstRest = rest.Count == 0 ? Tone.Off : rest.OrderByDescending(x => Severity(x.t)).First().t;
+            var worstRest = rest.Count == 0 ? Tone.Off : rest.OrderByDescending(x => Severity(x.tone)).First().tone;
             statusItems.Add(("Other", worstRest,
                 rest.Count == 0 ? "webcam, AudioLink and collab are off" : string.Join(", ", rest.Select(x => x.name + " " + x.msg))));
         }
@@ -431,7 +431,7 @@ namespace VTuber.App
                 // A tone has to hold steady for 2.5 s before it counts. The first steady tone for
                 // each item is recorded silently. Nothing plays during the first 8 s of unscaled
                 // time, though the announced tone is still updated then.
-                if (!soundState.TryGetValue(name, out var prev) || prev.t != tone) { soundState[name] = (tone, now); continue; }
+                if (!soundState.TryGetValue(name, out var prev) || prev.tone != tone) { soundState[name] = (tone, now); continue; }
                 if (now - prev.at < 2.5f) continue;
                 if (!announced.TryGetValue(name, out var said)) { announced[name] = tone; continue; }
                 if (said == tone) continue;

@@ -61,9 +61,9 @@ namespace VTuber.App
         float contentW = 340f;
         readonly Dictionary<(string, GUIStyle, int), string> fitCache = new Dictionary<(string, GUIStyle, int), string>();
 
-        readonly List<(string name, Tone t, string msg)> statusItems = new List<(string name, Tone t, string msg)>();
-        readonly List<(string name, Tone t, string msg)> watched = new List<(string name, Tone t, string msg)>();
-        readonly Dictionary<string, (Tone t, float at)> soundState = new Dictionary<string, (Tone t, float at)>();
+        readonly List<(string name, Tone tone, string msg)> statusItems = new List<(string name, Tone tone, string msg)>();
+        readonly List<(string name, Tone tone, string msg)> watched = new List<(string name, Tone tone, string msg)>();
+        readonly Dictionary<string, (Tone tone, float at)> soundState = new Dictionary<string, (Tone tone, float at)>();
         readonly Dictionary<string, Tone> announced = new Dictionary<string, Tone>();
 
         static readonly string[] FaceGroups = { "Face", "Eyes", "Eyebrows", "Eyelids", "Mouth", "Tongue" };
