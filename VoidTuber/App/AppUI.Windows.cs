@@ -232,18 +232,18 @@ namespace VTuber.App
         void ShortcutHints()
         {
             if (!app.settings.showHints) return;
-            float a = 0, b = 0;
+            float keyW = 0, descW = 0;
             foreach (var (k, d) in Shortcuts)
             {
                 // The key column is as wide as the widest key chip plus Margin. The description
                 // column is as wide as the widest description.
-                a = Mathf.Max(a, chip.CalcSize(new GUIContent(k)).x + Margin);
-                b = Mathf.Max(b, statusStyle.CalcSize(new GUIContent(d)).x);
+                keyW = Mathf.Max(keyW, chip.CalcSize(new GUIContent(k)).x + Margin);
+                descW = Mathf.Max(descW, statusStyle.CalcSize(new GUIContent(d)).x);
             }
             float pad = Margin, lineH = 22;
             // The width is 24 of padding, the key column, the gap and the description column. The
             // height is 8 above and 8 below plus 22 per shortcut.
-            var box = new Rect(0, 0, 24 + a + pad + b, 16 + Shortcuts.Length * lineH);
+            var box = new Rect(0, 0, 24 + keyW + pad + descW, 16 + Shortcuts.Length * lineH);
             box.x = Screen.width - box.width - 14;
             box.y = Screen.height - box.height - 14;
             var bg = UiTheme.Window; bg.a = 0.82f;
@@ -252,10 +252,10 @@ namespace VTuber.App
             {
                 var (k, d) = Shortcuts[i];
                 float y = box.y + 8 + i * lineH;
-                var keyR = new Rect(box.x + Margin + 2, y + 2, a, 18);
+                var keyR = new Rect(box.x + Margin + 2, y + 2, keyW, 18);
                 UiTheme.DrawRounded(keyR, Color.clear, 4, UiTheme.Line);
                 GUI.Label(keyR, k, hintKey);
-                GUI.Label(new Rect(keyR.xMax + pad, y, b + 4, lineH), d, statusStyle);
+                GUI.Label(new Rect(keyR.xMax + pad, y, descW + 4, lineH), d, statusStyle);
             }
         }
 
@@ -301,12 +301,12 @@ namespace VTuber.App
             float maxScroll = Mathf.Max(0, contentH - area.height);
             if (e.type == EventType.ScrollWheel && area.Contains(e.mousePosition))
             {
-                float w = Input.mouseScrollDelta.y;
+                float wheel = Input.mouseScrollDelta.y;
                 // With no wheel amount, only the sign of the pixel delta is used, so such a wheel
                 // moves exactly one step.
-                if (Mathf.Abs(w) < 0.01f) w = -Mathf.Sign(e.delta.y);        // some wheels only report a pixel delta
+                if (Mathf.Abs(wheel) < 0.01f) wheel = -Mathf.Sign(e.delta.y);        // some wheels only report a pixel delta
                 // One wheel notch scrolls by ToolbarH pixels.
-                scroll.y -= w * ToolbarH;
+                scroll.y -= wheel * ToolbarH;
                 e.Use();
             }
             // This clamps against the previous repaint's content height. After content shrinks,
@@ -385,8 +385,8 @@ namespace VTuber.App
 
             uiRects.Add(r);                                  // it's on top of the view: the avatar must not turn
             UiTheme.DrawShadow(r);
-            var b = UiTheme.Border; b.a = UiTheme.IsLight ? 0.6f : 0.08f;
-            UiTheme.FillRoundedScreen(r, 12, UiTheme.Window, b);
+            var border = UiTheme.Border; border.a = UiTheme.IsLight ? 0.6f : 0.08f;
+            UiTheme.FillRoundedScreen(r, 12, UiTheme.Window, border);
 
             GUI.Label(new Rect(r.x + 28, r.y + 24, r.width - 56, 28), app.loader.Loading ? "Loading avatar…" : "No avatar loaded", bigTitle);
             GUI.Label(new Rect(r.x + 28, r.y + 56, r.width - 56, msgH), msg, small);
@@ -395,20 +395,20 @@ namespace VTuber.App
             if (app.loader.Loading) return;
 
             // The two paths a new user takes: eight of them would each be a decision to get wrong.
-            float by = r.y + 56 + msgH + 18;
-            float w2 = (r.width - 56 - 8) / 2f;
-            if (GUI.Button(new Rect(r.x + 28, by, w2, 34), avatarFiles.Length == 0 ? "Add an avatar file…" : "Choose avatar", primaryButton))
+            float buttonY = r.y + 56 + msgH + 18;
+            float buttonW = (r.width - 56 - 8) / 2f;
+            if (GUI.Button(new Rect(r.x + 28, buttonY, buttonW, RowH), avatarFiles.Length == 0 ? "Add an avatar file…" : "Choose avatar", primaryButton))
             {
                 // The "Choose avatar" path relies on wins having at least one window.
                 if (avatarFiles.Length == 0) AddFiles("avatar", ".vtav .vsfavatar", VTuber.Avatar.AvatarLoader.AvatarDir, Refresh);
                 else OpenWindow(wins[0]);
             }
-            if (GUI.Button(new Rect(r.x + 28 + w2 + 8, by, w2, 34), avatarFiles.Length == 0 ? "Open avatar folder" : "Rescan", secondaryButton))
+            if (GUI.Button(new Rect(r.x + 28 + buttonW + 8, buttonY, buttonW, RowH), avatarFiles.Length == 0 ? "Open avatar folder" : "Rescan", secondaryButton))
             {
                 if (avatarFiles.Length == 0) OpenFolder(VTuber.Avatar.AvatarLoader.AvatarDir);
                 else Refresh();
             }
-            if (GUI.Button(new Rect(r.x + 28, by + 34 + 8, r.width - 56, 24), "New here? Read how to get started  (F1)", linkStyle))
+            if (GUI.Button(new Rect(r.x + 28, buttonY + RowH + 8, r.width - 56, 24), "New here? Read how to get started  (F1)", linkStyle))
                 OpenHelp();
         }
 
