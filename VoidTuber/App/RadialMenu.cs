@@ -98,9 +98,9 @@ namespace VTuber.App
             mat = new Material(Shader.Find("Hidden/Internal-Colored")) { hideFlags = HideFlags.HideAndDontSave };
             mat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             mat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
-            // ZTest 8 is Always and culling and depth writes are off, so the 2D ring draws over
+            // ZTest is Always and culling and depth writes are off, so the 2D ring draws over
             // the scene whatever its winding.
-            mat.SetInt("_Cull", 0); mat.SetInt("_ZWrite", 0); mat.SetInt("_ZTest", 8);
+            mat.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off); mat.SetInt("_ZWrite", 0); mat.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.Always);
             label = new GUIStyle(GUI.skin.label)
             {
                 alignment = TextAnchor.UpperCenter, wordWrap = true, richText = true, fontSize = 12,

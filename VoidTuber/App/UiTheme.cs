@@ -329,7 +329,7 @@ namespace VTuber.App
                 glMat = new Material(Shader.Find("Hidden/Internal-Colored")) { hideFlags = HideFlags.HideAndDontSave };
                 glMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 glMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
-                glMat.SetInt("_Cull", 0);
+                glMat.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
                 glMat.SetInt("_ZWrite", 0);
                 glMat.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.Always);
             }
