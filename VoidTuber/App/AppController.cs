@@ -362,7 +362,7 @@ namespace VTuber.App
             if (settings.webApiEnabled) webApi.enabled = true;
             graphs = gameObject.AddComponent<GraphRunner>();
             discord = gameObject.AddComponent<DiscordPresence>();
-            discord.enabled2 = settings.discordEnabled;
+            discord.presenceEnabled = settings.discordEnabled;
             vrcTrackers = gameObject.AddComponent<VrcOscTrackers>();
             voiceMix = gameObject.AddComponent<VrcVoiceMix>();
             ApplyTrackers();

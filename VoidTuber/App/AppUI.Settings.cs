@@ -342,7 +342,7 @@ public partial class AppUI
             "Your Discord profile shows \"Playing VoidTuber\" with the dance or avatar. Needs the Discord app (not the browser) running.");
         if (discord != s.discordEnabled)
         {
-            s.discordEnabled = discord; app.discord.enabled2 = discord; app.discord.Restart(); s.Save();
+            s.discordEnabled = discord; app.discord.presenceEnabled = discord; app.discord.Restart(); s.Save();
         }
         if (s.discordEnabled && !app.discord.Connected) Status(Tone.Off, app.discord.Status);
 

@@ -27,7 +27,7 @@ namespace VTuber.Integrations
         /// </summary>
         static string Id => "YOUR_DISCORD_APPLICATION_ID";
 
-        public bool enabled2 = true;
+        public bool presenceEnabled = true;
         public string Status { get; private set; } = "Off";
 
         // ----- IPC transport ---------------------------------------------------
@@ -140,7 +140,7 @@ namespace VTuber.Integrations
         /// </summary>
         void Update()
         {
-            if (!enabled2 || string.IsNullOrWhiteSpace(Id))
+            if (!presenceEnabled || string.IsNullOrWhiteSpace(Id))
             {
                 if (fd >= 0) Close();
                 Status = string.IsNullOrWhiteSpace(Id) ? "Needs a Discord Application ID" : "Off";
