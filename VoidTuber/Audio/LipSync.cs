@@ -96,7 +96,7 @@ namespace VTuber.Audio
             int start = (pos - avail + capSamples) % capSamples;
             if (start + avail <= capSamples)
             {
-                winClip.GetData(scratchSlice(avail), start);
+                winClip.GetData(ScratchSlice(avail), start);
             }
             else
             {
@@ -115,7 +115,7 @@ namespace VTuber.Audio
             return avail;
         }
 
-        float[] scratchSlice(int n)
+        float[] ScratchSlice(int n)
         {
             if (slice.Length != n) slice = new float[n];
             return slice;
