@@ -1,119 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace VTuber.Mmd
 {
-    public class BoneTrack
+    public enum Bone
     {
-        public int[] frames;
-        public Vector3[] pos;
-        public Quaternion[] rot;
-        public byte[] curves;  // Interpolation bytes, 16 per frame (X/Y/Z/rotation interleaved)
-
-        public void Sample(float f, out Vector3 p, out Quaternion r)
-        {
-            int n = frames.Length;
-            // A single key or a frame before the first key holds the first value; frames must be
-            // ascending and non-empty.
-            if (n == 1 || f <= frames[0]) { p = pos[0]; r = rot[0]; return; }
-            if (f >= frames[n - 1]) { p = pos[n - 1]; r = rot[n - 1]; return; }
-            int L = 0, H = n - 1;
-            // Finds L and H with frames[L] <= f < frames[H], always adjacent.
-            while (H - L > 1) { int m = (L + H) >> 1; if (frames[m] <= f) L = m; else H = m; }
-            float x = (f - frames[L]) / (frames[H] - frames[L]);
-            // The easing curve for a segment is stored on its end keyframe H, not its start.
-            int c = H * 16;
-            p = new Vector3(Mathf.LerpUnclamped(pos[L].x, pos[H].x, Bezier(x, c)),
-                            Mathf.LerpUnclamped(pos[L].y, pos[H].y, Bezier(x, c + 1)),
-                            Mathf.LerpUnclamped(pos[L].z, pos[H].z, Bezier(x, c + 2)));
-            r = Quaternion.Slerp(rot[L], rot[H], Bezier(x, c + 3));
-        }
-
-        // Cubic Bezier: find t for progress x on (0,0)-(x0,y0)-(x1,y1)-(1,1)
-        float Bezier(float x, int c)
-        {
-            // Each control value is 0 to 127 scaled to 0 to 1; the four bytes for one channel are
-            // spaced 4 apart because channels are interleaved.
-            float x0 = curves[c] / 127f, y0 = curves[c + 4] / 127f;
-            float x1 = curves[c + 8] / 127f, y1 = curves[c + 12] / 127f;
-            // Control points on the diagonal give a straight line, so the solve is skipped.
-            if (x0 == y0 && x1 == y1) return x;  // Linear
-            float lo = 0, hi = 1, t = x;
-            // Bisection on t: 16 halvings give about 1/65536 precision in x.
-            for (int i = 0; i < 16; i++)
-            {
-                float u = 1 - t;
-                if (3 * u * u * t * x0 + 3 * u * t * t * x1 + t * t * t < x) lo = t; else hi = t;
-                t = (lo + hi) * 0.5f;
-            }
-            float v = 1 - t;
-            return 3 * v * v * t * y0 + 3 * v * t * t * y1 + t * t * t;
-        }
+        ParentAll, Center, Groove, Waist, Upper, Upper2, Upper3, Lower, Neck, Head, Eyes,
+        LEye, LShoulderP, LShoulder, LArm, LArmTwist, LElbow, LHandTwist, LWrist,
+        LThumb0, LThumb1, LThumb2, LIndex1, LIndex2, LIndex3, LMiddle1, LMiddle2, LMiddle3,
+        LRing1, LRing2, LRing3, LLittle1, LLittle2, LLittle3,
+        LLeg, LKnee, LAnkle, LLegIKParent, LLegIK, LToeIK,
+        REye, RShoulderP, RShoulder, RArm, RArmTwist, RElbow, RHandTwist, RWrist,
+        RThumb0, RThumb1, RThumb2, RIndex1, RIndex2, RIndex3, RMiddle1, RMiddle2, RMiddle3,
+        RRing1, RRing2, RRing3, RLittle1, RLittle2, RLittle3,
+        RLeg, RKnee, RAnkle, RLegIKParent, RLegIK, RToeIK,
+        Count,
     }
 
-    public class MorphTrack
+    public class Vmd
     {
-        public int[] frames;
-        public float[] weights;
+        public readonly BoneTrack[] bones = new BoneTrack[(int)Bone.Count];
+        public readonly Dictionary<string, MorphTrack> morphs = new Dictionary<string, MorphTrack>();
+        public readonly List<(int frame, bool left, bool right)> ikSwitches = new List<(int, bool, bool)>();
+        public CameraTrack camera;
+        public string path;
+        public int boneFrameCount, lastFrame;
 
-        public float Sample(float f)
+        public bool Has(Bone b) { return bones[(int)b] != null; }
+
+        static string Hex(byte[] buf, int o, int len)
         {
-            int n = frames.Length;
-            if (n == 1 || f <= frames[0]) return weights[0];
-            if (f >= frames[n - 1]) return weights[n - 1];
-            int L = 0, H = n - 1;
-            while (H - L > 1) { int m = (L + H) >> 1; if (frames[m] <= f) L = m; else H = m; }
-            return Mathf.Lerp(weights[L], weights[H], (f - frames[L]) / (frames[H] - frames[L]));
-        }
-    }
-
-    public class CameraTrack
-    {
-        public int[] frames;
-        public float[] dist;
-        public float[] fov;
-        public Vector3[] target;
-        public Vector3[] rot;
-        public byte[] curves; // 24 per frame: x/y/z/rotation/distance/fov
-
-        public void Sample(float f, out Vector3 t, out Vector3 r, out float d, out float v)
-        {
-            int n = frames.Length;
-            if (n == 1 || f <= frames[0]) { t = target[0]; r = rot[0]; d = dist[0]; v = fov[0]; return; }
-            if (f >= frames[n - 1]) { t = target[n - 1]; r = rot[n - 1]; d = dist[n - 1]; v = fov[n - 1]; return; }
-            int L = 0, H = n - 1;
-            while (H - L > 1) { int m = (L + H) >> 1; if (frames[m] <= f) L = m; else H = m; }
-            float span = frames[H] - frames[L];
-            // Duplicate keyframe numbers give a zero span; this jumps straight to the end value
-            // instead of dividing by zero.
-            float x = span <= 0 ? 1 : (f - frames[L]) / span;
-            // Like bones, the curve for a segment is read from its end key H, with 24 bytes per
-            // key.
-            int c = H * 24;
-            t = new Vector3(Mathf.LerpUnclamped(target[L].x, target[H].x, Curve(x, c)),
-                            Mathf.LerpUnclamped(target[L].y, target[H].y, Curve(x, c + 4)),
-                            Mathf.LerpUnclamped(target[L].z, target[H].z, Curve(x, c + 8)));
-            // Rotation is Euler angles interpolated per component, not slerped.
-            r = Vector3.LerpUnclamped(rot[L], rot[H], Curve(x, c + 12));
-            d = Mathf.LerpUnclamped(dist[L], dist[H], Curve(x, c + 16));
-            v = Mathf.LerpUnclamped(fov[L], fov[H], Curve(x, c + 20));
+            // 名前欄を 0 終端まで 16 進文字列にして、名前表と照合する。
+            int n = o;
+            while (n < o + len && buf[n] != 0) n++;
+            return BitConverter.ToString(buf, o, n - o).Replace("-", "").ToLowerInvariant();
         }
 
-        // Camera curves are 4 bytes each: (X1, X2, Y1, Y2), cubic Bezier from (0,0) to (127,127)
-        float Curve(float x, int c)
+        /// <summary>
+        /// bone 111B = name15 frame4 pos12 quat16 curve64。曲線は先頭 16B だけ保持する。
+        /// </summary>
+        public static Vmd Load(string path)
         {
-            // Unlike bone curves, the four bytes of one camera curve are contiguous.
-            float x0 = curves[c] / 127f, x1 = curves[c + 1] / 127f;
-            float y0 = curves[c + 2] / 127f, y1 = curves[c + 3] / 127f;
-            if (x0 == y0 && x1 == y1) return x;
-            float lo = 0, hi = 1, t = x;
-            for (int i = 0; i < 16; i++)
+            var b = File.ReadAllBytes(path);
+            var v = new Vmd { path = path };
+            int o = 30;                                     // "Vocaloid Motion Data 0002" + padding
+            o += Encoding.ASCII.GetString(b, 0, 25) == "Vocaloid Motion Data 0002" ? 20 : 10;
+
+            var groups = new Dictionary<Bone, List<(int frame, Vector3 p, Quaternion q, int curve)>>();
+            int n = BitConverter.ToInt32(b, o); o += 4;
+            v.boneFrameCount = n;
+            for (int i = 0; i < n && o + 111 <= b.Length; i++, o += 111)
             {
-                float u = 1 - t;
-                if (3 * u * u * t * x0 + 3 * u * t * t * x1 + t * t * t < x) lo = t; else hi = t;
-                t = (lo + hi) * 0.5f;
+                int f = BitConverter.ToInt32(b, o + 15);
+                v.lastFrame = Math.Max(v.lastFrame, f);
+                if (!Names.Bones.TryGetValue(Hex(b, o, 15), out Bone bn)) continue;
+                var p = new Vector3(BitConverter.ToSingle(b, o + 19), BitConverter.ToSingle(b, o + 23), BitConverter.ToSingle(b, o + 27));
+                var q = new Quaternion(BitConverter.ToSingle(b, o + 31), BitConverter.ToSingle(b, o + 35), BitConverter.ToSingle(b, o + 39), BitConverter.ToSingle(b, o + 43));
+                if (!groups.TryGetValue(bn, out var g)) groups[bn] = g = new List<(int, Vector3, Quaternion, int)>();
+                g.Add((f, p, q, o + 47));
             }
-            float v = 1 - t;
-            return 3 * v * v * t * y0 + 3 * v * t * t * y1 + t * t * t;
+            foreach (var kv in groups)
+            {
+                var g = kv.Value;
+                g.Sort((x, y) => x.frame.CompareTo(y.frame));
+                var t = new BoneTrack
+                {
+                    frames = new int[g.Count], pos = new Vector3[g.Count], rot = new Quaternion[g.Count],
+                    curves = new byte[g.Count * 16],
+                };
+                for (int i = 0; i < g.Count; i++)
+                {
+                    t.frames[i] = g[i].frame; t.pos[i] = g[i].p; t.rot[i] = g[i].q;
+                    Buffer.BlockCopy(b, g[i].curve, t.curves, i * 16, 16);
+                }
+                v.bones[(int)kv.Key] = t;
+            }
+            if (o + 4 > b.Length) return v;
+
+            // morph 23B = name15 frame4 weight4。weight は Clamp01 しない。
+            var dm = new Dictionary<string, List<(int, float)>>();
+            n = BitConverter.ToInt32(b, o); o += 4;
+            for (int i = 0; i < n && o + 23 <= b.Length; i++, o += 23)
+            {
+                if (!Names.Morphs.TryGetValue(Hex(b, o, 15), out string mn)) continue;
+                if (!dm.TryGetValue(mn, out var g)) dm[mn] = g = new List<(int, float)>();
+                g.Add((BitConverter.ToInt32(b, o + 15), BitConverter.ToSingle(b, o + 19)));
+            }
+            foreach (var kv in dm)
+            {
+                kv.Value.Sort((x, y) => x.Item1.CompareTo(y.Item1));
+                // Facial keys count toward the motion's length too, so a face-only motion isn't 0.
+                v.lastFrame = Math.Max(v.lastFrame, kv.Value[kv.Value.Count - 1].Item1);
+                v.morphs[kv.Key] = new MorphTrack
+                {
+                    frames = kv.Value.ConvertAll(x => x.Item1).ToArray(),
+                    weights = kv.Value.ConvertAll(x => x.Item2).ToArray(),
+                };
+            }
+            if (o + 4 > b.Length) return v;
+
+            // camera 61B = frame4 dist4 pos12 angle12 curve24 fov4 persp1。
+            n = BitConverter.ToInt32(b, o); o += 4;
+            if (n < 0 || o + (long)n * 61 > b.Length) return v;
+            if (n > 0)
+            {
+                // frame 順は保証されないので並べ替える
+                var ord = new List<int>();
+                for (int i = 0; i < n; i++) ord.Add(o + i * 61);
+                ord.Sort((x, y) => BitConverter.ToInt32(b, x).CompareTo(BitConverter.ToInt32(b, y)));
+                var cam = new CameraTrack { frames = new int[n], dist = new float[n], fov = new float[n], target = new Vector3[n], rot = new Vector3[n], curves = new byte[n * 24] };
+                for (int i = 0; i < n; i++)
+                {
+                    int q = ord[i];
+                    cam.frames[i] = BitConverter.ToInt32(b, q);
+                    cam.dist[i] = BitConverter.ToSingle(b, q + 4);
+                    cam.target[i] = new Vector3(BitConverter.ToSingle(b, q + 8), BitConverter.ToSingle(b, q + 12), BitConverter.ToSingle(b, q + 16));
+                    cam.rot[i] = new Vector3(BitConverter.ToSingle(b, q + 20), BitConverter.ToSingle(b, q + 24), BitConverter.ToSingle(b, q + 28));
+                    Buffer.BlockCopy(b, q + 32, cam.curves, i * 24, 24);
+                    cam.fov[i] = BitConverter.ToUInt32(b, q + 56);
+                    v.lastFrame = Math.Max(v.lastFrame, cam.frames[i]);
+                }
+                v.camera = cam;
+            }
+            o += n * 61;
+
+            // 照明(28B) とセルフ影(9B) は読み飛ばす。途中で切れていればそこまで
+            foreach (int rec in new[] { 28, 9 })
+            {
+                if (o + 4 > b.Length) return v;
+                int cnt = BitConverter.ToInt32(b, o);
+                long next = o + 4 + (long)cnt * rec;
+                if (cnt < 0 || next > b.Length) return v;
+                o = (int)next;
+            }
+            if (o + 4 > b.Length) return v;
+
+            // IK switch = frame4 show1 count4 [name20 enable1]
+            n = BitConverter.ToInt32(b, o); o += 4;
+            bool left = true, right = true;
+            for (int i = 0; i < n && o + 9 <= b.Length; i++)
+            {
+                int frame = BitConverter.ToInt32(b, o);
+                int k = BitConverter.ToInt32(b, o + 5);
+                o += 9;
+                for (int r = 0; r < k && o + 21 <= b.Length; r++, o += 21)
+                {
+                    string nm = Hex(b, o, 20);
+                    if (nm == Names.LeftLegIK) left = b[o + 20] != 0;
+                    else if (nm == Names.RightLegIK) right = b[o + 20] != 0;
+                }
+                v.ikSwitches.Add((frame, left, right));
+            }
+            v.ikSwitches.Sort((x, y) => x.frame.CompareTo(y.frame));
+            return v;
+        }
+
+        /// <summary>そのフレームの値。トラックが無いボーンは恒等。</summary>
+        public void Sample(Bone b, float f, out Vector3 p, out Quaternion r)
+        {
+            var t = bones[(int)b];
+            if (t == null) { p = Vector3.zero; r = Quaternion.identity; return; }
+            t.Sample(f, out p, out r);
+        }
+
+        /// <summary>
+        /// そのフレームで足 IK が効いているか。
+        /// </summary>
+        public void LegIKOn(float f, out bool left, out bool right)
+        {
+            left = right = true;
+            foreach (var (frame, l, rr) in ikSwitches)
+            {
+                if (frame > f) return;
+                left = l; right = rr;
+            }
+        }
+
+        /// <summary>
+        /// 全ボーンのキーフレームが同じか。位置と回転は許容差つきで比べる。
+        /// </summary>
+        public bool SameMotion(Vmd o)
+        {
+            for (int i = 0; i < (int)Bone.Count; i++)
+            {
+                var a = bones[i]; var c = o.bones[i];
+                if ((a == null) != (c == null)) return false;
+                if (a == null) continue;
+                if (a.frames.Length != c.frames.Length) return false;
+                for (int k = 0; k < a.frames.Length; k++)
+                    if (a.frames[k] != c.frames[k]
+                        || (a.pos[k] - c.pos[k]).sqrMagnitude > 1e-4f
+                        || Turn(a.rot[k], c.rot[k]) > 0.5f) return false;
+            }
+            return true;
+        }
+
+        static float Turn(Quaternion a, Quaternion b)
+        {
+            a.Normalize(); b.Normalize();
+            return Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Quaternion.Dot(a, b)))) * 2 * Mathf.Rad2Deg;
+        }
+
+        /// <summary>
+        /// ParentAll と Center を 30 フレームごとに足した位置の平均。Y は 0 にする。
+        /// </summary>
+        public Vector3 MeanSpot()
+        {
+            var sum = Vector3.zero; int n = 0;
+            for (int f = 0; f <= lastFrame; f += 30)
+            {
+                Sample(Bone.ParentAll, f, out var p, out _);
+                Sample(Bone.Center, f, out var c, out _);
+                sum += p + c; n++;
+            }
+            sum /= Mathf.Max(1, n); sum.y = 0;
+            return sum;
         }
     }
 }
